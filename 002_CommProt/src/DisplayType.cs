@@ -1,0 +1,11 @@
+namespace CommProt
+{
+    /// <summary>
+    /// Values are implicit, so oneline is 0 and the default; reordering changes them.
+    /// </summary>
+    public enum DisplayType
+    {
+        oneline,
+        twoline
+    }
+}
