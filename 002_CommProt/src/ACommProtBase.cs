@@ -560,7 +560,7 @@ namespace CommProt
             // This overload has no out parameter, so a needed but unavailable firmware is reported
             // as a CommProtException.
             if (fwNeeded != null)
-                throw new CommProtException(this, "exception.device.firmware.needed.unavailable", fwNeeded.HWCode);     // localization
+                throw new CommProtException(this, "exception.device.firmware.needed.unavailable", new object[] { fwNeeded.HWCode });     // localization
 
             return dev;
         }
@@ -581,7 +581,7 @@ namespace CommProt
             IList<Device> dev = this.scan(expectedCnt, out fwNeeded, scanTimeoutMSec);
 
             if (fwNeeded != null)
-                throw new CommProtException(this, "exception.device.firmware.needed.unavailable", fwNeeded.HWCode);     // localization
+                throw new CommProtException(this, "exception.device.firmware.needed.unavailable", new object[] { fwNeeded.HWCode });     // localization
 
             return dev;
         }

@@ -20,7 +20,22 @@ namespace CommProt
         OneLine = 1,
         OneLineAlternating = 2,
         TwoLines = 3,
-        ThreeLines = 4
+        ThreeLines = 4,
+        /// <summary>
+        /// Number of values shown at once (EE31 display bits 0-4 as written).
+        /// </summary>
+        SINGLE_VALUE = 5,
+        TWO_VALUES_TOP = 6,
+        THREE_VALUES_TOP = 7,
+        FOUR_VALUES = 8,
+        FIVE_VALUES = 9,
+        /// <summary>
+        /// How the values are shown (EE31 display bits 0-4 as read).
+        /// </summary>
+        RollingDisplay = 10,
+        StaticWithAutoscroll = 11,
+        Static = 12,
+        Switching = 13
     }
 
     /// <summary>
@@ -29,7 +44,9 @@ namespace CommProt
     public enum DisplayOrientation
     {
         Normal = 0,
-        UpsideDown = 1
+        UpsideDown = 1,
+        Horizontal = 2,
+        Vertical = 3
     }
 
     /// <summary>
@@ -85,6 +102,9 @@ namespace CommProt
         Heating = 1,
         Recovery = 2,
         Interval = 3,
+        AutoRecovery_Initial = 4,
+        AutoRecovery_CheckInterval = 5,
+        AutoRecovery_Max = 6,
     }
 
     //===============================================================================
@@ -665,7 +685,10 @@ namespace CommProt
         /// Keep 3 here if the numbers change, or it no longer equals SpecificOnly and GlobalOnly
         /// combined.
         /// </summary>
-        NoLimitation = 3
+        NoLimitation = 3,
+        NoAdjustmentWriteAccess = 4,
+        CalibrationOnly = 5,
+        RpmOnly = 6
     }
 
     /// <summary>
@@ -674,7 +697,10 @@ namespace CommProt
     public enum RangeType
     {
         Factory = 0,
-        Custom = 1
+        Custom = 1,
+        Extreme = 2,
+        Full = 3,
+        MeasureRange = 4
     }
 
     /// <summary>
@@ -687,7 +713,10 @@ namespace CommProt
         /// </summary>
         Any = 0,
         Measured = 1,
-        Calculated = 2
+        Calculated = 2,
+        Recent = 3,
+        AbsoluteValue = 4,
+        Nominal = 5
     }
 
     /// <summary>
@@ -702,7 +731,8 @@ namespace CommProt
         /// </summary>
         Any = 0,
         Raw = 1,
-        Calibrated = 2
+        Calibrated = 2,
+        Invalid = 3
     }
 
     //===============================================================================
@@ -724,7 +754,8 @@ namespace CommProt
         I = 1,
         f = 2,
         Relais = 3,
-        Pulse = 4
+        Pulse = 4,
+        CouOut2 = 5
     }
 
     public enum ExternalTransmitterType

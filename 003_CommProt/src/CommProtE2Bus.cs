@@ -63,7 +63,7 @@ namespace CommProt
                 OutputAreaTotalSize = -1;
                 OutputAreaRawData = null;
                 OutputAreaBlocks = null;
-                PhysType = PhysOutputType.Current;
+                PhysType = PhysOutputType.I;
                 PhysRangeMin = 0;
                 PhysRangeMax = 0;
                 CfgMeasValueRanges = null;
@@ -146,7 +146,7 @@ namespace CommProt
             public E2OutputAreaBlockAnalog()
             {
                 OutputTypeCode = 0;
-                PhysType = PhysOutputType.Current;
+                PhysType = PhysOutputType.I;
                 PhysOutputRangeFactor = 1;
                 this.MVCode = MVCode.None;
                 MVFactor = 1;
@@ -586,10 +586,10 @@ namespace CommProt
             // Load the used measvals from the {Config}.xml
             var defaultMVMappings = new Dictionary<int, E2MeasValDefinition>()
             {
-                { 1, new E2MeasValDefinition(10, MVCode.HumidityRelative, 100, 0x01) },
-                { 2, new E2MeasValDefinition(04, MVCode.TemperatureK, 100, 0x02) },
+                { 1, new E2MeasValDefinition(10, MVCode.RH__PCT, 100, 0x01) },
+                { 2, new E2MeasValDefinition(04, MVCode.TEMP__DEG_K, 100, 0x02) },
                 { 3, new E2MeasValDefinition(20, MVCode.Pressure, 1000, 0x04) },
-                { 4, new E2MeasValDefinition(30, MVCode.DewPointPressure_Tdf, 1, 0x08) },
+                { 4, new E2MeasValDefinition(30, MVCode.TdTf__DEG_C, 1, 0x08) },
             };
             // The defaults dictionary is assigned before the overrides, so the overrides below
             // change the device's mapping directly.
@@ -746,7 +746,7 @@ namespace CommProt
                 Probe probe = null;
                 switch (mvOrigin)
                 {
-                    case MVOrigin.Raw:
+                    case MVOrigin.Measured:
                         probe = new Probe(1, device.MVCodesMeasured);
                         break;
                     case MVOrigin.Calculated:
@@ -835,7 +835,7 @@ namespace CommProt
             max = 0;
             switch (rangeType)
             {
-                case RangeType.Normal:
+                case RangeType.Factory:
                     DeviceE2Bus devE2 = device as DeviceE2Bus;
                     if (null == devE2)
                     {
@@ -951,7 +951,7 @@ namespace CommProt
             bool getOutputRangeFromTypeOrderCode = XmlHelper.GetAttributeAsBoolean(device.XmlDataDeviceCfg, "GetPhysOutputRangeFromSubTypeOrderCode", "//CommProt/E2Bus", true);
             if (getOutputRangeFromTypeOrderCode)
             {
-                PhysOutputType physOutType = PhysOutputType.Current;
+                PhysOutputType physOutType = PhysOutputType.I;
                 float physRangeMin = 0;
                 float physRangeMax = 0;
 
@@ -1063,8 +1063,8 @@ namespace CommProt
                     // Min is at offset 0 and max at offset 2 of the 4-byte range.
                     outRangeMin = (float)E2BusMeasvalBytesToDouble(device, sourceMVIndex, buffer, 0, sourceMVFactor);
                     outRangeMax = (float)E2BusMeasvalBytesToDouble(device, sourceMVIndex, buffer, 2, sourceMVFactor);
-                    MeasValue outRangeMinMV = conv.ApplyUnitConversionStrategy(device, new MeasValue(sourceMVCode, MVOrigin.Raw, outRangeMin));
-                    MeasValue outRangeMaxMV = conv.ApplyUnitConversionStrategy(device, new MeasValue(sourceMVCode, MVOrigin.Raw, outRangeMax));
+                    MeasValue outRangeMinMV = conv.ApplyUnitConversionStrategy(device, new MeasValue(sourceMVCode, MVOrigin.Measured, outRangeMin));
+                    MeasValue outRangeMaxMV = conv.ApplyUnitConversionStrategy(device, new MeasValue(sourceMVCode, MVOrigin.Measured, outRangeMax));
                     outRangeMinMV.Value = Prettifier.PrettifyMin(outRangeMinMV.Value, sourceMVFactor);
                     outRangeMaxMV.Value = Prettifier.PrettifyMax(outRangeMaxMV.Value, sourceMVFactor);
 
@@ -1096,8 +1096,8 @@ namespace CommProt
             if (outBlock is E2OutputAreaBlockAnalog)
             {
                 var outBlockAnalog = outBlock as E2OutputAreaBlockAnalog;
-                var outRangeMinMV = new MeasValue(outBlockAnalog.MVCode, MVOrigin.Raw, outBlockAnalog.MeasRange.Min);
-                var outRangeMaxMV = new MeasValue(outBlockAnalog.MVCode, MVOrigin.Raw, outBlockAnalog.MeasRange.Max);
+                var outRangeMinMV = new MeasValue(outBlockAnalog.MVCode, MVOrigin.Measured, outBlockAnalog.MeasRange.Min);
+                var outRangeMaxMV = new MeasValue(outBlockAnalog.MVCode, MVOrigin.Measured, outBlockAnalog.MeasRange.Max);
                 outRangeMinMV.Value = Prettifier.PrettifyMin(outRangeMinMV.Value, outBlockAnalog.MVFactor);
                 outRangeMaxMV.Value = Prettifier.PrettifyMax(outRangeMaxMV.Value, outBlockAnalog.MVFactor);
 
@@ -1187,12 +1187,12 @@ namespace CommProt
                 switch (aOut.OutputTypeCode)
                 {
                     case 0x64: //100
-                        aOut.PhysType = PhysOutputType.Current;
+                        aOut.PhysType = PhysOutputType.I;
                         aOut.PhysOutputRangeFactor = 1000;
                         devRawTypeIdx = 172;
                         break;
                     case 0x6e: //110
-                        aOut.PhysType = PhysOutputType.Tension;
+                        aOut.PhysType = PhysOutputType.U;
                         aOut.PhysOutputRangeFactor = 1000;
                         devRawTypeIdx = 153;
                         break;
@@ -1526,12 +1526,12 @@ namespace CommProt
                 ablock.PhysType = aout.Type;
                 switch (aout.Type)
                 {
-                    case PhysOutputType.Current:
+                    case PhysOutputType.I:
                         ablock.OutputTypeCode = 0x64; //100
                         ablock.PhysOutputRangeFactor = 1000;
                         rawTypeIdx = 172;
                         break;
-                    case PhysOutputType.Tension:
+                    case PhysOutputType.U:
                         ablock.OutputTypeCode = 0x6e; //110
                         ablock.PhysOutputRangeFactor = 1000;
                         rawTypeIdx = 153;
@@ -1949,16 +1949,16 @@ namespace CommProt
                     this.resetCustomerCalibration(device, MVClass.Specific);
                     return;
                 case MVClass.Humidity:
-                    mvCode = MVCode.HumidityRelative;
+                    mvCode = MVCode.RH__PCT;
                     break;
                 case MVClass.Temperature:
-                    mvCode = MVCode.TemperatureK;
+                    mvCode = MVCode.TEMP__DEG_K;
                     break;
                 case MVClass.Pressure:
                     mvCode = MVCode.Pressure;
                     break;
                 case MVClass.Specific:
-                    mvCode = MVCode.DewPointPressure_Tdf;
+                    mvCode = MVCode.TdTf__DEG_C;
                     break;
             }
             if (MVCode.None == mvCode)
@@ -2028,7 +2028,7 @@ namespace CommProt
 
             // The normal range is preferred as the reset points. The range of the first analog
             // output of the same class is used only when no range is known.
-            if (GetMeasValueRange(device, 0, mvCode, RangeType.Normal, out min, out max))
+            if (GetMeasValueRange(device, 0, mvCode, RangeType.Factory, out min, out max))
             { 
                 lo = new MeasValue(mvCode, MVOrigin.Any, min);
                 hi = new MeasValue(mvCode, MVOrigin.Any, max);
@@ -2511,7 +2511,7 @@ namespace CommProt
             {
                 try
                 {
-                    mpcd.BackupData = this.backup(device, BackupRestoreMode.CustomerAllCalibrations);
+                    mpcd.BackupData = this.backup(device, BackupRestoreMode.CustomerCalibrations);
                 }
                 catch (Exception)
                 {
@@ -2527,7 +2527,7 @@ namespace CommProt
             switch (mpcd.MVClass)
             {
                 case MVClass.Humidity:
-                    mpcd.codeInternal = MVCode.HumidityRelative;
+                    mpcd.codeInternal = MVCode.RH__PCT;
                     mpcde2.commaShiftFactor = 100.0;
                     if (IS_FLAGGED(devE2.CAOffsGainCfgAvail, 0x01))
                     {
@@ -2539,7 +2539,7 @@ namespace CommProt
                     }
                     break;
                 case MVClass.Temperature:
-                    mpcd.codeInternal = MVCode.TemperatureK;
+                    mpcd.codeInternal = MVCode.TEMP__DEG_K;
                     mpcde2.commaShiftFactor = 100.0;
                     if (IS_FLAGGED(devE2.CAOffsGainCfgAvail, 0x02))
                     {
@@ -2563,7 +2563,7 @@ namespace CommProt
                     }
                     break;
                 case MVClass.Specific:
-                    mpcd.codeInternal = MVCode.DewPointPressure_Tdf;
+                    mpcd.codeInternal = MVCode.TdTf__DEG_C;
                     mpcde2.commaShiftFactor = 1.0;
                     if (IS_FLAGGED(devE2.CAOffsGainCfgAvail, 0x08))
                     {
@@ -2585,7 +2585,7 @@ namespace CommProt
             }
             if (null == measured)
             {
-                measured = GetMeasValue(devE2, MVType.RawMeasuredValue, 1, mpcd.codeInternal, MVOrigin.Any);
+                measured = GetMeasValue(devE2, MVType.Raw, 1, mpcd.codeInternal, MVOrigin.Any);
             }
 
             if (7 == devE2.ProbeType)
@@ -2593,10 +2593,10 @@ namespace CommProt
                 switch (mpcd.MVClass)
                 {
                     case MVClass.Humidity:
-                        multiPointCalibrationSetPoint__EE07(devE2, MVCode.HumidityRelative, reference, measured);
+                        multiPointCalibrationSetPoint__EE07(devE2, MVCode.RH__PCT, reference, measured);
                         return;
                     case MVClass.Temperature:
-                        multiPointCalibrationSetPoint__EE07(devE2, MVCode.Temperature, reference, measured);
+                        multiPointCalibrationSetPoint__EE07(devE2, MVCode.TEMP__DEG_C, reference, measured);
                         return;
                 }
             }
@@ -2674,7 +2674,7 @@ namespace CommProt
             measured.EnsureMVCode(codeInternal);
 
             double refMin, refMax;
-            GetMeasValueRange(devE2, 0, codeInternal, RangeType.Normal, out refMin, out refMax);
+            GetMeasValueRange(devE2, 0, codeInternal, RangeType.Factory, out refMin, out refMax);
             double refAvr = refMin + (refMax - refMin) / 2.0;
 
             var buffer = new List<byte>();
@@ -2682,7 +2682,7 @@ namespace CommProt
 
             switch (codeInternal)
             {
-                case MVCode.Temperature:
+                case MVCode.TEMP__DEG_C:
                     if (reference.Value <= refAvr)
                     {
                         buffer.Add(0x10);
@@ -2692,7 +2692,7 @@ namespace CommProt
                         buffer.Add(0x20);
                     }
                     break;
-                case MVCode.HumidityRelative:
+                case MVCode.RH__PCT:
                     if (reference.Value <= refAvr)
                     {
                         buffer.Add(0x01);
@@ -2743,7 +2743,7 @@ namespace CommProt
         /// </summary>
         private IList<MeasValue> E2ReadAllMeasValues(DeviceE2Bus devE2)
         { 
-            var mvCodes = new MVCode[] { MVCode.HumidityRelative, MVCode.TemperatureK, MVCode.Pressure, MVCode.DewPointPressure_Tdf };
+            var mvCodes = new MVCode[] { MVCode.RH__PCT, MVCode.TEMP__DEG_K, MVCode.Pressure, MVCode.TdTf__DEG_C };
             MeasValue mv;
             int retry = 3; // 3 retries
             IList<MeasValue> mvList = null;
@@ -2832,13 +2832,13 @@ namespace CommProt
         {
             switch (mvCode)
             {
-                case MVCode.HumidityRelative:
+                case MVCode.RH__PCT:
                     if (!IS_FLAGGED(devE2.MeasValsAvail, 0x01))
                     {
                         return null;
                     }
                     break;
-                case MVCode.TemperatureK:
+                case MVCode.TEMP__DEG_K:
                     if (!IS_FLAGGED(devE2.MeasValsAvail, 0x02))
                     {
                         return null;
@@ -2850,7 +2850,7 @@ namespace CommProt
                         return null;
                     }
                     break;
-                case MVCode.DewPointPressure_Tdf:
+                case MVCode.TdTf__DEG_C:
                     if (!IS_FLAGGED(devE2.MeasValsAvail, 0x08))
                     {
                         return null;
@@ -2862,11 +2862,11 @@ namespace CommProt
             ushort coded = 0;
             switch (mvCode)
             {
-                case MVCode.HumidityRelative:
+                case MVCode.RH__PCT:
                     lsbCmd = 0x81;
                     msbCmd = 0x91;
                     break;
-                case MVCode.TemperatureK:
+                case MVCode.TEMP__DEG_K:
                     lsbCmd = 0xA1;
                     msbCmd = 0xB1;
                     break;
@@ -2874,7 +2874,7 @@ namespace CommProt
                     lsbCmd = 0xC1;
                     msbCmd = 0xD1;
                     break;
-                case MVCode.DewPointPressure_Tdf:
+                case MVCode.TdTf__DEG_C:
                     lsbCmd = 0xE1;
                     msbCmd = 0xF1;
                     break;
@@ -2888,7 +2888,7 @@ namespace CommProt
                 coded *= 256;
                 coded += lsb[0];
             }
-            return new MeasValue(mvCode, MVOrigin.Raw, E2MeasValWord2Float(devE2, mvCode, coded));
+            return new MeasValue(mvCode, MVOrigin.Measured, E2MeasValWord2Float(devE2, mvCode, coded));
         }
 
         private double E2MeasValWord2Float(DeviceE2Bus devE2, MVCode mvCode, ushort wE2Value)
@@ -2896,16 +2896,16 @@ namespace CommProt
             double value = double.NaN;
             switch (mvCode)
             {
-                case MVCode.HumidityRelative:
+                case MVCode.RH__PCT:
                     value = wE2Value / 100.0;
                     break;
-                case MVCode.TemperatureK:
+                case MVCode.TEMP__DEG_K:
                     value = wE2Value / 100.0;
                     break;
                 case MVCode.Pressure:
                     value = wE2Value / 1000.0;
                     break;
-                case MVCode.DewPointPressure_Tdf:
+                case MVCode.TdTf__DEG_C:
                     value = wE2Value;
                     break;
             }
@@ -3141,7 +3141,7 @@ namespace CommProt
                         if (0 == mv.Value.E2ValidityMask || IS_FLAGGED(statusMask, mv.Value.E2ValidityMask))
                         {
                             double mvVal = E2BusMeasvalBytesToDouble(devE2, mv.Value.MVIndex, buffer, 1 + (i * 2), mv.Value.MVFactor);
-                            var mvVal2 = new MeasValue(mv.Value.MVCode, MVOrigin.Raw, mvVal);
+                            var mvVal2 = new MeasValue(mv.Value.MVCode, MVOrigin.Measured, mvVal);
                             if (null != mvVal2)
                             {
                                 mvList.Add(mvVal2);
@@ -4230,7 +4230,7 @@ namespace CommProt
 
         protected override bool ReadSettingSIUS(Device device)
         {
-            device.SIUS = SIUSUnit.Unknown;
+            device.SIUS = SIUSUnit.Undefined;
             this.EnsureConnection(device.Port);
 
             byte addr = (byte)XmlHelper.GetAttributeAsInt(device.XmlDataDeviceCfg, "E01FlagAddr", "//CommProt/E2Bus", 0);
@@ -4258,11 +4258,11 @@ namespace CommProt
             }
             if (IS_FLAGGED(buffer[0], mask))
             {
-                device.SIUS = SIUSUnit.E02_sr;
+                device.SIUS = SIUSUnit.US;
             }
             else
             {
-                device.SIUS = SIUSUnit.E01_iu;
+                device.SIUS = SIUSUnit.SI;
             }
             return true;
         }
@@ -4283,7 +4283,7 @@ namespace CommProt
             }
             // Clears the masked bits before setting them, so other bits of the byte are kept.
             buffer[0] &= (byte)~mask;
-            if (SIUSUnit.E02_sr == siusUnit)
+            if (SIUSUnit.US == siusUnit)
             {
                 buffer[0] |= mask;
             }
@@ -4345,21 +4345,21 @@ namespace CommProt
         {
             switch (e2MVIdx)
             {
-                case   1: factor = 100;   return MVCode.Temperature;
-                case   2: factor = 100;   return MVCode.TemperatureF;
-                case   3: factor =  10;   return MVCode.Temperature;
-                case   4: factor = 100;   return MVCode.TemperatureK;
-                case   5: factor =  10;   return MVCode.TemperatureF;
+                case   1: factor = 100;   return MVCode.TEMP__DEG_C;
+                case   2: factor = 100;   return MVCode.TEMP__DEG_F;
+                case   3: factor =  10;   return MVCode.TEMP__DEG_C;
+                case   4: factor = 100;   return MVCode.TEMP__DEG_K;
+                case   5: factor =  10;   return MVCode.TEMP__DEG_F;
                 case  10:
-                case  11: factor = 100;   return MVCode.HumidityRelative;
+                case  11: factor = 100;   return MVCode.RH__PCT;
                 case  20: factor = 1000;  return MVCode.Pressure;
                 case  21: factor =   10;  return MVCode.SpecificHumidity;
-                case  22: factor =  100;  return MVCode.MixingRatio;
-                case  23: factor =   10;  return MVCode.Enthalpy;
-                case  30: factor =    1;  return MVCode.DewPointPressure_Tdf;
-                case  31: factor =    1;  return MVCode.DewPointPressure_Td;
-                case  32: factor =  0.1;  return MVCode.DewPointPressure_Tdf;
-                case  33: factor =  0.1;  return MVCode.DewPointPressure_Td;
+                case  22: factor =  100;  return MVCode.r__G_KG;
+                case  23: factor =   10;  return MVCode.h__KJ_KG;
+                case  30: factor =    1;  return MVCode.TdTf__DEG_C;
+                case  31: factor =    1;  return MVCode.Td__DEG_C;
+                case  32: factor =  0.1;  return MVCode.TdTf__DEG_C;
+                case  33: factor =  0.1;  return MVCode.Td__DEG_C;
                 case  40: factor =  100;  return MVCode.CO2;
                 case  50: factor =    1;  return MVCode.ElectricConductivity;
                 case  51: factor =    1;  return MVCode.ElectricConductivity2;
@@ -4426,23 +4426,23 @@ namespace CommProt
             int i;
             switch (mvCode)
             {
-                case MVCode.Temperature:
+                case MVCode.TEMP__DEG_C:
                     i = 1;
                     if (IsE2MVIndexSupported(device, i) && mvCode == E2MVIndexToMVCode(device, i, out factor)) { return i; }
                     i = 3;
                     if (IsE2MVIndexSupported(device, i) && mvCode == E2MVIndexToMVCode(device, i, out factor)) { return i; }
                     break;
-                case MVCode.TemperatureF:
+                case MVCode.TEMP__DEG_F:
                     i = 2;
                     if (IsE2MVIndexSupported(device, i) && mvCode == E2MVIndexToMVCode(device, i, out factor)) { return i; }
                     i = 5;
                     if (IsE2MVIndexSupported(device, i) && mvCode == E2MVIndexToMVCode(device, i, out factor)) { return i; }
                     break;
-                case MVCode.TemperatureK:
+                case MVCode.TEMP__DEG_K:
                     i = 4;
                     if (IsE2MVIndexSupported(device, i) && mvCode == E2MVIndexToMVCode(device, i, out factor)) { return i; }
                     break;
-                case MVCode.HumidityRelative:
+                case MVCode.RH__PCT:
                     i = 10;
                     if (IsE2MVIndexSupported(device, i) && mvCode == E2MVIndexToMVCode(device, i, out factor)) { return i; }
                     i = 11;
@@ -4456,22 +4456,22 @@ namespace CommProt
                     i = 21;
                     if (IsE2MVIndexSupported(device, i) && mvCode == E2MVIndexToMVCode(device, i, out factor)) { return i; }
                     break;
-                case MVCode.MixingRatio:
+                case MVCode.r__G_KG:
                     i = 22;
                     // Returned without checking support.
                     factor = 100;
                     return i;
-                case MVCode.Enthalpy:
+                case MVCode.h__KJ_KG:
                     i = 23;
                     if (IsE2MVIndexSupported(device, i) && mvCode == E2MVIndexToMVCode(device, i, out factor)) { return i; }
                     break;
-                case MVCode.DewPointPressure_Tdf:
+                case MVCode.TdTf__DEG_C:
                     i = 30;
                     if (IsE2MVIndexSupported(device, i) && mvCode == E2MVIndexToMVCode(device, i, out factor)) { return i; }
                     i = 32;
                     if (IsE2MVIndexSupported(device, i) && mvCode == E2MVIndexToMVCode(device, i, out factor)) { return i; }
                     break;
-                case MVCode.DewPointPressure_Td:
+                case MVCode.Td__DEG_C:
                     i = 31;
                     if (IsE2MVIndexSupported(device, i) && mvCode == E2MVIndexToMVCode(device, i, out factor)) { return i; }
                     i = 33;

@@ -203,7 +203,7 @@ namespace CommProt
 					// above 100.
 					OnFirmwareUpdateProgress(fwInfo, Math.Min(100, progVal++ / progMax * 100), "fw.update.tx.blocks");
 
-					if (FirmwareUpdateDefinition.BlockType.Downloadable == block.BlockType)
+					if (FirmwareUpdateDefinition.BlockType.BootloaderCommand == block.BlockType)
 					{
 						data = new byte[1 + block.Data.Length];
 						data[0] = 0x40;
@@ -217,7 +217,7 @@ namespace CommProt
 						}
 					}
 
-					if (FirmwareUpdateDefinition.BlockType.ProgMemory == block.BlockType)
+					if (FirmwareUpdateDefinition.BlockType.MemoryContent == block.BlockType)
 					{
 						uint addr = block.StartAddress;
 						uint count = (uint)block.Data.Length;
@@ -552,7 +552,7 @@ namespace CommProt
 		{
 			ReadSettingSIUS(device);
 
-			GetMeasCapabilities(device, MVOrigin.MVDecoded);
+			GetMeasCapabilities(device, MVOrigin.Measured);
 		}
 
 		protected override string getDeviceName(Device device)
@@ -593,7 +593,7 @@ namespace CommProt
 			// Any failure, including an exception, marks command 50 unsupported for this device.
 			if (EE31Result.ACK != result)	//	alternatively one could check error code if nak, but this way we only do one tx instead of three
 			{
-				dev.SetCmdUnsupported(commandId, SettingSource.ModuleDefault);
+				dev.SetCmdUnsupported(commandId, SettingSource.AppDecision);
 				return null;
 			}
 
@@ -651,10 +651,10 @@ namespace CommProt
 				Probe dummyProbeOut = null;
 				switch (mvOrigin)
 				{
-				case MVOrigin.MVDecoded:
+				case MVOrigin.Measured:
 					dummyProbeOut = new Probe(1, device.MVCodesMeasured);
 					break;
-				case MVOrigin.MVCalculated:
+				case MVOrigin.Calculated:
 					dummyProbeOut = new Probe(1, device.MVCodesCalculated);
 					break;
 				default:
@@ -728,7 +728,7 @@ namespace CommProt
 							mvCodes.Add(mvCode);
 						else
 						{
-							MeasValue newMeasVal = conv.ApplyUnitConversionStrategy(device, new MeasValue(mvCode, MVOrigin.MVALL, 0.0));
+							MeasValue newMeasVal = conv.ApplyUnitConversionStrategy(device, new MeasValue(mvCode, MVOrigin.Any, 0.0));
 							mvCodes.Add(newMeasVal.Code);
 						}
 					}
@@ -754,7 +754,7 @@ namespace CommProt
 							mvCodes.Add(tr.MVCode);
 						else
 						{
-							MeasValue newMeasVal = conv.ApplyUnitConversionStrategy(device, new MeasValue(tr.MVCode, MVOrigin.MVALL, 0.0));
+							MeasValue newMeasVal = conv.ApplyUnitConversionStrategy(device, new MeasValue(tr.MVCode, MVOrigin.Any, 0.0));
 							mvCodes.Add(newMeasVal.Code);
 						}
 					}
@@ -857,22 +857,22 @@ namespace CommProt
 			device.MVCodesCalculated = null;
 			device.MVCodesTotal = null;
 
-			getMeasCapabilities(device, MVOrigin.MVALL);
+			getMeasCapabilities(device, MVOrigin.Any);
 		}
 
 		protected override bool isMeasValueSupported(Device device, MVType mvType, int probeId, MVCode mvCode, MVOrigin mvOrigin)
 		{
 			// Loads the lists on first use; an unknown origin returns false.
 			if(null == device.MVCodesMeasured)
-				getMeasCapabilities(device, MVOrigin.MVALL);
+				getMeasCapabilities(device, MVOrigin.Any);
 
-			if (MVOrigin.MVALL == mvOrigin)
+			if (MVOrigin.Any == mvOrigin)
 				return device.MVCodesTotal.Contains(mvCode);
 
-			if (MVOrigin.MVDecoded == mvOrigin)
+			if (MVOrigin.Measured == mvOrigin)
 				return device.MVCodesMeasured.Contains(mvCode);
 
-			if (MVOrigin.MVCalculated == mvOrigin)
+			if (MVOrigin.Calculated == mvOrigin)
 				return device.MVCodesCalculated.Contains(mvCode);
 
 			return false;

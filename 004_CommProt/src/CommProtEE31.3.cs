@@ -50,7 +50,7 @@ namespace CommProt
                         List<byte> mvIndices = new List<byte>();
                         foreach (MVCode mvc in device.MVCodesMeasured)
                         {
-                            if (MVCode.Notdef != mvc)
+                            if (MVCode.None != mvc)
                             {
                                 mvIndices.Add(MVCodeToEE31MVIndex(device, mvc));
                             }
@@ -60,7 +60,7 @@ namespace CommProt
                         while (mvIndices.Count > 0)
                         {
                             CmdSpecialTreatment cmdST = devEE31.LookupOrCreateCmdSpecialTreatment(cmdNo);
-                            int maxParams = Math.Min<int>(cmdST.MaxParams, mvIndices.Count);
+                            int maxParams = Math.Min(cmdST.MaxParams, mvIndices.Count);
 
                             // build array to query current MVs
                             dataParams = new byte[maxParams];
@@ -109,16 +109,16 @@ namespace CommProt
                                     // i counts floats within the current reply, so dataParams[i]
                                     // is the index that was sent in the same position of this
                                     // batch.
-                                    MVCode mvCode = EE31MVIndexToMVCode(device, dataParams[i], reverse);
-                                    if (MVCode.Notdef != mvCode) //rev<->ref
+                                    MVCode readCode = EE31MVIndexToMVCode(device, dataParams[i], reverse);
+                                    if (MVCode.None != readCode) //rev<->ref
                                     {
                                         if (devEE31.UseMVCodeInsteadOfEE31Index)
                                         {
-                                            measures.Add(new MeasValue(mvCode, MVOrigin.Measured, fValue));
+                                            measures.Add(new MeasValue(readCode, MVOrigin.Measured, fValue));
                                         }
                                         else
                                         {
-                                            measures.Add(conv.ApplyUnitConversionStrategy(device, new MeasValue(mvCode, MVOrigin.Measured, fValue)));
+                                            measures.Add(conv.ApplyUnitConversionStrategy(device, new MeasValue(readCode, MVOrigin.Measured, fValue)));
                                         }
                                     }
                                     ++i;
@@ -170,7 +170,7 @@ namespace CommProt
 
                             foreach (MVCodeTranslationData tData in mvTranslation[cmdNo])
                             {
-                                if (MVCode.Notdef != tData.MVCode)
+                                if (MVCode.None != tData.MVCode)
                                 {
                                     mvIndices.Add((byte)tData.EE31Index);
                                     mvCodes.Add(new KeyValuePair<MVCode, MVCode>(tData.MVCode, tData.MVCodeUS));
@@ -181,7 +181,7 @@ namespace CommProt
                             while (mvIndices.Count > 0)
                             {
                                 CmdSpecialTreatment cmdST = devEE31.LookupOrCreateCmdSpecialTreatment(cmdNo);
-                                int maxParams = Math.Min<int>(cmdST.MaxParams, mvIndices.Count);
+                                int maxParams = Math.Min(cmdST.MaxParams, mvIndices.Count);
 
                                 // build array to query current MVs
                                 dataParams = new byte[maxParams];
@@ -224,16 +224,16 @@ namespace CommProt
                                         dataIndex += 4;
                                         // The 0x01 header flag selects the US code of the pair
                                         // instead of the SI code.
-                                        MVCode mvCode = (reverse ? mvCodes[i].Value : mvCodes[i].Key);
-                                        if (MVCode.Notdef != mvCode) //rev<->ref
+                                        MVCode readCode = (reverse ? mvCodes[i].Value : mvCodes[i].Key);
+                                        if (MVCode.None != readCode) //rev<->ref
                                         {
                                             if (devEE31.UseMVCodeInsteadOfEE31Index)
                                             {
-                                                measures.Add(new MeasValue(mvCode, MVOrigin.Measured, fValue));
+                                                measures.Add(new MeasValue(readCode, MVOrigin.Measured, fValue));
                                             }
                                             else
                                             {
-                                                measures.Add(conv.ApplyUnitConversionStrategy(device, new MeasValue(mvCode, MVOrigin.Measured, fValue)));
+                                                measures.Add(conv.ApplyUnitConversionStrategy(device, new MeasValue(readCode, MVOrigin.Measured, fValue)));
                                             }
                                         }
                                         ++i;
@@ -273,8 +273,8 @@ namespace CommProt
                     // runs at most once: if the second pass also fails, or neither command could
                     // be re-enabled, the method returns null.
                     if (wasUnsupported
-                        || !(devEE31.UnsetCmdUnsupported(52, SettingSource.Auto) |
-                             devEE31.UnsetCmdUnsupported(103, SettingSource.Auto)))
+                        || !(devEE31.UnsetCmdUnsupported(52, SettingSource.AppDecision) |
+                             devEE31.UnsetCmdUnsupported(103, SettingSource.AppDecision)))
                     {
                         return null;
                     }
@@ -354,7 +354,7 @@ namespace CommProt
                             }
                             // Any failure, including an exception, disables command 207 for this
                             // device, so later range requests return false without bus traffic.
-                            devEE31.SetCmdUnsupported(cmdNo, SettingSource.Auto);
+                            devEE31.SetCmdUnsupported(cmdNo, SettingSource.AppDecision);
                         }
                     }
                     break;
@@ -379,8 +379,8 @@ namespace CommProt
 
             // Both output commands are re-enabled before every output scan, because the per-port
             // reads below may have disabled them on a previous scan.
-            devEE31.UnsetCmdUnsupported(161, SettingSource.Auto);
-            devEE31.UnsetCmdUnsupported(163, SettingSource.Auto);
+            devEE31.UnsetCmdUnsupported(161, SettingSource.AppDecision);
+            devEE31.UnsetCmdUnsupported(163, SettingSource.AppDecision);
         }
 
         protected override void getPhysicalOutputs_PostProcessing(Device device, int outputCnt, IList<PhysOutput> outputs)
@@ -460,7 +460,7 @@ namespace CommProt
                     {
                         ao1 = new AnalogOutput(device, pot2, i, EE31MVIndexToMVCode(device, mv2Index), 1, new MinMax<double>(phy2min, phy2max), new MinMax<double>(mv2min, mv2max));
                     }
-                    if (null != ao1 && MVCode.Notdef != ao1.Code)
+                    if (null != ao1 && MVCode.None != ao1.Code)
                     {
                         if (devEE31.UseMVCodeInsteadOfEE31Index)
                         {
@@ -481,7 +481,7 @@ namespace CommProt
                             {
                                 ao2 = new AnalogOutput(device, pot1, i + 1, EE31MVIndexToMVCode(device, mv1Index), 1, new MinMax<double>(phy1min, phy1max), new MinMax<double>(mv1min, mv1max));
                             }
-                            if (null != ao2 && MVCode.Notdef != ao2.Code)
+                            if (null != ao2 && MVCode.None != ao2.Code)
                             {
                                 ao2.HWPortId = type;
                                 if (devEE31.UseMVCodeInsteadOfEE31Index)
@@ -512,7 +512,7 @@ namespace CommProt
                     };
                     if (EE31Result.ACK != SendCmd(cmdNo, dataParams, device.BusAddr, out data))
                     {
-                        devEE31.SetCmdUnsupported(231, SettingSource.Auto);
+                        devEE31.SetCmdUnsupported(231, SettingSource.AppDecision);
                         // The first rejected command 231 marks it unsupported and ends the loop,
                         // so any remaining outputs keep no constant-output data.
                         break;
@@ -606,8 +606,8 @@ namespace CommProt
                     // both are disabled. A failure on a later port is treated as an error.
                     if (1 == portId) // stop attempting physout reads when reads are failing on port#1
                     {
-                        devEE31.SetCmdUnsupported(161, SettingSource.Auto);
-                        devEE31.SetCmdUnsupported(163, SettingSource.Auto);
+                        devEE31.SetCmdUnsupported(161, SettingSource.AppDecision);
+                        devEE31.SetCmdUnsupported(163, SettingSource.AppDecision);
                     }
                     else
                     {
@@ -641,7 +641,7 @@ namespace CommProt
                 {
                     if (1 == portId)
                     {
-                        devEE31.SetCmdUnsupported(cmdNo, SettingSource.Auto);
+                        devEE31.SetCmdUnsupported(cmdNo, SettingSource.AppDecision);
                         // Without scalings no output can be built for this port, so nothing is
                         // added.
                         return;
@@ -658,7 +658,7 @@ namespace CommProt
                 float mvTemporaryMax = ByteConverter.ToFloat(data, 5, devEE31.IsReverseByteOrder(cmdNo));
 
                 AnalogOutput ao = new AnalogOutput(device, pot, portId, EE31MVIndexToMVCode(device, mvType), 1, new MinMax<double>(pMin, pMax), new MinMax<double>(mvTemporaryMin, mvTemporaryMax));
-                if (null != ao && MVCode.Notdef != ao.Code)
+                if (null != ao && MVCode.None != ao.Code)
                 {
                     if (devEE31.UseMVCodeInsteadOfEE31Index)
                     {

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace CommProt
 {
-    public class CommProtEE31 : ACommProtBase
+    public partial class CommProtEE31 : ACommProtBase
     {
         /// <summary>
         /// Asks probe numbers 1..probesToScan in turn and returns one Probe for each ACK. Returns
@@ -1112,7 +1112,7 @@ namespace CommProt
                     }
 
                     float v = ByteConverter.ToFloat(rxData, 0, devEE31.IsReverseByteOrder(cmd));
-                    value = new MeasValue(MVCode.RelHumidity_perc, MVOrigin.Nominal, v);
+                    value = new MeasValue(MVCode.RH__PCT, MVOrigin.Nominal, v);
 
                     // This always runs, because enableQuantity is fixed at 2 here.
                     if (0xFF != enableQuantity)

@@ -21,7 +21,7 @@ namespace CommProt
             // and one flag - enable/disbale, which applies globaly on all sensors.
             // thus, adopt low limit of gauge sensor only:
 
-            value.EnsureMVCode(MVCode.MP);
+            value.EnsureMVCode(MVCode.RH__PCT);
             // Index 2 is the gauge sensor. Only its low trigger is set from value; the other three
             // float slots of the command are sent as 0.
             byte mvIdxEE31 = 2;   // sensor index in EE31
@@ -360,7 +360,7 @@ namespace CommProt
                             a3 = p3;
                             a4 = p4;
                             temp = new MeasValue(
-                                MVCode.T, MVOrigin.AbsoluteValue, pEnabledTemp);
+                                MVCode.TEMP__DEG_C, MVOrigin.AbsoluteValue, pEnabledTemp);
                             return true;
                         }
                     }
@@ -379,7 +379,7 @@ namespace CommProt
         {
             // This is checked before any device access so a wrongly coded temperature never
             // reaches the device.
-            temp.EnsureMVCode(MVCode.T);
+            temp.EnsureMVCode(MVCode.TEMP__DEG_C);
             byte cmd = (byte)173; // Set sorption isotherm
 
             DeviceEE31 devDMX = device as DeviceEE31;
@@ -445,36 +445,36 @@ namespace CommProt
 
             byte[] txBuff = new byte[1];
             txBuff[0] = 0xFF; // default value (invalid)
-            MVCode mvCode = MVCode.Invalid;
+            MVCode mvCode = MVCode.INVALID;
 
             switch (mvClass)
             {
-                case MVClass.H:
-                    mvCode = MVCode.MP;
+                case MVClass.Humidity:
+                    mvCode = MVCode.RH__PCT;
                     txBuff[0] = MVCodeToEE31MVIndex(device, mvCode);
                     break;
 
-                case MVClass.T:
-                    mvCode = MVCode.MT;
+                case MVClass.Temperature:
+                    mvCode = MVCode.TEMP__DEG_C;
                     txBuff[0] = MVCodeToEE31MVIndex(device, mvCode);
                     break;
 
                 case MVClass.Td:
-                    mvCode = MVCode.Td;
+                    mvCode = MVCode.Td__DEG_C;
                     txBuff[0] = MVCodeToEE31MVIndex(device, mvCode);
                     break;
 
-                case MVClass.p:
+                case MVClass.Pressure:
                     mvCode = MVCode.p;
                     txBuff[0] = MVCodeToEE31MVIndex(device, mvCode);
                     break;
 
                 case MVClass.aw:
-                    mvCode = MVCode.aw;
+                    mvCode = MVCode.Aw__1;
                     txBuff[0] = MVCodeToEE31MVIndex(device, mvCode);
                     break;
 
-                case MVClass.Generic:
+                case MVClass.Global:
                     break;
             }
 
@@ -547,7 +547,7 @@ namespace CommProt
             {
                 // For Generic, any non-empty table is enough to report support; customerCalibrated
                 // stays false because no values are read.
-                if (MVClass.Generic == mvClass) // we already know the list is not empty!
+                if (MVClass.Global == mvClass) // we already know the list is not empty!
                     return true;
 
                 var cal = rlistCalAccess3.FirstOrDefault(x => x.MVClass == mvClass);
@@ -638,7 +638,7 @@ namespace CommProt
             GetCustomerAdjustmentAccessData(device, out rlistCalAccess);
             if (null != rlistCalAccess && 0 != rlistCalAccess.Count)
             {
-                if (MVClass.Generic == mvClass) // we already know the list is not empty!
+                if (MVClass.Global == mvClass) // we already know the list is not empty!
                     return true;
 
                 var cal = rlistCalAccess.FirstOrDefault(x => x.MVClass == mvClass);
@@ -726,7 +726,7 @@ namespace CommProt
 
         protected override void resetCustomerCalibration(Device device, MVClass mvClass)
         {
-            MVCode mvCode = MVCode.Invalid;
+            MVCode mvCode = MVCode.INVALID;
 
             byte cmd = 0;
             // The reset command comes from the device configuration. Only 0x63 triggers the native
@@ -739,27 +739,27 @@ namespace CommProt
 
             switch (mvClass)
             {
-                case MVClass.H:
-                    mvCode = MVCode.MP;
+                case MVClass.Humidity:
+                    mvCode = MVCode.RH__PCT;
                     break;
 
-                case MVClass.T:
-                    mvCode = MVCode.MT;
+                case MVClass.Temperature:
+                    mvCode = MVCode.TEMP__DEG_C;
                     break;
 
                 case MVClass.Td:
-                    mvCode = MVCode.Td;
+                    mvCode = MVCode.Td__DEG_C;
                     break;
 
-                case MVClass.p:
+                case MVClass.Pressure:
                     mvCode = MVCode.p;
                     break;
 
                 case MVClass.aw:
-                    mvCode = MVCode.aw;
+                    mvCode = MVCode.Aw__1;
                     break;
 
-                case MVClass.Generic:
+                case MVClass.Global:
                     // all sensors
                     if (0x63 == cmd)
                     {
@@ -783,10 +783,10 @@ namespace CommProt
                     {
                         MVClass[] rlistCutomerAdjustSupport = new MVClass[]
                         {
-                            MVClass.H,
-                            MVClass.T,
+                            MVClass.Humidity,
+                            MVClass.Temperature,
                             MVClass.Td,
-                            MVClass.p,
+                            MVClass.Pressure,
                             MVClass.aw
                         };
                         // Without the native command, each supported class is reset one by one
@@ -797,7 +797,7 @@ namespace CommProt
                     return;
             }
 
-            if (mvCode == MVCode.Invalid)
+            if (mvCode == MVCode.INVALID)
                 return;
 
             // default hw implmenetation, using one command
@@ -870,34 +870,34 @@ namespace CommProt
         /// </summary>
         protected void writeCustomerCalData(Device device, MVClass mvClass, CalData calData)
         {
-            MVCode mvCode = MVCode.Invalid;
+            MVCode mvCode = MVCode.INVALID;
             switch (mvClass)
             {
-                case MVClass.H:
-                    mvCode = MVCode.MP;
+                case MVClass.Humidity:
+                    mvCode = MVCode.RH__PCT;
                     break;
 
-                case MVClass.T:
-                    mvCode = MVCode.MT;
+                case MVClass.Temperature:
+                    mvCode = MVCode.TEMP__DEG_C;
                     break;
 
                 case MVClass.Td:
-                    mvCode = MVCode.Td;
+                    mvCode = MVCode.Td__DEG_C;
                     break;
 
-                case MVClass.p:
+                case MVClass.Pressure:
                     mvCode = MVCode.p;
                     break;
 
                 case MVClass.aw:
-                    mvCode = MVCode.aw;
+                    mvCode = MVCode.Aw__1;
                     break;
 
-                case MVClass.Generic:
-                    writeCustomerCalData(device, MVClass.H, calData);
-                    writeCustomerCalData(device, MVClass.T, calData);
+                case MVClass.Global:
+                    writeCustomerCalData(device, MVClass.Humidity, calData);
+                    writeCustomerCalData(device, MVClass.Temperature, calData);
                     writeCustomerCalData(device, MVClass.Td, calData);
-                    writeCustomerCalData(device, MVClass.p, calData);
+                    writeCustomerCalData(device, MVClass.Pressure, calData);
                     writeCustomerCalData(device, MVClass.aw, calData);
                     return;
             }
@@ -915,7 +915,7 @@ namespace CommProt
             if (calData is CalData00)
                 cd00 = calData as CalData00;
 
-            if (MVCode.Invalid != mvCode)
+            if (MVCode.INVALID != mvCode)
             {
                 IList<byte> txBuff = new List<byte>();
                 txBuff.Add(MVCodeToEE31MVIndex(device, mvCode));
@@ -950,35 +950,35 @@ namespace CommProt
 
         protected CalData00 readCustomerCalData00(Device device, MVClass mvClass)
         {
-            MVCode mvCode = MVCode.Invalid;
+            MVCode mvCode = MVCode.INVALID;
             switch (mvClass)
             {
-                case MVClass.H:
-                    mvCode = MVCode.MP;
+                case MVClass.Humidity:
+                    mvCode = MVCode.RH__PCT;
                     break;
 
-                case MVClass.T:
-                    mvCode = MVCode.MT;
+                case MVClass.Temperature:
+                    mvCode = MVCode.TEMP__DEG_C;
                     break;
 
                 case MVClass.Td:
-                    mvCode = MVCode.Td;
+                    mvCode = MVCode.Td__DEG_C;
                     break;
 
-                case MVClass.p:
+                case MVClass.Pressure:
                     mvCode = MVCode.p;
                     break;
 
                 case MVClass.aw:
-                    mvCode = MVCode.aw;
+                    mvCode = MVCode.Aw__1;
                     break;
 
-                case MVClass.Generic:
+                case MVClass.Global:
                     // all sensors
                     return null;
             }
 
-            if (mvCode == MVCode.Invalid)
+            if (mvCode == MVCode.INVALID)
                 return null;
 
             return readCustomerCalData00(device, mvCode);

@@ -326,12 +326,12 @@ namespace CommProt
         {
             BackupRestoreData retVal = new BackupRestoreData(device);
 
-            if ((BackupRestoreMode.ModeMeasurandsOnly == mode) || (BackupRestoreMode.ModeMeasurandsAndSettings == mode))
+            if ((BackupRestoreMode.CustomerCalibrations == mode) || (BackupRestoreMode.Full == mode))
             {
                 IDictionary<MVClass, CalData> measCalData = new Dictionary<MVClass, CalData>();
                 // Only these five measurand classes are backed up; classes with no readable
                 // calibration are left out of the dictionary.
-                var measCalClasses = new MVClass[]{ MVClass.PressureMeasValue, MVClass.TemperatureMeasVal, MVClass.RelHumidityMeasVal, MVClass.FlowMeasurand, MVClass.VolumeMeasurand };
+                var measCalClasses = new MVClass[]{ MVClass.Pressure, MVClass.Temperature, MVClass.Humidity, MVClass.FlowMeasurand, MVClass.VolumeMeasurand };
                 foreach (MVClass mvCl in measCalClasses)
                 {
                     CalData cal = this.readCustomerCalData00(device, mvCl);
@@ -348,7 +348,7 @@ namespace CommProt
 
         protected override void restore( Device device, BackupRestoreData data, BackupRestoreMode mode )
         {
-            if ((BackupRestoreMode.ModeMeasurandsOnly == mode) || (BackupRestoreMode.ModeMeasurandsAndSettings == mode))
+            if ((BackupRestoreMode.CustomerCalibrations == mode) || (BackupRestoreMode.Full == mode))
             {
                 // Writes back every stored entry; CalDatas must not be null when a measurands mode
                 // is requested.
@@ -378,7 +378,7 @@ namespace CommProt
                 // store actual device settings/ setup
                 try
                 {
-                    retVal.BackupData = this.backup(device, BackupRestoreMode.ModeMeasurandsAndSettings);
+                    retVal.BackupData = this.backup(device, BackupRestoreMode.Full);
                 }
                 catch (Exception ex)
                 {
@@ -467,14 +467,14 @@ namespace CommProt
             // calibration in software and write it.
             switch (mpcd.MVClass)
             {
-                case MVClass.PressureMeasValue:
+                case MVClass.Pressure:
                     mpcd.codeInternal = MVCode.PressurePaAbs;
                     break;
-                case MVClass.TemperatureMeasVal:
-                    mpcd.codeInternal = MVCode.DpTemperatureDegCels;
+                case MVClass.Temperature:
+                    mpcd.codeInternal = MVCode.TEMP__DEG_C;
                     break;
-                case MVClass.RelHumidityMeasVal:
-                    mpcd.codeInternal = MVCode.RelHumidityPercentRh;
+                case MVClass.Humidity:
+                    mpcd.codeInternal = MVCode.RH__PCT;
                     break;
                 case MVClass.FlowMeasurand:
                     mpcd.codeInternal = MVCode.FlowMeterCubicMeterPerSecond;
@@ -497,7 +497,7 @@ namespace CommProt
 
             if (null == measured)
             {
-                measured = this.GetMeasValue(deviceEE31, MVType.Current, 1, mpcd.codeInternal);
+                measured = this.GetMeasValue(deviceEE31, MVType.Any, 1, mpcd.codeInternal, MVOrigin.Any);
             }
 
             if ((mpcd.CalibrationType == 0) || (1 == mpcd.CalibrationType))
@@ -580,7 +580,7 @@ namespace CommProt
 
             if (null == measured)
             {
-                measured = this.GetMeasValue(device, MVType.Current, 1, mpcd.codeInternal);
+                measured = this.GetMeasValue(device, MVType.Any, 1, mpcd.codeInternal, MVOrigin.Any);
             }
             // Both values are converted to the internal unit before any arithmetic so offset and
             // gain use the same scale as the stored calibration.
@@ -597,18 +597,18 @@ namespace CommProt
             MeasValue factoryRangeHalf = null;
             if (pOutput != null)
             {
-                factoryRangeMin = new MeasValue(pOutput.Code, pOutput.MVRange.Min, mpcd.codeInternal);
-                factoryRangeMax = new MeasValue(pOutput.Code, pOutput.MVRange.Max, mpcd.codeInternal);
-                factoryRangeHalf = new MeasValue(pOutput.Code, pOutput.MVRange.Min + ((pOutput.MVRange.Max - pOutput.MVRange.Min) / 2.0), mpcd.codeInternal);
+                factoryRangeMin = new MeasValue(pOutput.Code, MVOrigin.Any, pOutput.MVRange.Min, mpcd.codeInternal);
+                factoryRangeMax = new MeasValue(pOutput.Code, MVOrigin.Any, pOutput.MVRange.Max, mpcd.codeInternal);
+                factoryRangeHalf = new MeasValue(pOutput.Code, MVOrigin.Any, pOutput.MVRange.Min + ((pOutput.MVRange.Max - pOutput.MVRange.Min) / 2.0), mpcd.codeInternal);
             }
             else
             {
                 double min = 0.0;
                 double max = 0.0;
-                this.GetMeasValueRange(device, 0x0, mpcd.codeInternal, out min, out max);
-                factoryRangeMin = new MeasValue(mpcd.codeInternal, min);
-                factoryRangeMax = new MeasValue(mpcd.codeInternal, max);
-                factoryRangeHalf = new MeasValue(mpcd.codeInternal, min + ((max - min) / 2.0));
+                this.GetMeasValueRange(device, 0x0, mpcd.codeInternal, RangeType.Factory, out min, out max);
+                factoryRangeMin = new MeasValue(mpcd.codeInternal, MVOrigin.Any, min);
+                factoryRangeMax = new MeasValue(mpcd.codeInternal, MVOrigin.Any, max);
+                factoryRangeHalf = new MeasValue(mpcd.codeInternal, MVOrigin.Any, min + ((max - min) / 2.0));
             }
 
             // Values the previous calibration produced at its two anchor points, e.g. gain 1.02,
@@ -709,7 +709,7 @@ namespace CommProt
             {
                 try
                 {
-                    this.restore(mpcd.Device, mpcd.BackupData, BackupRestoreMode.ModeMeasurandsAndSettings);
+                    this.restore(mpcd.Device, mpcd.BackupData, BackupRestoreMode.Full);
                 }
                 catch (Exception ex)
                 {
@@ -803,10 +803,10 @@ namespace CommProt
                         // normal.
                         switch( settings.DisplayOrientation.Value )
                         {
-                            case DisplayOrientation.NORMAL:
+                            case DisplayOrientation.Normal:
                                 request[4] = 0x00; // normal
                                 break;
-                            case DisplayOrientation.UPSIDE_DOWN:
+                            case DisplayOrientation.UpsideDown:
                                 request[4] = 0x01; // upside down
                                 break;
                         }

@@ -106,7 +106,7 @@ namespace CommProt
                     {
                         // Without translation 0xFF marks an empty slot rather than a code.
                         if (0xFF == response[i])
-                            meas = MVCode.NoValue; // without translation
+                            meas = MVCode.None; // without translation
                         else
                             meas = (MVCode)response[i]; // without translation
                     }
@@ -304,7 +304,7 @@ namespace CommProt
 
         protected bool DecodePhysOutputOrderCode(byte physOutOrderCode, out PhysOutputType physType, out float physRangeMin, out float physRangeMax)
         {
-            physType = PhysOutputType.Voltage;
+            physType = PhysOutputType.U;
             // Unknown codes leave both limits at Single.MaxValue and the type at Voltage, yet the
             // method still returns true. Callers spot an unknown code by those limits.
             physRangeMin = Single.MaxValue;
@@ -315,8 +315,8 @@ namespace CommProt
                 case 0x01: physRangeMin = 0; physRangeMax = 1; break;
                 case 0x02: physRangeMin = 0; physRangeMax = 5; break;
                 case 0x03: physRangeMin = 0; physRangeMax = 10; break;
-                case 0x05: physRangeMin = 0; physRangeMax = 20; physType = PhysOutputType.Current; break;
-                case 0x06: physRangeMin = 4; physRangeMax = 20; physType = PhysOutputType.Current; break;
+                case 0x05: physRangeMin = 0; physRangeMax = 20; physType = PhysOutputType.I; break;
+                case 0x06: physRangeMin = 4; physRangeMax = 20; physType = PhysOutputType.I; break;
                 default: break;
             }
             return true;
@@ -520,7 +520,7 @@ namespace CommProt
             // marks the command as unsupported.
             if (EE31Result.Invalid == result)
             {
-                eedevice.SetCmdUnsupported(curCmd, SettingSource.Device);
+                eedevice.SetCmdUnsupported(curCmd, SettingSource.ReportedByDevice);
                 return true;
             }
 
@@ -531,12 +531,12 @@ namespace CommProt
             {
                 if (0xFE == response[0])
                 {
-                    eedevice.SetCmdUnsupported(curCmd, SettingSource.Device);
+                    eedevice.SetCmdUnsupported(curCmd, SettingSource.ReportedByDevice);
                     return true;
                 }
                 if (!ignoreInvalidParamsResponse && (0xFC == response[0]))
                 {
-                    eedevice.SetCmdUnsupported(curCmd, SettingSource.Device);
+                    eedevice.SetCmdUnsupported(curCmd, SettingSource.ReportedByDevice);
                     return true;
                 }
             }
@@ -1355,7 +1355,7 @@ namespace CommProt
                 {
                     // Luckyly some electricity counters do not 
                     // support reading mmmm...
-                    device.SIUS = SIUSUnit.off;
+                    device.SIUS = SIUSUnit.Undefined;
                     return true;
                 }
             }
@@ -1372,7 +1372,7 @@ namespace CommProt
                 {
                     // Luckyly some electricity counters do not 
                     // support reading mmmm...
-                    device.SIUS = SIUSUnit.off;
+                    device.SIUS = SIUSUnit.Undefined;
                     return true;
                 }
             }
@@ -1384,11 +1384,11 @@ namespace CommProt
 
             switch (response[0])
             {
-                // 0 means lpa and 1 means mpa; any other value, like a reply without ACK, is
-                // stored as off.
-                case 0: device.SIUS = SIUSUnit.lpa; break;
-                case 1: device.SIUS = SIUSUnit.mpa; break;
-                default: device.SIUS = SIUSUnit.off; break;
+                // 0 means SI and 1 means US; any other value, like a reply without ACK, is
+                // stored as Undefined.
+                case 0: device.SIUS = SIUSUnit.SI; break;
+                case 1: device.SIUS = SIUSUnit.US; break;
+                default: device.SIUS = SIUSUnit.Undefined; break;
             }
 
             return true;
@@ -1403,7 +1403,7 @@ namespace CommProt
             byte[] response = null;
             byte[] param = new byte[1]
             {
-                Equals(SIUSUnit.lpa, siusUnit)? (byte)0x00 : (byte)0x01
+                Equals(SIUSUnit.SI, siusUnit)? (byte)0x00 : (byte)0x01
             };
 
             if (EE31Result.ACK != SendCmd(curCmd, param, device.BusAddr, out response))

@@ -231,7 +231,7 @@ namespace CommProt
         /// <seealso cref="CommProt.CommProtEE31"/>
         public MVCode EE31MVIndexToMVCode(Device device, int ee31MVIdx)
         {
-            bool isUnitSystemUS = device.SIUS == SIUSUnit.USCustomary;
+            bool isUnitSystemUS = device.SIUS == SIUSUnit.US;
             return this.EE31MVIndexToMVCode(device, ee31MVIdx, isUnitSystemUS);
         }
 
@@ -268,7 +268,7 @@ namespace CommProt
 
                 // Reached only when the cast above throws and diagnostics have been written;
                 // callers get NA, the same result as an unknown index on the table path.
-                return MVCode.NA;
+                return MVCode.None;
             }
         
             IDictionary<byte, IList<MVCodeTranslationData>> measValsMappings;
@@ -331,7 +331,7 @@ namespace CommProt
                 case 40:                    // = 0x28: Total measurement
                     return MVCode.KGES;
                 default:
-                    return MVCode.NA;
+                    return MVCode.None;
             }
         }
 
@@ -477,11 +477,11 @@ namespace CommProt
                 // Current.
                 case 0:
                     {
-                        return PhysOutputType.Current;
+                        return PhysOutputType.I;
                     }
                 default:
                     {
-                        return PhysOutputType.Voltage;
+                        return PhysOutputType.U;
                     }
             }
         }
@@ -495,7 +495,7 @@ namespace CommProt
         {
             switch (physType)
             {
-                case PhysOutputType.Current:
+                case PhysOutputType.I:
                     {
                         return 0;
                     }
@@ -554,12 +554,12 @@ namespace CommProt
                     // unchanged.
                     if (!string.IsNullOrEmpty(unsupStr) && BoolConverter.Parse(unsupStr))
                     {
-                        deviceEE31.SetCmdUnsupported(cmd, SettingSource.Dcf);
+                        deviceEE31.SetCmdUnsupported(cmd, SettingSource.DeviceConfigFile);
                     }
 
                     if (!string.IsNullOrEmpty(revByteStr) && BoolConverter.Parse(revByteStr))
                     {
-                        deviceEE31.SetReverseByteOrder(cmd, SettingSource.Dcf);
+                        deviceEE31.SetReverseByteOrder(cmd, SettingSource.DeviceConfigFile);
                     }
 
                     if (!string.IsNullOrEmpty(maxParamCntStr))

@@ -700,7 +700,7 @@ namespace CommProt
 
                 if (eeTypeString != null)
                 {
-                  OnRequestOnlineFirmwareFilesCheck(eeTypeString);
+                  OnRequestOnlineFirmwareFilesCheck(eeTypeString, null, 0);
                   IList<FirmwareUpdateDefinition> suitableFirmwares =
                     FirmwareUpdateDefinition.GetSuitableFirmwareUpdateDefinitions(eeTypeString, this.AvailableFirmwares);
                   if (suitableFirmwares.Count != 0)
