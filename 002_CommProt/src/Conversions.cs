@@ -74,10 +74,22 @@ namespace CommProt
         }
 
         /// <summary>
+        /// Air pressure in mbar (standard atmosphere) for the quantities that need it when the
+        /// values hold none.
+        /// </summary>
+        private const double StandardAtmosphere = 1013.25;
+
+        /// <summary>
         /// Finds mvCode among the values, or a value of the same quantity in another unit and
-        /// converts it.
+        /// converts it, or calculates it from temperature and relative humidity (and air pressure)
+        /// among the values (see HumidityCalculation).
         /// </summary>
         public bool TryGetMeasValue(MVCode mvCode, MeasValue[] measVals, out MeasValue measValue)
+        {
+            return FindMeasValue(mvCode, measVals, out measValue) || CalculateMeasValue(mvCode, measVals, out measValue);
+        }
+
+        private bool FindMeasValue(MVCode mvCode, MeasValue[] measVals, out MeasValue measValue)
         {
             measValue = null;
             if (mvCode == MVCode.INVALID || mvCode == MVCode.None)
@@ -91,6 +103,29 @@ namespace CommProt
                     return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// Calculates mvCode in the base (SI) unit of its quantity and converts it into the unit
+        /// of mvCode. The result keeps the timestamp of the temperature it comes from.
+        /// </summary>
+        private bool CalculateMeasValue(MVCode mvCode, MeasValue[] measVals, out MeasValue measValue)
+        {
+            measValue = null;
+            MeasValue t, rh, p;
+            if (!FindMeasValue(MVCode.TEMP__DEG_C, measVals, out t) || !FindMeasValue(MVCode.RH__PCT, measVals, out rh))
+                return false;
+            double pressure = FindMeasValue(MVCode.AirPres__MBAR, measVals, out p) ? p.Value : StandardAtmosphere;
+            MVEnumerator.Unit unit;
+            MVCode baseCode = MVEnumerator.Units.TryGetValue(mvCode, out unit) ? unit.Base : mvCode;
+            double value;
+            if (!HumidityCalculation.TryCalculate(baseCode, t.Value, rh.Value, pressure, out value))
+                return false;
+            MeasValue calculated = new MeasValue(t);
+            calculated.Code = baseCode;
+            calculated.Origin = MVOrigin.Calculated;
+            calculated.Value = value;
+            return ConvertMeasValueIfNeeded(mvCode, calculated, out measValue);
         }
     }
 }
