@@ -23,11 +23,13 @@ namespace CommProt
         }
 
         /// <summary>
-        /// The attribute of the element that xpath selects; the default when the element or the
-        /// attribute is missing or the attribute is empty.
+        /// The attribute of the element that xpath selects; the default when no configuration is
+        /// attached yet, the element or the attribute is missing or the attribute is empty.
         /// </summary>
         public static String GetAttributeAsString(XPathNavigator navi, String attrName, String xpath, String defaultValue)
         {
+            if (navi == null)
+                return defaultValue;
             XPathNavigator node = navi.SelectSingleNode(xpath);
             if (node == null)
                 return defaultValue;

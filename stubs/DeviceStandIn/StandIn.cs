@@ -1,0 +1,249 @@
+// Stand-in for measuring devices: the device end of the serial line, not part of the library.
+using System;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
+using System.Threading;
+
+namespace DeviceStandIn
+{
+	/// <summary>
+	/// Stand-in for the devices on a serial line. Opens the device end of the line (DTR/RTS off),
+	/// takes the request frames the library sends and answers each one at once: in EE31 mode for
+	/// the transmitters at their bus addresses, in E2 mode for the adapter with its probe (frames
+	/// without address bytes). The state lives in the device objects, which can be inspected and
+	/// changed (or swapped) while the stand-in runs.
+	/// </summary>
+	public class StandIn : IDisposable
+	{
+		/// <summary>Length of one discovery time slice.</summary>
+		public const int SliceMSec = 10;
+		/// <summary>A line quiet this long ends a frame; bytes left over are dropped.</summary>
+		public const int GapMSec = 100;
+
+		private const byte CmdDiscovery = 0x52;
+		private const byte CmdDiscoveryAck = 0x3F;
+		private const byte ProtocolEE31 = 177;
+
+		private readonly SerialPort port;
+		private readonly List<byte> received = new List<byte>();
+		private readonly Random random = new Random();
+		private Thread reader;
+		private volatile bool running;
+
+		/// <summary>EE31 mode: the transmitters on the bus (null in E2 mode).</summary>
+		public IList<Ee31Transmitter> Transmitters { get; private set; }
+		/// <summary>E2 mode: the adapter's probe (null in EE31 mode).</summary>
+		public E2Probe Probe { get; set; }
+
+		public StandIn(string portName, IEnumerable<Ee31Transmitter> transmitters)
+			: this(portName)
+		{
+			this.Transmitters = transmitters.ToList();
+		}
+
+		public StandIn(string portName, E2Probe probe)
+			: this(portName)
+		{
+			this.Probe = probe;
+		}
+
+		private StandIn(string portName)
+		{
+			this.port = new SerialPort(portName, 9600);
+			this.port.DtrEnable = false;
+			this.port.RtsEnable = false;
+			this.port.ReadTimeout = GapMSec;
+		}
+
+		public void Start()
+		{
+			this.port.Open();
+			this.running = true;
+			this.reader = new Thread(this.readLoop) { IsBackground = true, Name = "DeviceStandIn" };
+			this.reader.Start();
+		}
+
+		public void Stop()
+		{
+			if (!this.running)
+				return;
+			this.running = false;
+			this.reader.Join();
+			this.port.Close();
+		}
+
+		public void Dispose()
+		{
+			this.Stop();
+			this.port.Dispose();
+		}
+
+		private bool isE2
+		{
+			get { return this.Transmitters == null; }
+		}
+
+		private void readLoop()
+		{
+			byte[] buffer = new byte[256];
+			while (this.running)
+			{
+				int n;
+				try
+				{
+					n = this.port.Read(buffer, 0, buffer.Length);
+				}
+				catch (TimeoutException)
+				{
+					this.received.Clear();
+					continue;
+				}
+				catch (Exception)
+				{
+					// the line is gone (e.g. socat ended): nothing more to answer
+					return;
+				}
+				this.received.AddRange(buffer.Take(n));
+
+				byte[] frame;
+				while (this.takeFrame(out frame))
+					this.handle(frame);
+			}
+		}
+
+		/// <summary>
+		/// Takes the frame at the start of the received bytes: [addrLo addrHi] cmd len params sum.
+		/// A complete frame with a wrong sum loses its first byte; an incomplete one waits.
+		/// </summary>
+		private bool takeFrame(out byte[] frame)
+		{
+			frame = null;
+			int header = this.isE2 ? 0 : 2;
+			while (this.received.Count >= header + 3)
+			{
+				int total = header + 2 + this.received[header + 1] + 1;
+				if (this.received.Count < total)
+					return false;
+				byte sum = 0;
+				for (int i = 0; i < total - 1; i++)
+					sum += this.received[i];
+				if (sum == this.received[total - 1])
+				{
+					frame = this.received.GetRange(0, total).ToArray();
+					this.received.RemoveRange(0, total);
+					return true;
+				}
+				this.received.RemoveAt(0);
+			}
+			return false;
+		}
+
+		private void handle(byte[] frame)
+		{
+			int header = this.isE2 ? 0 : 2;
+			byte cmd = frame[header];
+			byte[] param = frame.Skip(header + 2).Take(frame[header + 1]).ToArray();
+
+			if (this.isE2)
+			{
+				this.send(0, cmd, this.Probe.Handle(cmd, param));
+				return;
+			}
+
+			int addr = frame[0] | (frame[1] << 8);
+			if (cmd == CmdDiscovery)
+			{
+				this.discover(addr, frame, param);
+				return;
+			}
+			if (cmd == CmdDiscoveryAck)
+			{
+				// never answered
+				Ee31Transmitter acked = this.Transmitters.FirstOrDefault(t => t.Address == addr);
+				if ((acked != null) && crcMatches(frame, param))
+					acked.AcknowledgedDiscoveryId = discoveryId(param);
+				return;
+			}
+
+			Ee31Transmitter transmitter = this.Transmitters.FirstOrDefault(t => t.Address == addr);
+			if (transmitter != null)
+				this.send(transmitter.Address, cmd, transmitter.Handle(cmd, param));
+		}
+
+		/// <summary>
+		/// 0x52: 00 00 AC EB idLo idHi nSlices proto BE CA crcLo crcHi. Sent to address 0 every
+		/// transmitter answers that has not been acknowledged for this id, otherwise only the one at
+		/// that address. Each picks one of the nSlices time slices at random and sends its IDENT
+		/// then; answers in the same slice collide and are lost.
+		/// </summary>
+		private void discover(int addr, byte[] frame, byte[] param)
+		{
+			if ((param.Length < 12) || !crcMatches(frame, param) || (param[7] != ProtocolEE31))
+				return;
+			int id = discoveryId(param);
+			int slices = param[6];
+			DateTime start = DateTime.Now;
+
+			var slots = this.Transmitters
+				.Where(t => (addr == 0) ? (t.AcknowledgedDiscoveryId != id) : (t.Address == addr))
+				.GroupBy(t => (slices == 0) ? 0 : this.random.Next(slices))
+				.Where(g => g.Count() == 1)
+				.OrderBy(g => g.Key)
+				.ToList();
+			foreach (var slot in slots)
+			{
+				int wait = (int)(start.AddMilliseconds(slot.Key * SliceMSec) - DateTime.Now).TotalMilliseconds;
+				if (wait > 0)
+					Thread.Sleep(wait);
+				Ee31Transmitter transmitter = slot.Single();
+				this.send(transmitter.Address, CmdDiscovery, Reply.Ack(transmitter.Ident()));
+			}
+		}
+
+		private static int discoveryId(byte[] param)
+		{
+			return param[4] | (param[5] << 8);
+		}
+
+		/// <summary>
+		/// The last two parameter bytes are the CRC-16/MODBUS (LE) over everything before them.
+		/// </summary>
+		private static bool crcMatches(byte[] frame, byte[] param)
+		{
+			if (param.Length < 2)
+				return false;
+			int count = 4 + param.Length - 2;
+			ushort crc = 0xFFFF;
+			for (int i = 0; i < count; i++)
+			{
+				crc ^= frame[i];
+				for (int bit = 0; bit < 8; bit++)
+					crc = (ushort)(((crc & 1) != 0) ? ((crc >> 1) ^ 0xA001) : (crc >> 1));
+			}
+			return crc == (param[param.Length - 2] | (param[param.Length - 1] << 8));
+		}
+
+		/// <summary>
+		/// [addrLo addrHi] cmd L type payload sum, L = 1 + payload length.
+		/// </summary>
+		private void send(int addr, byte cmd, Reply reply)
+		{
+			List<byte> frame = new List<byte>();
+			if (!this.isE2)
+			{
+				frame.Add((byte)(addr & 0xFF));
+				frame.Add((byte)(addr >> 8));
+			}
+			frame.Add(cmd);
+			frame.Add((byte)(1 + reply.Payload.Length));
+			frame.Add(reply.Type);
+			frame.AddRange(reply.Payload);
+			byte sum = 0;
+			foreach (byte b in frame)
+				sum += b;
+			frame.Add(sum);
+			this.port.Write(frame.ToArray(), 0, frame.Count);
+		}
+	}
+}
