@@ -22,20 +22,13 @@ namespace CommProt
         TwoLines = 3,
         ThreeLines = 4,
         /// <summary>
-        /// Number of values shown at once (EE31 display bits 0-4 as written).
+        /// Number of values shown at once (EE31 display bits 0-4, written and read).
         /// </summary>
         SINGLE_VALUE = 5,
         TWO_VALUES_TOP = 6,
         THREE_VALUES_TOP = 7,
         FOUR_VALUES = 8,
-        FIVE_VALUES = 9,
-        /// <summary>
-        /// How the values are shown (EE31 display bits 0-4 as read).
-        /// </summary>
-        RollingDisplay = 10,
-        StaticWithAutoscroll = 11,
-        Static = 12,
-        Switching = 13
+        FIVE_VALUES = 9
     }
 
     /// <summary>
@@ -44,9 +37,7 @@ namespace CommProt
     public enum DisplayOrientation
     {
         Normal = 0,
-        UpsideDown = 1,
-        Horizontal = 2,
-        Vertical = 3
+        UpsideDown = 1
     }
 
     /// <summary>

@@ -79,15 +79,14 @@ namespace CommProt
                 // clear, each byte is an index that EE31MVIndexToMVCode maps.
                 devDispSettings.MVCodesNumberTranslationNeeded = (0x80 == (devDispSettingsCode0 & 0x80)) ? false : true;
                 devDispSettings.BacklightActive = (0x20 == (devDispSettingsCode0 & 0x20)) ? true : false;
-                // Codes 0x02 and 0x04 both map to Static. Codes 0x05..0x1F keep the default
-                // DisplayMode.
+                // Codes 0x05..0x1F keep the default DisplayMode.
                 switch (devDispSettingsCode0 & 0x1F) // only the bits 4..0
                 {
-                    case 0x00: devDispSettings.DisplayMode = DisplayMode.RollingDisplay; break;
-                    case 0x01: devDispSettings.DisplayMode = DisplayMode.StaticWithAutoscroll; break;
-                    case 0x02: devDispSettings.DisplayMode = DisplayMode.Static; break;
-                    case 0x03: devDispSettings.DisplayMode = DisplayMode.Switching; break;
-                    case 0x04: devDispSettings.DisplayMode = DisplayMode.Static; break;
+                    case 0x00: devDispSettings.DisplayMode = DisplayMode.SINGLE_VALUE; break;
+                    case 0x01: devDispSettings.DisplayMode = DisplayMode.TWO_VALUES_TOP; break;
+                    case 0x02: devDispSettings.DisplayMode = DisplayMode.THREE_VALUES_TOP; break;
+                    case 0x03: devDispSettings.DisplayMode = DisplayMode.FOUR_VALUES; break;
+                    case 0x04: devDispSettings.DisplayMode = DisplayMode.FIVE_VALUES; break;
                     default: break;
                 }
 
@@ -160,7 +159,7 @@ namespace CommProt
                     if ((response.Length > 4) && (0xFF != response[4]))
                     {
                         // parse byte #4
-                        devDispSettings.DisplayOrientation = (1==response[4])?DisplayOrientation.Horizontal:DisplayOrientation.Vertical;
+                        devDispSettings.DisplayOrientation = (1==response[4])?DisplayOrientation.UpsideDown:DisplayOrientation.Normal;
                     }
                 }
             }
