@@ -130,6 +130,9 @@ namespace DeviceStandIn
 					sum += this.received[i];
 				if (sum == this.received[total - 1])
 				{
+					total += this.rawDataLength(header);
+					if (this.received.Count < total)
+						return false;
 					frame = this.received.GetRange(0, total).ToArray();
 					this.received.RemoveRange(0, total);
 					return true;
@@ -143,7 +146,8 @@ namespace DeviceStandIn
 		{
 			int header = this.isE2 ? 0 : 2;
 			byte cmd = frame[header];
-			byte[] param = frame.Skip(header + 2).Take(frame[header + 1]).ToArray();
+			// any raw data after the frame (firmware chunks) is passed on after the parameters
+			byte[] param = frame.Skip(header + 2).Take(frame[header + 1]).Concat(frame.Skip(header + 3 + frame[header + 1])).ToArray();
 
 			if (this.isE2)
 			{
@@ -166,9 +170,11 @@ namespace DeviceStandIn
 				return;
 			}
 
-			Ee31Transmitter transmitter = this.Transmitters.FirstOrDefault(t => t.Address == addr);
+			// a transmitter in its bootloader also answers at address 0, and only as the bootloader
+			Ee31Transmitter transmitter = this.Transmitters.FirstOrDefault(t => t.Address == addr)
+				?? this.Transmitters.FirstOrDefault(t => t.InBootloader && (addr == 0));
 			if (transmitter != null)
-				this.send(transmitter.Address, cmd, transmitter.Handle(cmd, param));
+				this.send(transmitter.Address, cmd, transmitter.InBootloader ? transmitter.HandleBootloader(cmd, param) : transmitter.Handle(cmd, param));
 		}
 
 		/// <summary>
@@ -197,8 +203,19 @@ namespace DeviceStandIn
 				if (wait > 0)
 					Thread.Sleep(wait);
 				Ee31Transmitter transmitter = slot.Single();
-				this.send(transmitter.Address, CmdDiscovery, Reply.Ack(transmitter.Ident()));
+				this.send(transmitter.Address, CmdDiscovery, Reply.Ack(transmitter.InBootloader ? transmitter.BootloaderIdent() : transmitter.Ident()));
 			}
+		}
+
+		/// <summary>
+		/// Firmware update: a 0xF1 50 frame (50 mem addr32 len16 crc16) is followed by len16 raw
+		/// bytes outside the frame.
+		/// </summary>
+		private int rawDataLength(int header)
+		{
+			if (this.isE2 || (this.received[header] != Ee31Transmitter.CmdFirmware) || (this.received[header + 1] < 10) || (this.received[header + 2] != 0x50))
+				return 0;
+			return this.received[header + 8] | (this.received[header + 9] << 8);
 		}
 
 		private static int discoveryId(byte[] param)
