@@ -35,6 +35,8 @@ namespace DeviceStandIn
 		public IList<Ee31Transmitter> Transmitters { get; private set; }
 		/// <summary>E2 mode: the adapter's probe (null in EE31 mode).</summary>
 		public E2Probe Probe { get; set; }
+		/// <summary>EE31 mode: the discovery rounds broadcast (0x52 to address 0, protocol 177) so far.</summary>
+		public int BroadcastDiscoveries { get; private set; }
 
 		public StandIn(string portName, IEnumerable<Ee31Transmitter> transmitters)
 			: this(portName)
@@ -168,7 +170,33 @@ namespace DeviceStandIn
 
 			Ee31Transmitter transmitter = this.Transmitters.FirstOrDefault(t => t.Address == addr);
 			if (transmitter != null)
-				this.send(transmitter.Address, cmd, transmitter.Handle(cmd, param));
+			{
+				this.send(addr, cmd, transmitter.Handle(cmd, param));
+				// a changed setting (0xE2) takes effect after the answer
+				this.applyLineSettings(transmitter.CommSettings);
+			}
+		}
+
+		/// <summary>
+		/// Sets the line as the 0xE3 / 0xE2 byte says: bits 0-2 baud rate (4800 … 115200, with bit 7
+		/// 300 … 2400), bits 3-4 parity (01 None, 10 Odd, 11 Even), bit 5 two stop bits, bit 6 seven
+		/// data bits.
+		/// </summary>
+		private void applyLineSettings(byte settings)
+		{
+			int[] baudrates = ((settings & 0x80) != 0) ? new int[] { 300, 600, 1200, 2400 } : new int[] { 4800, 9600, 19200, 38400, 57600, 76800, 115200 };
+			int baudrate = baudrates[Math.Min(settings & 0x07, baudrates.Length - 1)];
+			Parity parity = new Parity[] { Parity.None, Parity.None, Parity.Odd, Parity.Even }[(settings >> 3) & 0x03];
+			StopBits stopBits = ((settings & 0x20) != 0) ? StopBits.Two : StopBits.One;
+			int dataBits = ((settings & 0x40) != 0) ? 7 : 8;
+			if (this.port.BaudRate != baudrate)
+				this.port.BaudRate = baudrate;
+			if (this.port.Parity != parity)
+				this.port.Parity = parity;
+			if (this.port.StopBits != stopBits)
+				this.port.StopBits = stopBits;
+			if (this.port.DataBits != dataBits)
+				this.port.DataBits = dataBits;
 		}
 
 		/// <summary>
@@ -179,8 +207,15 @@ namespace DeviceStandIn
 		/// </summary>
 		private void discover(int addr, byte[] frame, byte[] param)
 		{
-			if ((param.Length < 12) || !crcMatches(frame, param) || (param[7] != ProtocolEE31))
+			if ((param.Length < 12) || !crcMatches(frame, param))
 				return;
+			// every transmitter addressed switches to the protocol asked for; only a switch to EE31 is answered
+			foreach (Ee31Transmitter addressed in this.Transmitters.Where(t => (addr == 0) || (t.Address == addr)))
+				addressed.Protocol = param[7];
+			if (param[7] != ProtocolEE31)
+				return;
+			if (addr == 0)
+				this.BroadcastDiscoveries++;
 			int id = discoveryId(param);
 			int slices = param[6];
 			DateTime start = DateTime.Now;
