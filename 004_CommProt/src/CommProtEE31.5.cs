@@ -499,7 +499,7 @@ namespace CommProt
                         // The command can ACK for an index whose measurand the device does not
                         // actually provide, so the measurand is checked separately before support
                         // is reported.
-                        if (!IsMeasValueSupported(device, MVType.Invalid, 0, mvCode, MVOrigin.AbsoluteValue))
+                        if (!IsMeasValueSupported(device, MVType.Invalid, 0, mvCode, MVOrigin.Any))
                             return false;
 
                         // dont check actual cal status in this move!
