@@ -115,8 +115,8 @@ namespace CommProt.Tests
 				Assert.True(fwNeeded.IsUpdateMandatory);
 				Assert.Null(fwNeeded.Device);
 				var fw = Assert.Single(fwNeeded.SuitableFirmwares);
-				// the overload without fwNeeded reports it as an exception
-				Assert.Throws<CommProtException>(() => prot.Scan(line.HostPort));
+				// the overload without fwNeeded hands it on in an exception
+				Assert.Equal("31", Assert.Throws<CommProtExceptionFirmwareUpdate>(() => prot.Scan(line.HostPort)).FirmwareUpdateInfo.HWCode);
 
 				prot.FirmwareUpdate(fw, fwNeeded);
 

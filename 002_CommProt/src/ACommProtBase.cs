@@ -557,10 +557,10 @@ namespace CommProt
             FirmwareUpdateProcessInfo fwNeeded;
             IList<Device> dev = this.scan(0, out fwNeeded, scanTimeoutMSec);
 
-            // This overload has no out parameter, so a needed but unavailable firmware is reported
-            // as a CommProtException.
+            // This overload has no out parameter, so a needed firmware is reported as a
+            // CommProtExceptionFirmwareUpdate that carries the update's information.
             if (fwNeeded != null)
-                throw new CommProtException(this, "exception.device.firmware.needed.unavailable", new object[] { fwNeeded.HWCode });     // localization
+                throw new CommProtExceptionFirmwareUpdate(this, fwNeeded);
 
             return dev;
         }
@@ -581,7 +581,7 @@ namespace CommProt
             IList<Device> dev = this.scan(expectedCnt, out fwNeeded, scanTimeoutMSec);
 
             if (fwNeeded != null)
-                throw new CommProtException(this, "exception.device.firmware.needed.unavailable", new object[] { fwNeeded.HWCode });     // localization
+                throw new CommProtExceptionFirmwareUpdate(this, fwNeeded);
 
             return dev;
         }
