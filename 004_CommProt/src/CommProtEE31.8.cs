@@ -27,6 +27,7 @@ namespace CommProt
             {
                 switch (mvc)
                 {
+                    case MVCode.TEMP__DEG_C:
                     case MVCode.TADT:
                     {
                         // Metric and US variants carry values in their own units: TADT 20.0 pairs
@@ -35,14 +36,21 @@ namespace CommProt
                         measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 20.0));
                         break;
                     }
+                    case MVCode.TEMP__DEG_F:
                     case MVCode.TADT_US:
                     {
                         measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 68.0));
                         break;
                     }
+                    case MVCode.TEMP__DEG_K:
                     case MVCode.TADT2:
                     {
                         measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 293.15));
+                        break;
+                    }
+                    case MVCode.RH__PCT:
+                    {
+                        measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 50.0));
                         break;
                     }
                     case MVCode.T2DT:

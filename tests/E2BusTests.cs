@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using DeviceStandIn;
+using Xunit;
+
+namespace CommProt.Tests
+{
+	public class E2BusTests
+	{
+		/// <summary>
+		/// The stand-in's E2 probe on a line, the protocol, and the device its scan found.
+		/// </summary>
+		private sealed class Session : IDisposable
+		{
+			public readonly E2Probe Probe = new E2Probe("P0001", "Probe", 21.5, 45);
+			public readonly StandInLine Line;
+			public readonly CommProtE2Bus Prot = new CommProtE2Bus();
+			public readonly Device Device;
+
+			public Session()
+			{
+				Line = new StandInLine(Probe);
+				Prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
+				Device = Prot.Scan(Line.HostPort).Single();
+			}
+
+			/// <summary>The value read now, not from the cache.</summary>
+			public MeasValue Fresh(MVCode code)
+			{
+				Thread.Sleep(5);
+				return Prot.GetMeasValue(Device, MVType.Any, 1, code, MVOrigin.Any, 1);
+			}
+
+			public void Dispose()
+			{
+				Prot.Dispose();
+				Line.Dispose();
+			}
+		}
+
+		private static byte[] Text16(string text)
+		{
+			byte[] bytes = new byte[16];
+			Encoding.ASCII.GetBytes(text).CopyTo(bytes, 0);
+			return bytes;
+		}
+
+		[Fact]
+		public void QueryDevice_IdentifiesTheProbeOnlyAsItsOwnType()
+		{
+			using (var line = new StandInLine(new E2Probe("P0001", "Probe", 21.5, 45)))
+			using (var prot = new CommProtE2Bus())
+			{
+				prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
+				Device device = prot.QueryDevice(line.HostPort, 0, "EE99", "0", new ComPortSettings());
+
+				Assert.Equal("EE99", device.ProductId);
+				Assert.Equal("P0001", device.SerialNumber);
+				Assert.Equal(" 1.00", device.FirmwareVersion);
+				Assert.Null(prot.QueryDevice(line.HostPort, 0, "EE07", "0", new ComPortSettings()));
+			}
+		}
+
+		[Fact]
+		public void VerifyDeviceAliveAndSameId_TellsASwappedAndASilentProbe()
+		{
+			using (var s = new Session())
+			{
+				Assert.False(s.Prot.RevitalizeDevice(s.Device));
+				s.Prot.VerifyDeviceAliveAndSameId(s.Device);
+
+				s.Line.StandIn.Probe = new E2Probe("P0002", "Other", 20, 50);
+				var replaced = Assert.Throws<CommProtExceptionDeviceReplaced>(() => s.Prot.VerifyDeviceAliveAndSameId(s.Device));
+				Assert.Equal("P0001", replaced.SerialBefore);
+				Assert.Equal("P0002", replaced.SerialAfter);
+
+				// an empty serial where there was one: the probe no longer answers
+				s.Line.StandIn.Probe = new E2Probe("", "Other", 20, 50);
+				Assert.Throws<CommProtExceptionDeviceDead>(() => s.Prot.VerifyDeviceAliveAndSameId(s.Device));
+			}
+		}
+
+		[Fact]
+		public void SerialNumbers_FactoryInEuEMemory_CustomerReadFromCustomerMemory()
+		{
+			using (var s = new Session())
+			{
+				string serial;
+				s.Prot.GetFactorySerialNumber(s.Device, out serial);
+				Assert.Equal("P0001", serial);
+
+				s.Prot.SetFactorySerialNumber(s.Device, "F1234");
+				s.Prot.GetFactorySerialNumber(s.Device, out serial);
+				Assert.Equal("F1234", serial);
+				s.Prot.GetCustomerSerialNumber(s.Device, out serial);
+				Assert.Equal("P0001", serial);
+
+				// written to the EuE memory at the configured customer serial address
+				s.Prot.SetCustomerSerialNumber(s.Device, "C42");
+				Assert.Equal(Text16("C42"), s.Probe.EuE.Skip(0x50).Take(16));
+			}
+		}
+
+		[Fact]
+		public void DeviceName_IsReadAndWritten()
+		{
+			using (var s = new Session())
+			{
+				Assert.Equal("Probe", s.Prot.GetDeviceName(s.Device));
+				s.Prot.SetDeviceName(s.Device, "Cellar");
+				Assert.Equal("Cellar", s.Device.DeviceName);
+				Assert.Equal("Cellar", s.Prot.GetDeviceName(s.Device));
+			}
+		}
+
+		[Fact]
+		public void E2Write_WithAdapterCompare_IsResentOnceOnNakFF_ThenFails()
+		{
+			using (var s = new Session())
+			{
+				// the first write does not reach the memory: NAK 0xFF, the resend succeeds
+				s.Probe.DisturbedWrites = 1;
+				s.Prot.E2WriteBytesCustomer(s.Device, E2Probe.AddrName, Text16("Cellar"));
+				Assert.Equal("Cellar", s.Prot.GetDeviceName(s.Device));
+
+				// reads back different twice: the write fails
+				s.Probe.DisturbedWrites = 2;
+				var ex = Assert.Throws<CommProtException>(() => s.Prot.E2WriteBytesCustomer(s.Device, E2Probe.AddrName, Text16("Attic")));
+				Assert.Equal("E2WriteBytesCustomer: SendCmd failed!", ex.Message);
+				Assert.Equal("Cellar", s.Prot.GetDeviceName(s.Device));
+			}
+		}
+
+		[Fact]
+		public void Measurands_AreTheMappedE2ValuesAndWhatIsCalculatedFromThem()
+		{
+			using (var s = new Session())
+			{
+				var measured = s.Prot.GetMeasCapabilities(s.Device, MVOrigin.Measured).Single().MVCodes;
+				Assert.Equal(new[] { MVCode.RH__PCT, MVCode.TEMP__DEG_K }, measured);
+				var calculated = s.Prot.GetMeasCapabilities(s.Device, MVOrigin.Calculated).Single().MVCodes;
+				Assert.Contains(MVCode.TEMP__DEG_C, calculated);
+				Assert.Contains(MVCode.Td__DEG_C, calculated);
+				Assert.Equal(measured.Union(calculated), s.Prot.GetMeasCapabilities(s.Device, MVOrigin.Any).Single().MVCodes);
+
+				Assert.True(s.Prot.IsMeasValueSupported(s.Device, MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Any));
+				Assert.False(s.Prot.IsMeasValueSupported(s.Device, MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Measured));
+				Assert.False(s.Prot.IsMeasValueSupported(s.Device, MVType.Any, 1, MVCode.CO2_MEAN__PPM, MVOrigin.Any));
+				var classes = s.Device.GetSupportedMVClasses(MVOrigin.Any);
+				Assert.Contains(MVClass.Temperature, classes);
+				Assert.Contains(MVClass.Humidity, classes);
+				Assert.Contains(MVClass.Td, classes);
+			}
+		}
+
+		[Fact]
+		public void MeasValues_FromThe0x58Words_ConvertedAndCalculated()
+		{
+			using (var s = new Session())
+			{
+				MeasValue t = s.Prot.GetMeasValue(s.Device, MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Any);
+				MeasValue rh = s.Prot.GetMeasValue(s.Device, MVType.Any, 1, MVCode.RH__PCT, MVOrigin.Any);
+				Assert.Equal(21.5, t.Value, 2);
+				Assert.Equal(45, rh.Value, 2);
+				Assert.Equal(70.7, s.Prot.GetMeasValue(s.Device, MVType.Any, 1, MVCode.TEMP__DEG_F, MVOrigin.Any).Value, 2);
+				MeasValue expected;
+				Assert.True(new Conversions().TryGetMeasValue(MVCode.Td__DEG_C, new[] { t, rh }, out expected));
+				MeasValue td = s.Prot.GetMeasValue(s.Device, MVType.Any, 1, MVCode.Td__DEG_C, MVOrigin.Any);
+				Assert.Equal(expected.Value, td.Value, 6);
+				Assert.Equal(MVOrigin.Calculated, td.Origin);
+
+				s.Prot.TriggerMeasurement(s.Device);
+				Assert.Equal(600u, s.Prot.GetMinimumMeasInterval(s.Device));
+				Assert.Equal(900u, s.Prot.GetCacheMeasValsMSec(s.Device));
+			}
+		}
+
+		[Fact]
+		public void MeasValues_ComeFromTheCacheWithinTheAllowedAge_AndInvalidOnesAreLeftOut()
+		{
+			using (var s = new Session())
+			{
+				Assert.Equal(21.5, s.Prot.GetMeasValue(s.Device, MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Any).Value, 2);
+				s.Probe.Temperature = 25;
+				Assert.Equal(21.5, s.Prot.GetMeasValue(s.Device, MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Any, 60000).Value, 2);
+				Assert.Equal(25, s.Fresh(MVCode.TEMP__DEG_C).Value, 2);
+
+				// the status byte marks the temperature invalid: it and what needs it are missing
+				s.Probe.Status = E2Probe.TemperatureBit;
+				Assert.Null(s.Fresh(MVCode.TEMP__DEG_C));
+				Assert.Null(s.Prot.GetMeasValue(s.Device, MVType.Any, 1, MVCode.Td__DEG_C, MVOrigin.Any));
+				Assert.Equal(45, s.Prot.GetMeasValue(s.Device, MVType.Any, 1, MVCode.RH__PCT, MVOrigin.Any).Value, 2);
+			}
+		}
+
+		[Fact]
+		public void MeasValueRange_FactoryFromTheConfiguredEuELimits_NoExtreme()
+		{
+			using (var s = new Session())
+			{
+				double min, max;
+				Assert.True(s.Prot.GetMeasValueRange(s.Device, 0, MVCode.RH__PCT, RangeType.Factory, out min, out max));
+				Assert.Equal(0, min);
+				Assert.Equal(100, max);
+				Assert.True(s.Prot.GetMeasValueRange(s.Device, 0, MVCode.TEMP__DEG_K, RangeType.Factory, out min, out max));
+				Assert.Equal(233.15, min, 6);
+				Assert.Equal(453.15, max, 6);
+				Assert.False(s.Prot.GetMeasValueRange(s.Device, 0, MVCode.RH__PCT, RangeType.Extreme, out min, out max));
+			}
+		}
+
+		[Fact]
+		public void MeasurementIntervals_OneDeviceWideIntervalForTheConfiguredClasses()
+		{
+			using (var s = new Session())
+			{
+				MinMax<double> range = s.Prot.GetMeasurementIntervalRange(s.Device, MVClass.Temperature);
+				Assert.Equal(1, range.Min);
+				Assert.Equal(60, range.Max);
+				Assert.Null(s.Prot.GetMeasurementIntervalRange(s.Device, MVClass.Pressure));
+
+				var intervals = s.Prot.GetMeasurementIntervals(s.Device);
+				Assert.Equal(new[] { MVClass.Humidity, MVClass.Temperature }, intervals.Select(i => i.Key));
+				Assert.All(intervals, i => Assert.Equal(5.0, i.Value));
+
+				Assert.True(s.Prot.SetMeasurementIntervals(s.Device, new[] { new KeyValuePair<MVClass, double>(MVClass.Temperature, 12.5) }));
+				Assert.All(s.Prot.GetMeasurementIntervals(s.Device), i => Assert.Equal(12.5, i.Value));
+			}
+		}
+
+		[Fact]
+		public void MayShowUIControl_FollowsWhatTheProbeOffers()
+		{
+			using (var s = new Session())
+			{
+				Assert.True(s.Prot.MayShowUIControl(s.Device, "ChangeDeviceName", null));
+				Assert.True(s.Prot.MayShowUIControl(s.Device, "GetMeasurementInterval", null));
+				Assert.True(s.Prot.MayShowUIControl(s.Device, "AutoAdjustment", null));
+				Assert.False(s.Prot.MayShowUIControl(s.Device, "DisplaySettings", null));
+				Assert.False(s.Prot.MayShowUIControl(s.Device, "Reboot", null));
+				Assert.True(s.Prot.MayShowUIControl(s.Device, "CalibrationReset", new Dictionary<string, string> { { "MVClass", "Humidity" } }));
+				Assert.False(s.Prot.MayShowUIControl(s.Device, "CalibrationReset", new Dictionary<string, string> { { "MVClass", "Pressure" } }));
+			}
+		}
+	}
+}
