@@ -232,6 +232,120 @@ namespace CommProt.Tests
 		}
 
 		[Fact]
+		public void CustomerCalibration_SupportDateAndReset()
+		{
+			using (var s = new Session())
+			{
+				Assert.True(s.Prot.IsCustomerCalibrationSupported(s.Device, MVClass.Humidity));
+				Assert.False(s.Prot.IsCustomerCalibrationSupported(s.Device, MVClass.Pressure));
+				// the global calibration hides behind the per-class ones
+				Assert.False(s.Prot.IsCustomerCalibrationSupported(s.Device, MVClass.Global));
+				Assert.True(s.Prot.IsCustomerCalibrationSupported(s.Device, MVClass.Global, false));
+
+				DateTime? date;
+				Assert.True(s.Prot.IsCustomerCalibrated(s.Device, MVClass.Humidity, out date));
+				Assert.Equal(new DateTime(2024, 3, 5), date);
+				Assert.False(s.Prot.IsCustomerCalibrated(s.Device, MVClass.Temperature, out date));
+				Assert.Null(date);
+
+				// an offset of +2 %RH in the probe's calibration record, then reset
+				s.Probe.Customer[E2Probe.AddrCalHumidity] = 200;
+				Assert.Equal(47, s.Fresh(MVCode.RH__PCT).Value, 2);
+				s.Prot.ResetCustomerCalibration(s.Device, MVClass.Humidity);
+				Assert.False(s.Prot.IsCustomerCalibrated(s.Device, MVClass.Humidity, out date));
+				Assert.Equal(45, s.Fresh(MVCode.RH__PCT).Value, 2);
+			}
+		}
+
+		[Fact]
+		public void MultiPointCalibration_TwoPointsMoveTheLineThroughBothReferences()
+		{
+			using (var s = new Session())
+			{
+				MultiPtCalData mpcd = s.Prot.MultiPointCalibrationInit(s.Device, MVClass.Humidity, 0, 2);
+				s.Prot.MultiPointCalibrationSetPoint(mpcd, 1, new MeasValue(MVCode.RH__PCT, MVOrigin.Measured, 40), null);
+				s.Probe.Humidity = 80;
+				s.Prot.MultiPointCalibrationSetPoint(mpcd, 2, new MeasValue(MVCode.RH__PCT, MVOrigin.Measured, 85), null);
+				s.Prot.MultiPointCalibrationFinalize(mpcd);
+
+				Assert.Equal(85, s.Fresh(MVCode.RH__PCT).Value, 1);
+				s.Probe.Humidity = 45;
+				Assert.Equal(40, s.Fresh(MVCode.RH__PCT).Value, 1);
+				DateTime? date;
+				Assert.True(s.Prot.IsCustomerCalibrated(s.Device, MVClass.Humidity, out date));
+				Assert.Equal(DateTime.Today, date);
+			}
+		}
+
+		[Fact]
+		public void MultiPointCalibration_LeftAfterOnePoint_IsRolledBack()
+		{
+			using (var s = new Session())
+			{
+				MultiPtCalData mpcd = s.Prot.MultiPointCalibrationInit(s.Device, MVClass.Humidity, 0, 2);
+				s.Prot.MultiPointCalibrationSetPoint(mpcd, 1, new MeasValue(MVCode.RH__PCT, MVOrigin.Measured, 40), null);
+				Assert.Equal(40, s.Fresh(MVCode.RH__PCT).Value, 1);
+				s.Prot.MultiPointCalibrationFinalize(mpcd);
+
+				Assert.Equal(45, s.Fresh(MVCode.RH__PCT).Value, 2);
+				DateTime? date;
+				Assert.True(s.Prot.IsCustomerCalibrated(s.Device, MVClass.Humidity, out date));
+				Assert.Equal(new DateTime(2024, 3, 5), date);
+			}
+		}
+
+		[Fact]
+		public void AutoAdjustment_OfTheDewPointClass_StartsOnTheProbe()
+		{
+			using (var s = new Session())
+			{
+				Assert.Equal(new[] { MVClass.Specific }, s.Prot.GetAutoAdjustmentSupportedMVClasses(s.Device));
+				Assert.True(s.Prot.IsAutoAdjustmentSupported(s.Device, MVClass.Specific));
+				Assert.False(s.Prot.IsAutoAdjustmentSupported(s.Device, MVClass.Humidity));
+				Assert.False(s.Prot.IsAutoAdjusting(s.Device, MVClass.Specific));
+				Assert.True(s.Prot.StartAutoAdjustment(s.Device, MVClass.Specific));
+				Assert.True(s.Prot.IsAutoAdjusting(s.Device, MVClass.Specific));
+			}
+		}
+
+		[Fact]
+		public void BackupAndRestore_BringBackTheCustomerCalibration()
+		{
+			using (var s = new Session())
+			{
+				s.Probe.Customer[E2Probe.AddrCalHumidity] = 200;
+				BackupRestoreData backup = s.Prot.Backup(s.Device, BackupRestoreMode.CustomerCalibrations);
+				Assert.Contains(MVClass.Humidity, backup.CalDatas.Keys);
+
+				s.Prot.ResetCustomerCalibration(s.Device, MVClass.Humidity);
+				Assert.Equal(45, s.Fresh(MVCode.RH__PCT).Value, 2);
+
+				s.Prot.Restore(s.Device, backup);
+				Assert.Equal(47, s.Fresh(MVCode.RH__PCT).Value, 2);
+				DateTime? date;
+				Assert.True(s.Prot.IsCustomerCalibrated(s.Device, MVClass.Humidity, out date));
+				Assert.Equal(new DateTime(2024, 3, 5), date);
+			}
+		}
+
+		[Fact]
+		public void FactoryReset_ResetsTheCalibrations()
+		{
+			using (var s = new Session())
+			{
+				s.Probe.Customer[E2Probe.AddrCalHumidity] = 200;
+				s.Probe.Customer[E2Probe.AddrCalTemperature] = 100;
+				Assert.Equal(22.5, s.Fresh(MVCode.TEMP__DEG_C).Value, 2);
+
+				s.Prot.FactoryReset(s.Device);
+				Assert.Equal(21.5, s.Prot.GetMeasValue(s.Device, MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Any).Value, 2);
+				Assert.Equal(45, s.Prot.GetMeasValue(s.Device, MVType.Any, 1, MVCode.RH__PCT, MVOrigin.Any).Value, 2);
+				DateTime? date;
+				Assert.False(s.Prot.IsCustomerCalibrated(s.Device, MVClass.Humidity, out date));
+			}
+		}
+
+		[Fact]
 		public void MayShowUIControl_FollowsWhatTheProbeOffers()
 		{
 			using (var s = new Session())
