@@ -232,6 +232,33 @@ namespace CommProt.Tests
 		}
 
 		[Fact]
+		public void PhysicalOutputs_ReadFromTheOutputArea_AChangeIsWrittenBack()
+		{
+			using (var s = new Session())
+			{
+				var output = Assert.IsType<AnalogOutput>(s.Prot.GetPhysicalOutputs(s.Device).Single());
+				Assert.Equal(1, output.HWPortId);
+				Assert.Equal(PhysOutputType.I, output.Type);
+				Assert.Equal(MVCode.TEMP__DEG_C, output.Code);
+				Assert.Equal(new[] { 4.0, 20.0 }, new[] { output.PhysRange.Min, output.PhysRange.Max });
+				Assert.Equal(new[] { -40.0, 60.0 }, new[] { output.MVRange.Min, output.MVRange.Max });
+
+				var changed = new AnalogOutput(s.Device, PhysOutputType.U, 1, MVCode.TEMP__DEG_C, 1, new MinMax<double>(0, 10), new MinMax<double>(-20, 80));
+				s.Prot.SetPhysicalOutput(s.Device, changed);
+				Device again = s.Prot.QueryDevice(s.Line.HostPort, 0, "EE99", "0", new ComPortSettings());
+				var reread = Assert.IsType<AnalogOutput>(s.Prot.GetPhysicalOutputs(again).Single());
+				Assert.Equal(PhysOutputType.U, reread.Type);
+				Assert.Equal(new[] { 0.0, 10.0 }, new[] { reread.PhysRange.Min, reread.PhysRange.Max });
+				Assert.Equal(new[] { -20.0, 80.0 }, new[] { reread.MVRange.Min, reread.MVRange.Max });
+
+				reread.ConvertTo(SIUSUnit.US);
+				Assert.Equal(MVCode.TEMP__DEG_F, reread.Code);
+				Assert.Equal(-4, reread.MVRange.Min, 6);
+				Assert.Equal(176, reread.MVRange.Max, 6);
+			}
+		}
+
+		[Fact]
 		public void CustomerCalibration_SupportDateAndReset()
 		{
 			using (var s = new Session())
