@@ -21,7 +21,6 @@ namespace DeviceStandIn
 		/// <summary>Seven availability bytes: calibration offset/gain, saved points, general
 		/// calibration date, per-class calibration dates, general config, mode, special conditions.</summary>
 		public const int AddrAvailability = 0x03;
-		public const int AddrGenCfgAvail = 0x07;
 		/// <summary>Calibration records: offset i16 (value * 100), gain u16 (32768 = 1), points.</summary>
 		public const int AddrCalHumidity = 0x40;
 		public const int AddrCalTemperature = 0x48;
@@ -65,18 +64,6 @@ namespace DeviceStandIn
 		public double Temperature { get; set; }
 		/// <summary>%</summary>
 		public double Humidity { get; set; }
-
-		/// <summary>The calibrated relative humidity (%) the probe sends.</summary>
-		public double CalibratedHumidity
-		{
-			get { return this.calibrated(this.Humidity, AddrCalHumidity); }
-		}
-
-		/// <summary>The calibrated temperature (K) the probe sends.</summary>
-		public double CalibratedTemperatureK
-		{
-			get { return this.calibrated(this.Temperature + 273.15, AddrCalTemperature); }
-		}
 
 		public IDictionary<byte, Func<byte[], Reply>> Commands { get; private set; }
 
@@ -152,8 +139,8 @@ namespace DeviceStandIn
 		{
 			switch (valueNumber)
 			{
-				case 1: return (ushort)Math.Round(this.CalibratedHumidity * 100);
-				case 2: return (ushort)Math.Round(this.CalibratedTemperatureK * 100);
+				case 1: return (ushort)Math.Round(this.calibrated(this.Humidity, AddrCalHumidity) * 100);
+				case 2: return (ushort)Math.Round(this.calibrated(this.Temperature + 273.15, AddrCalTemperature) * 100);
 				default: return 0;
 			}
 		}
