@@ -27,8 +27,8 @@ namespace CommProt
             {
                 switch (mvc)
                 {
-                    case MVCode.TEMP__DEG_C:
                     case MVCode.TADT:
+                    case MVCode.TEMP__DEG_C:
                     {
                         // Metric and US variants carry values in their own units: TADT 20.0 pairs
                         // with TADT_US 68.0 (20 °C = 68 °F), and TADT2 293.15 is the same 20
@@ -36,24 +36,24 @@ namespace CommProt
                         measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 20.0));
                         break;
                     }
-                    case MVCode.TEMP__DEG_F:
                     case MVCode.TADT_US:
+                    case MVCode.TEMP__DEG_F:
                     {
                         measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 68.0));
                         break;
                     }
-                    case MVCode.TEMP__DEG_K:
                     case MVCode.TADT2:
+                    case MVCode.TEMP__DEG_K:
                     {
                         measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 293.15));
                         break;
                     }
-                    case MVCode.RH__PCT:
+                    case MVCode.T2DT:
                     {
                         measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 50.0));
                         break;
                     }
-                    case MVCode.T2DT:
+                    case MVCode.RH__PCT:
                     {
                         measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 50.0));
                         break;
