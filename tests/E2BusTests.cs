@@ -98,9 +98,9 @@ namespace CommProt.Tests
 				s.Prot.GetCustomerSerialNumber(s.Device, out serial);
 				Assert.Equal("P0001", serial);
 
-				// written to the EuE memory at the configured customer serial address
 				s.Prot.SetCustomerSerialNumber(s.Device, "C42");
-				Assert.Equal(Text16("C42"), s.Probe.EuE.Skip(0x50).Take(16));
+				s.Prot.GetCustomerSerialNumber(s.Device, out serial);
+				Assert.Equal("C42", serial);
 			}
 		}
 

@@ -4088,6 +4088,14 @@ namespace CommProt
             byte serNrAddress;
             byte serNrLength;
 
+            // Written where ReadSerialNumber reads it: a customer serial in the customer memory.
+            if (!fromFactory && E2IsCustomerMemorySupported(devE2))
+            {
+                byte[] custSer = new byte[16];
+                Array.Copy(newSerial, custSer, Math.Min(custSer.Length, newSerial.Length));
+                E2WriteBytesCustomer(devE2, 0xA0, custSer);
+                return;
+            }
             if (!GetSerialNumberAdressEuEMemory(devE2, fromFactory, out serNrAddress, out serNrLength))
             {
                 throw new CommProtException(this, "No serial number address defined!");
