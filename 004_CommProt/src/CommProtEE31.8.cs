@@ -28,6 +28,7 @@ namespace CommProt
                 switch (mvc)
                 {
                     case MVCode.TADT:
+                    case MVCode.TEMP__DEG_C:
                     {
                         // Metric and US variants carry values in their own units: TADT 20.0 pairs
                         // with TADT_US 68.0 (20 °C = 68 °F), and TADT2 293.15 is the same 20
@@ -36,6 +37,7 @@ namespace CommProt
                         break;
                     }
                     case MVCode.TADT_US:
+                    case MVCode.TEMP__DEG_F:
                     {
                         measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 68.0));
                         break;
@@ -46,6 +48,11 @@ namespace CommProt
                         break;
                     }
                     case MVCode.T2DT:
+                    {
+                        measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 50.0));
+                        break;
+                    }
+                    case MVCode.RH__PCT:
                     {
                         measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 50.0));
                         break;
