@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml;
 using DeviceStandIn;
 using Xunit;
 
@@ -55,18 +58,32 @@ namespace CommProt.Tests
 			}
 		}
 
-		[Fact]
-		public void GetMeasValue_InUSUnits_WhenTheDeviceIsSetToUS()
+		[Theory]
+		[InlineData(null, MVCode.TEMP__DEG_F, 68)]
+		[InlineData("FixedSI", MVCode.TEMP__DEG_C, 20)]
+		public void GetMeasValue_DeviceSetToUS_UnitsAsTheConversionStrategySays(string strategy, MVCode measured, double value)
 		{
 			var tx = new Ee31Transmitter(1, "S0001", "First", 20, 50) { UnitSystem = 1 };
 			using (var line = new StandInLine(new[] { tx }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = Scan(prot, line);
+				prot.RequestAttachConfig += (p, d) =>
+				{
+					var doc = new XmlDocument();
+					doc.Load(Path.Combine(AppContext.BaseDirectory, "config", "TX31.xml"));
+					if (strategy != null)
+					{
+						XmlElement product = doc.CreateElement("Product");
+						product.SetAttribute("DefaultUnitConversion", strategy);
+						doc.DocumentElement.AppendChild(product);
+					}
+					p.AttachConfig(d, doc.CreateNavigator());
+				};
+				Device device = Assert.Single(prot.Scan(line.HostPort));
 
-				Assert.Equal(68, prot.GetMeasValue(device, MVType.Any, 1, MVCode.TEMP__DEG_F, MVOrigin.Measured).Value, 3);
-				Assert.Equal(48.7, prot.GetMeasValue(device, MVType.Any, 1, MVCode.Td__DEG_F, MVOrigin.Calculated).Value, 1);
-				Assert.False(prot.IsMeasValueSupported(device, MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Measured));
+				Assert.Equal(new[] { measured, MVCode.RH__PCT }, Assert.Single(prot.GetMeasCapabilities(device, MVOrigin.Measured)).MVCodes);
+				Assert.Equal(value, prot.GetMeasValue(device, MVType.Any, 1, measured, MVOrigin.Measured).Value, 3);
+				Assert.Equal(9.3, prot.GetMeasValue(device, MVType.Any, 1, MVCode.Td__DEG_C, MVOrigin.Calculated).Value, 1);
 			}
 		}
 
