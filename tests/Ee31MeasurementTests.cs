@@ -145,7 +145,7 @@ namespace CommProt.Tests
 
 				Assert.False(prot.SetMeasurementIntervals(device, new[] { new KeyValuePair<MVClass, double>(MVClass.Global, 5000) }));
 				Assert.Equal(30, Assert.Single(prot.GetMeasurementIntervals(device)).Value, 6);
-				Assert.Equal(300, tx.IndexedParameters[Ee31Transmitter.MeasIntervalIndex].Value);
+				Assert.Equal(300, tx.MeasInterval);
 			}
 		}
 	}

@@ -6,18 +6,6 @@ using System.Linq;
 
 namespace DeviceStandIn
 {
-	/// <summary>
-	/// One indexed parameter of the device (0xD6): its coded data type (1 f32, 2 i32, 3 u32,
-	/// 4 i16, 5 u16, 6/7 u8), its value and the bounds the device accepts on a write.
-	/// </summary>
-	public class IndexedParameter
-	{
-		public byte Type { get; set; }
-		public double Value { get; set; }
-		public double Min { get; set; }
-		public double Max { get; set; }
-	}
-
 	public partial class Ee31Transmitter
 	{
 		/// <summary>0xD6 index of the measurement interval (u16, in 0.1 s).</summary>
@@ -28,8 +16,10 @@ namespace DeviceStandIn
 		public ISet<byte> EnabledValues { get; private set; }
 		/// <summary>The extreme range (min, max) of each value index, in SI units (0xCF).</summary>
 		public IDictionary<byte, float[]> ExtremeRanges { get; private set; }
-		/// <summary>Indexed parameters by index (0xD6).</summary>
-		public IDictionary<byte, IndexedParameter> IndexedParameters { get; private set; }
+		/// <summary>The measurement interval (0xD6, u16 in 0.1 s) and the bounds the device accepts.</summary>
+		public ushort MeasInterval { get; set; }
+		public ushort MeasIntervalMin { get; set; }
+		public ushort MeasIntervalMax { get; set; }
 
 		partial void addMeasurementCommands()
 		{
@@ -39,15 +29,15 @@ namespace DeviceStandIn
 				{ TemperatureIndex, new float[] { -40, 180 } },
 				{ HumidityIndex, new float[] { 0, 100 } },
 			};
-			this.IndexedParameters = new Dictionary<byte, IndexedParameter>()
-			{
-				{ MeasIntervalIndex, new IndexedParameter() { Type = 5, Value = 150, Min = 10, Max = 36000 } },
-			};
+			this.MeasInterval = 150;
+			this.MeasIntervalMin = 10;
+			this.MeasIntervalMax = 36000;
 
 			this.Commands[0x33] = this.readEnabledCapabilities;
-			this.Commands.Add(0xE4, this.enableValues);
-			this.Commands.Add(0xCF, this.readExtremeRange);
-			this.Commands.Add(0xD6, this.readWriteIndexedParameter);
+			this.Commands[0xE4] = this.enableValues;
+			this.Commands[0xCF] = this.readExtremeRange;
+			// 0xD6 at other indices: the indexed parameters of the settings (Ee31Transmitter.Settings.cs)
+			this.Commands[0xD6] = this.measurementInterval;
 		}
 
 		private Reply readEnabledCapabilities(byte[] param)
@@ -91,60 +81,23 @@ namespace DeviceStandIn
 			return Reply.Ack(payload);
 		}
 
-		private Reply readWriteIndexedParameter(byte[] param)
+		private Reply measurementInterval(byte[] param)
 		{
-			// read: 00 idx -> 00 idx type value; write: 01 idx type value (refused outside the bounds)
-			IndexedParameter parameter;
-			if ((param.Length < 2) || !this.IndexedParameters.TryGetValue(param[1], out parameter))
-				return Reply.Nak(Reply.InvalidParams);
-			if (param[0] == 0x00)
-				return Reply.Ack(new byte[] { 0x00, param[1], parameter.Type }.Concat(EncodeCoded(parameter.Type, parameter.Value)).ToArray());
-
-			double value;
-			if ((param[0] != 0x01) || (param.Length < 3) || !DecodeCoded(param[2], param, 3, out value)
-				|| (value < parameter.Min) || (value > parameter.Max))
-				return Reply.Nak(Reply.InvalidParams);
-			parameter.Type = param[2];
-			parameter.Value = value;
-			return Reply.Ack();
-		}
-
-		private static byte[] EncodeCoded(byte type, double value)
-		{
-			byte[] bytes = new byte[CodedSize(type)];
-			switch (type)
+			// read 00 idx -> 00 idx 05 u16; write 01 idx 05 u16, refused outside the bounds
+			if ((param.Length < 2) || (param[1] != MeasIntervalIndex))
+				return indexed(this.IndexedParameters, param);
+			if ((param.Length == 2) && (param[0] == 0x00))
+				return Reply.Ack(new byte[] { 0x00, MeasIntervalIndex, 0x05 }.Concat(U16(this.MeasInterval)).ToArray());
+			if ((param.Length == 5) && (param[0] == 0x01) && (param[2] == 0x05))
 			{
-				case 1: BinaryPrimitives.WriteSingleLittleEndian(bytes, (float)value); break;
-				case 2: BinaryPrimitives.WriteInt32LittleEndian(bytes, (int)value); break;
-				case 3: BinaryPrimitives.WriteUInt32LittleEndian(bytes, (uint)value); break;
-				case 4: BinaryPrimitives.WriteInt16LittleEndian(bytes, (short)value); break;
-				case 5: BinaryPrimitives.WriteUInt16LittleEndian(bytes, (ushort)value); break;
-				default: bytes[0] = (byte)value; break;
+				ushort value = BinaryPrimitives.ReadUInt16LittleEndian(param.AsSpan(3));
+				if ((value >= this.MeasIntervalMin) && (value <= this.MeasIntervalMax))
+				{
+					this.MeasInterval = value;
+					return Reply.Ack();
+				}
 			}
-			return bytes;
-		}
-
-		private static bool DecodeCoded(byte type, byte[] buffer, int start, out double value)
-		{
-			value = 0;
-			if ((type < 1) || (type > 7) || (buffer.Length < start + CodedSize(type)))
-				return false;
-			ReadOnlySpan<byte> bytes = buffer.AsSpan(start);
-			switch (type)
-			{
-				case 1: value = BinaryPrimitives.ReadSingleLittleEndian(bytes); break;
-				case 2: value = BinaryPrimitives.ReadInt32LittleEndian(bytes); break;
-				case 3: value = BinaryPrimitives.ReadUInt32LittleEndian(bytes); break;
-				case 4: value = BinaryPrimitives.ReadInt16LittleEndian(bytes); break;
-				case 5: value = BinaryPrimitives.ReadUInt16LittleEndian(bytes); break;
-				default: value = bytes[0]; break;
-			}
-			return true;
-		}
-
-		private static int CodedSize(byte type)
-		{
-			return (type <= 3) ? 4 : ((type <= 5) ? 2 : 1);
+			return Reply.Nak(Reply.InvalidParams);
 		}
 	}
 }
