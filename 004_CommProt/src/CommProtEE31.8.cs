@@ -43,6 +43,7 @@ namespace CommProt
                         break;
                     }
                     case MVCode.TADT2:
+                    case MVCode.TEMP__DEG_K:
                     {
                         measVals.Add(new MeasValue(mvc, MVOrigin.Measured, 293.15));
                         break;
