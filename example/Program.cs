@@ -32,7 +32,7 @@ namespace Example
 				{
 					Console.WriteLine("{0} at {1}: serial {2}, firmware {3}, name \"{4}\"",
 						device.ProductId, device.BusAddr, device.SerialNumber, device.FirmwareVersion, prot.GetDeviceName(device));
-					foreach (Probe probe in prot.GetMeasCapabilities(device, MVOrigin.Any))
+					foreach (Probe probe in prot.GetMeasCapabilities(device, MVOrigin.Measured))
 					{
 						foreach (MVCode code in probe.MVCodes)
 						{
