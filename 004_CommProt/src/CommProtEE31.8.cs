@@ -19,7 +19,7 @@ namespace CommProt
         protected IList<MeasValue> GetPlausibleDummyMeasVals(Device device, IList<MVCode> mvCodesMeasured)
         {
             // Codes that have no case are silently skipped, so the result can be shorter than
-            // mvCodesMeasured and never contains NA entries. A duplicated input code produces a
+            // mvCodesMeasured and never contains None entries. A duplicated input code produces a
             // duplicated value.
             IList<MeasValue> measVals = new List<MeasValue>();
 
@@ -263,7 +263,7 @@ namespace CommProt
                     // With this flag set the index is the MVCode value itself; the cast goes
                     // through byte, so only the low 8 bits of the index are used (for example
                     // 0x133 becomes 0x33). An unchecked enum cast never throws, so an index with
-                    // no named MVCode comes back as an unnamed value, not NA.
+                    // no named MVCode comes back as an unnamed value, not None.
                     return (MVCode)(byte)ee31MVIdx;
                 }
                 catch (Exception e)
@@ -275,7 +275,7 @@ namespace CommProt
                 }
 
                 // Reached only when the cast above throws and diagnostics have been written;
-                // callers get NA, the same result as an unknown index on the table path.
+                // callers get None, the same result as an unknown index on the table path.
                 return MVCode.None;
             }
         
@@ -300,7 +300,7 @@ namespace CommProt
                 }
             }
 
-            // Built-in defaults; 9 and every index not listed here map to NA. Indices 1, 10, 11,
+            // Built-in defaults; 9 and every index not listed here map to None. Indices 1, 10, 11,
             // 13, 14, 27, 28 and 40 return one code regardless of the unit system.
             switch (ee31MVIdx)
             {
