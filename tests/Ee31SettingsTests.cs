@@ -22,33 +22,39 @@ namespace CommProt.Tests
 		}
 
 		[Fact]
-		public void DisplaySettings_WrittenAreReadBack()
+		public void DisplaySettings_ChangedOnWhatWasReadAreReadBack()
 		{
-			using (var line = new StandInLine(new[] { new Ee31Transmitter(1, "S0001", "First", 21.5f, 45) }))
+			using (var line = new StandInLine(new[] { new Ee31Transmitter(1, "S0001", "First", 21.5f, 45), new Ee31Transmitter(2, "S0002", "Second", 22, 50) }))
 			using (var prot = new CommProtEE31())
 			{
 				prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
-				var device = Assert.Single(prot.Scan(line.HostPort));
+				var devices = prot.Scan(line.HostPort).OrderBy(d => d.SerialNumber).ToList();
+				Assert.Equal(2, devices.Count);
+				var other = prot.GetDisplaySettings(devices[1]);
 
-				prot.SetDisplaySettings(device, new DisplaySettings()
-				{
-					DisplayMode = DisplayMode.FIVE_VALUES,
-					AssignedMeasurands = new List<MVCode>() { MVCode.RH__PCT, MVCode.TEMP__DEG_C, MVCode.None },
-					SwitchInterval = 2500,
-					BacklightActive = false,
-					BacklightBrightness = 60,
-					Contrast = 40,
-					DisplayOrientation = DisplayOrientation.UpsideDown,
-				});
-				var read = prot.GetDisplaySettings(device);
+				// A host fills what it read, as it would outside the library.
+				var settings = prot.GetDisplaySettings(devices[0]);
+				settings.DisplayMode = DisplayMode.FIVE_VALUES;
+				settings.AssignedMeasurands = new List<MVCode>() { MVCode.RH__PCT, MVCode.TEMP__DEG_C, MVCode.None };
+				settings.SwitchInterval = 2500;
+				settings.BacklightActive = false;
+				settings.BacklightBrightness = 60;
+				settings.Contrast = 71;
+				settings.DisplayOrientation = DisplayOrientation.UpsideDown;
+				prot.SetDisplaySettings(devices[0], settings);
+				var read = prot.GetDisplaySettings(devices[0]);
 
 				Assert.Equal(DisplayMode.FIVE_VALUES, read.DisplayMode);
 				Assert.Equal(new[] { MVCode.RH__PCT, MVCode.TEMP__DEG_C, MVCode.None }, read.AssignedMeasurands);
 				Assert.Equal(2500, read.SwitchInterval);
 				Assert.False(read.BacklightActive);
 				Assert.Equal(60, read.BacklightBrightness);
-				Assert.Equal(40, read.Contrast);
+				Assert.Equal(71, read.Contrast);
 				Assert.Equal(DisplayOrientation.UpsideDown, read.DisplayOrientation);
+				var otherAfter = prot.GetDisplaySettings(devices[1]);
+				Assert.Equal(other.Contrast, otherAfter.Contrast);
+				Assert.Equal(other.DisplayOrientation, otherAfter.DisplayOrientation);
+				Assert.NotEqual(71, otherAfter.Contrast);
 			}
 		}
 

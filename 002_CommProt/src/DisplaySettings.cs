@@ -8,17 +8,17 @@ namespace CommProt {
     public class DisplaySettings
     {
         #region public properties
-        public DisplayMode? DisplayMode { get; internal set; }
-        public DisplayOrientation? DisplayOrientation { get; internal set; }
-        public int? SwitchInterval { get; internal set; }
-        public bool? BacklightActive { get; internal set; }
-        public int? BacklightBrightness { get; internal set; }
-        public int? Contrast { get; internal set; }
-        public List<MVCode> AssignedMeasurands { get; internal set; }
+        public DisplayMode? DisplayMode { get; set; }
+        public DisplayOrientation? DisplayOrientation { get; set; }
+        public int? SwitchInterval { get; set; }
+        public bool? BacklightActive { get; set; }
+        public int? BacklightBrightness { get; set; }
+        public int? Contrast { get; set; }
+        public List<MVCode> AssignedMeasurands { get; set; }
         /// <summary>
         /// False by default, so assigned measurand numbers are used as they stand.
         /// </summary>
-        public bool MVCodesNumberTranslationNeeded { get; internal set; }
+        public bool MVCodesNumberTranslationNeeded { get; set; }
         #endregion
 
         #region ctor(s)
