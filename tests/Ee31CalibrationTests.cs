@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using DeviceStandIn;
 using Xunit;
 
@@ -85,10 +86,12 @@ namespace CommProt.Tests
 		public void MultiPointCalibration_DeviceHoldsTheLineThroughBothPoints()
 		{
 			var tx = new Ee31Transmitter(1, "S0001", "First", 0.4f, 45);
-			using (var line = new StandInLine(new[] { tx }))
+			using (var line = new StandInLine(new[] { tx, new Ee31Transmitter(2, "S0002", "Second", 40.8f, 45) }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = scanOne(prot, line);
+				prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
+				var devices = prot.Scan(line.HostPort).OrderBy(d => d.SerialNumber).ToList();
+				Device device = devices[0];
 
 				MultiPtCalData mpcd = prot.MultiPointCalibrationInit(device, MVClass.Temperature, 0, 2);
 				prot.MultiPointCalibrationSetPoint(mpcd, 1, new MeasValue(MVCode.TEMP__DEG_C, MVOrigin.AbsoluteValue, 0.0), null);
@@ -101,6 +104,11 @@ namespace CommProt.Tests
 				Assert.Equal(40.0 / 40.4, cal.gain, 4);
 				Assert.Equal(-0.4 * 40.0 / 40.4, cal.offset, 4);
 				Assert.Equal(DateTime.Today, cal.timestamp);
+				Assert.Equal(40.0, prot.GetMeasValue(device, MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Any).Value, 3);
+				Assert.Equal(40.8, prot.GetMeasValue(devices[1], MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Any).Value, 3);
+
+				prot.ResetCustomerCalibration(device, MVClass.Temperature);
+				Assert.Equal(40.8, prot.GetMeasValue(device, MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Any).Value, 3);
 			}
 		}
 

@@ -31,7 +31,7 @@ namespace DeviceStandIn
 		public byte CommSettings { get; set; }
 		/// <summary>0 = SI, 1 = US.</summary>
 		public byte UnitSystem { get; set; }
-		/// <summary>Measured values by EE31 index, always in SI units.</summary>
+		/// <summary>Raw measured values by EE31 index, always in SI units.</summary>
 		public IDictionary<byte, float> Values { get; private set; }
 		/// <summary>The discovery id of the last 0x3F received; the device then stays silent on
 		/// broadcast discoveries with that id.</summary>
@@ -137,6 +137,10 @@ namespace DeviceStandIn
 				float value;
 				if (!this.Values.TryGetValue(idx, out value))
 					return Reply.Nak(Reply.InvalidParams);
+				// the device answers with its customer calibration applied
+				CalibrationRecord record;
+				if (this.Calibrations.TryGetValue(idx, out record))
+					value = record.Gain * value + record.Offset;
 				if ((this.UnitSystem == 1) && (idx == TemperatureIndex))
 					value = value * 9f / 5f + 32f;
 				byte[] f = new byte[4];
