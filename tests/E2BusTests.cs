@@ -341,14 +341,30 @@ namespace CommProt.Tests
 			using (var s = new Session())
 			{
 				s.Probe.Customer[E2Probe.AddrCalHumidity] = 200;
+				// temperature: offset 1, gain 1.01, points 233.15 .. 453.15 K
+				byte[] temperatureRecord = { 100, 0, 0x48, 0x81, 0x13, 0x5B, 0x03, 0xB1 };
+				Array.Copy(temperatureRecord, 0, s.Probe.Customer, E2Probe.AddrCalTemperature, 8);
 				BackupRestoreData backup = s.Prot.Backup(s.Device, BackupRestoreMode.CustomerCalibrations);
 				Assert.Contains(MVClass.Humidity, backup.CalDatas.Keys);
+				var temperature = (CalData00)backup.CalDatas[MVClass.Temperature];
+				Assert.Equal(new[] { 1, 1.01, 233.15, 453.15 }, new[] { temperature.offset, temperature.gain, temperature.ptLo, temperature.ptHi }.Select(v => Math.Round(v, 2)));
 
-				s.Prot.ResetCustomerCalibration(s.Device, MVClass.Humidity);
+				s.Prot.ResetCustomerCalibration(s.Device, MVClass.Global);
 				Assert.Equal(45, s.Fresh(MVCode.RH__PCT).Value, 2);
+				// one point below the middle of the output range, 5.5 -> 5 °C: the line turns about
+				// the kept high point
+				s.Probe.Temperature = 5.5;
+				Assert.Equal(5.5, s.Fresh(MVCode.TEMP__DEG_C).Value, 2);
+				MultiPtCalData mpcd = s.Prot.MultiPointCalibrationInit(s.Device, MVClass.Temperature, 0, 1);
+				s.Prot.MultiPointCalibrationSetPoint(mpcd, 1, new MeasValue(MVCode.TEMP__DEG_C, MVOrigin.Measured, 5), null);
+				s.Prot.MultiPointCalibrationFinalize(mpcd);
+				s.Probe.Temperature = 35;
+				Assert.Equal(34.58, s.Fresh(MVCode.TEMP__DEG_C).Value, 2);
+				Assert.Equal(453.15, ((CalData00)s.Prot.Backup(s.Device, BackupRestoreMode.CustomerCalibrations).CalDatas[MVClass.Temperature]).ptHi, 2);
 
 				s.Prot.Restore(s.Device, backup);
 				Assert.Equal(47, s.Fresh(MVCode.RH__PCT).Value, 2);
+				Assert.Equal(temperatureRecord, s.Probe.Customer.Skip(E2Probe.AddrCalTemperature).Take(8));
 				DateTime? date;
 				Assert.True(s.Prot.IsCustomerCalibrated(s.Device, MVClass.Humidity, out date));
 				Assert.Equal(new DateTime(2024, 3, 5), date);

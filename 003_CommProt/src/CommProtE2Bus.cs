@@ -2080,6 +2080,12 @@ namespace CommProt
             {
                 return; // nothing to do
             }
+            // The probe keeps its temperature calibration under its kelvin value, where reset and
+            // multi-point calibration read and write it.
+            if (MVClass.Temperature == MVEnumerator.GetClass(mvCode))
+            {
+                mvCode = MVCode.TEMP__DEG_K;
+            }
 
             byte addrGainOffset = 0;
             byte addrTimestamp = 0;
@@ -2201,6 +2207,12 @@ namespace CommProt
             if (7 == devE2.ProbeType)
             {
                 return null; // not supported
+            }
+            // The probe keeps its temperature calibration under its kelvin value, where reset and
+            // multi-point calibration read and write it.
+            if (MVClass.Temperature == MVEnumerator.GetClass(mvCode))
+            {
+                mvCode = MVCode.TEMP__DEG_K;
             }
 
             byte addrGainOffset = 0;
