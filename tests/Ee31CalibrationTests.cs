@@ -7,12 +7,6 @@ namespace CommProt.Tests
 {
 	public class Ee31CalibrationTests
 	{
-		private static Device scanOne(CommProtEE31 prot, StandInLine line)
-		{
-			prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
-			return Assert.Single(prot.Scan(line.HostPort));
-		}
-
 		private static CalData00 temperatureCalibration(CommProtEE31 prot, Device device)
 		{
 			return (CalData00)prot.Backup(device, BackupRestoreMode.CustomerCalibrations).CalDatas[MVClass.Temperature];
@@ -26,7 +20,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { tx }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = scanOne(prot, line);
+				Device device = line.ScanOne(prot);
 				DateTime? date;
 
 				Assert.True(prot.IsCustomerCalibrationSupported(device, MVClass.Temperature));
@@ -49,7 +43,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { tx }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = scanOne(prot, line);
+				Device device = line.ScanOne(prot);
 				DateTime? date;
 
 				Assert.False(prot.IsCustomerCalibrationSupported(device, MVClass.Pressure));
@@ -71,7 +65,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { tx }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = scanOne(prot, line);
+				Device device = line.ScanOne(prot);
 				DateTime? date;
 
 				Assert.True(prot.IsCustomerCalibrated(device, MVClass.Temperature, out date));
@@ -119,7 +113,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { tx }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = scanOne(prot, line);
+				Device device = line.ScanOne(prot);
 
 				MultiPtCalData mpcd = prot.MultiPointCalibrationInit(device, MVClass.Temperature, 0, 3);
 				var ex = Assert.Throws<CommProtException>(() => prot.MultiPointCalibrationSetPoint(mpcd, 1, new MeasValue(MVCode.TEMP__DEG_C, MVOrigin.AbsoluteValue, 80.0), null));
@@ -141,7 +135,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { new Ee31Transmitter(1, "S0001", "First", 21.5f, 45) }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = scanOne(prot, line);
+				Device device = line.ScanOne(prot);
 
 				Assert.Equal(new[] { MVClass.Humidity }, prot.GetAutoAdjustmentSupportedMVClasses(device));
 				Assert.True(prot.IsAutoAdjustmentSupported(device, MVClass.Humidity));
@@ -163,7 +157,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { tx }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = scanOne(prot, line);
+				Device device = line.ScanOne(prot);
 				DateTime? date;
 
 				BackupRestoreData data = prot.Backup(device, BackupRestoreMode.Full);

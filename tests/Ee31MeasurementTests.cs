@@ -11,12 +11,6 @@ namespace CommProt.Tests
 {
 	public class Ee31MeasurementTests
 	{
-		private static Device Scan(CommProtEE31 prot, StandInLine line)
-		{
-			prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
-			return Assert.Single(prot.Scan(line.HostPort));
-		}
-
 		[Fact]
 		public void MeasCapabilities_ListMeasuredAndCalculated_SetEnablesASubset()
 		{
@@ -24,7 +18,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { tx }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = Scan(prot, line);
+				Device device = line.ScanOne(prot);
 
 				Assert.Equal(new[] { MVCode.TEMP__DEG_C, MVCode.RH__PCT }, Assert.Single(prot.GetMeasCapabilities(device, MVOrigin.Measured)).MVCodes);
 				Assert.Contains(MVCode.Td__DEG_C, Assert.Single(prot.GetMeasCapabilities(device, MVOrigin.Calculated)).MVCodes);
@@ -45,7 +39,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { new Ee31Transmitter(1, "S0001", "First", 20, 50) }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = Scan(prot, line);
+				Device device = line.ScanOne(prot);
 
 				Assert.Equal(20, prot.GetMeasValue(device, MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Any).Value, 3);
 				Assert.Equal(50, prot.GetMeasValue(device, MVType.Any, 1, MVCode.RH__PCT, MVOrigin.Any).Value, 3);
@@ -94,7 +88,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { tx }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = Scan(prot, line);
+				Device device = line.ScanOne(prot);
 				Assert.Equal(20, prot.GetMeasValue(device, MVType.Any, 1, MVCode.TEMP__DEG_C, MVOrigin.Any, 60000).Value, 3);
 
 				tx.Values[Ee31Transmitter.TemperatureIndex] = 25;
@@ -110,7 +104,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { new Ee31Transmitter(1, "S0001", "First", 20, 50) }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = Scan(prot, line);
+				Device device = line.ScanOne(prot);
 				double min, max;
 
 				Assert.True(prot.GetMeasValueRange(device, 0, MVCode.TEMP__DEG_C, RangeType.Factory, out min, out max));
@@ -134,7 +128,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { tx }))
 			using (var prot = new CommProtEE31())
 			{
-				Device device = Scan(prot, line);
+				Device device = line.ScanOne(prot);
 
 				MinMax<double> range = prot.GetMeasurementIntervalRange(device, MVClass.Global);
 				Assert.Equal(new[] { 1.0, 3600.0 }, new[] { range.Min, range.Max });

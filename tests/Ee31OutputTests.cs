@@ -6,12 +6,6 @@ namespace CommProt.Tests
 {
 	public class Ee31OutputTests
 	{
-		private static Device scan(StandInLine line, CommProtEE31 prot)
-		{
-			prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
-			return Assert.Single(prot.Scan(line.HostPort));
-		}
-
 		[Fact]
 		public void PhysicalOutputs_AreReadChangedAndReadBack()
 		{
@@ -19,7 +13,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { transmitter }))
 			using (var prot = new CommProtEE31())
 			{
-				var device = scan(line, prot);
+				var device = line.ScanOne(prot);
 
 				var outputs = prot.GetPhysicalOutputs(device);
 				Assert.Equal(new[] { 1, 2, 3 }, outputs.Select(o => o.PortId));
@@ -67,7 +61,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { new Ee31Transmitter(1, "S0001", "First", 21.5f, 45) }))
 			using (var prot = new CommProtEE31())
 			{
-				var device = scan(line, prot);
+				var device = line.ScanOne(prot);
 				prot.GetPhysicalOutputs(device);
 
 				// 0xA0 refuses 0..25 mA; the two-port commands the code then tries are unknown to
@@ -85,7 +79,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { transmitter }))
 			using (var prot = new CommProtEE31())
 			{
-				var device = scan(line, prot);
+				var device = line.ScanOne(prot);
 				var outputs = prot.GetPhysicalOutputs(device);
 				Assert.Equal(new[] { MVCode.TEMP__DEG_C, MVCode.RH__PCT, MVCode.TEMP__DEG_C }, outputs.Select(o => o.Code));
 				Assert.Equal(10, ((AnalogOutput)outputs[1]).PhysRange.Max);

@@ -65,8 +65,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { transmitter }))
 			using (var prot = new CommProtEE31())
 			{
-				prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
-				var device = Assert.Single(prot.Scan(line.HostPort));
+				var device = line.ScanOne(prot);
 				Assert.True(device.SupportsFactoryReset);
 				Assert.True(device.SupportsReboot);
 				prot.SetAirPressure(device, new MeasValue(MVCode.AirPressureAbs_kPa, MVOrigin.Nominal, 95.5));
@@ -106,8 +105,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { new Ee31Transmitter(1, "S0001", "First", 21.5f, 45) }))
 			using (var prot = new CommProtEE31())
 			{
-				prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
-				var device = Assert.Single(prot.Scan(line.HostPort));
+				var device = line.ScanOne(prot);
 				double a, b, c, d, e;
 				TimeSpanObj span;
 				bool enabled;
@@ -184,8 +182,7 @@ namespace CommProt.Tests
 			using (var line = new StandInLine(new[] { transmitter }))
 			using (var prot = new CommProtEE31())
 			{
-				prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
-				var device = Assert.Single(prot.Scan(line.HostPort));
+				var device = line.ScanOne(prot);
 
 				var probes = prot.ScanForIntelligentProbes(device, 4);
 

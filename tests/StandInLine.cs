@@ -54,6 +54,15 @@ namespace CommProt.Tests
 				prot.AttachConfig(device, new XPathDocument(file).CreateNavigator());
 		}
 
+		/// <summary>
+		/// Attaches the shipped configurations and scans for the one device on the line.
+		/// </summary>
+		public Device ScanOne(ACommProtBase prot)
+		{
+			prot.RequestAttachConfig += AttachShippedConfig;
+			return Xunit.Assert.Single(prot.Scan(HostPort));
+		}
+
 		public void Dispose()
 		{
 			if (StandIn != null)

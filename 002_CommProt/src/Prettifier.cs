@@ -17,11 +17,7 @@ namespace CommProt
         /// </summary>
         public static double PrettifyMin(double value, double factor)
         {
-            double steps = value * factor;
-            double nearest = Math.Round(steps);
-            if (Math.Abs(steps - nearest) > Tolerance * Math.Max(1.0, Math.Abs(steps)))
-                nearest = Math.Floor(steps);
-            return nearest / factor;
+            return prettify(value, factor, Math.Floor);
         }
 
         /// <summary>
@@ -29,10 +25,15 @@ namespace CommProt
         /// </summary>
         public static double PrettifyMax(double value, double factor)
         {
+            return prettify(value, factor, Math.Ceiling);
+        }
+
+        private static double prettify(double value, double factor, Func<double, double> outward)
+        {
             double steps = value * factor;
             double nearest = Math.Round(steps);
             if (Math.Abs(steps - nearest) > Tolerance * Math.Max(1.0, Math.Abs(steps)))
-                nearest = Math.Ceiling(steps);
+                nearest = outward(steps);
             return nearest / factor;
         }
     }

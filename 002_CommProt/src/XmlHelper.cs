@@ -43,11 +43,7 @@ namespace CommProt
 
         public static Boolean GetAttributeAsBoolean(XPathNavigator navi, String attrName, Boolean defaultValue)
         {
-            String value = navi.GetAttribute(attrName, String.Empty);
-            if (String.IsNullOrEmpty(value))
-                return defaultValue;
-
-            return BoolConverter.Parse(value);
+            return GetAttributeAsBoolean(navi, attrName, ".", defaultValue);
         }
 
         public static Boolean GetAttributeAsBoolean(XPathNavigator navi, String attrName, String xpath, Boolean defaultValue)
@@ -64,11 +60,7 @@ namespace CommProt
         /// </summary>
         public static Int32 GetAttributeAsInt(XPathNavigator navi, String attrName, Int32 defaultValue)
         {
-            String value = navi.GetAttribute(attrName, String.Empty);
-            if (String.IsNullOrEmpty(value))
-                return defaultValue;
-
-            return IntConverter.ParseInvariantCulture(value);
+            return GetAttributeAsInt(navi, attrName, ".", defaultValue);
         }
 
         /// <summary>

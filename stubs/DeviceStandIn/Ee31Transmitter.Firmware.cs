@@ -68,7 +68,7 @@ namespace DeviceStandIn
 		{
 			byte[] ident = new byte[] { 0x23, (byte)(this.HwCode & 0xFF), (byte)(this.HwCode >> 8), 0x00, 0xDE, 0x00, 0x00, BootloaderProtocol, (byte)(this.HwCode & 0xFF), 0xED, 0, 0 };
 			byte[] head = new byte[] { (byte)(this.Address & 0xFF), (byte)(this.Address >> 8), 0x52, (byte)(1 + ident.Length), Reply.TypeAck };
-			ushort crc = crc16(head.Concat(ident.Take(ident.Length - 2)).ToArray());
+			ushort crc = Crc16(head.Concat(ident.Take(ident.Length - 2)).ToArray());
 			ident[ident.Length - 2] = (byte)(crc & 0xFF);
 			ident[ident.Length - 1] = (byte)(crc >> 8);
 			return ident;
@@ -131,7 +131,7 @@ namespace DeviceStandIn
 			int length = param[6] | (param[7] << 8);
 			ushort crc = (ushort)(param[8] | (param[9] << 8));
 			byte[] chunk = param.Skip(10).ToArray();
-			if ((chunk.Length != length) || (length > this.BootloaderBufferSize) || (crc16(chunk) != crc))
+			if ((chunk.Length != length) || (length > this.BootloaderBufferSize) || (Crc16(chunk) != crc))
 				return Reply.Nak(Reply.InvalidParams);
 
 			IDictionary<uint, byte> memory;
@@ -145,7 +145,7 @@ namespace DeviceStandIn
 		/// <summary>
 		/// CRC-16/MODBUS (polynomial 0xA001 reflected, start 0xFFFF).
 		/// </summary>
-		private static ushort crc16(byte[] data)
+		internal static ushort Crc16(byte[] data)
 		{
 			ushort crc = 0xFFFF;
 			foreach (byte b in data)

@@ -270,14 +270,7 @@ namespace DeviceStandIn
 		{
 			if (param.Length < 2)
 				return false;
-			int count = 4 + param.Length - 2;
-			ushort crc = 0xFFFF;
-			for (int i = 0; i < count; i++)
-			{
-				crc ^= frame[i];
-				for (int bit = 0; bit < 8; bit++)
-					crc = (ushort)(((crc & 1) != 0) ? ((crc >> 1) ^ 0xA001) : (crc >> 1));
-			}
+			ushort crc = Ee31Transmitter.Crc16(frame.Take(4 + param.Length - 2).ToArray());
 			return crc == (param[param.Length - 2] | (param[param.Length - 1] << 8));
 		}
 
