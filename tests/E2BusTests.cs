@@ -81,6 +81,17 @@ namespace CommProt.Tests
 				s.Line.StandIn.Probe = new E2Probe("", "Other", 20, 50);
 				Assert.Throws<CommProtExceptionDeviceDead>(() => s.Prot.VerifyDeviceAliveAndSameId(s.Device));
 			}
+
+			// a probe that offers no customer serial is identified without one, and stays the same
+			var probe = new E2Probe("P0003", "Probe", 21.5, 45);
+			probe.Customer[E2Probe.AddrAvailability + 4] &= 0xFE;
+			using (var line = new StandInLine(probe))
+			using (var prot = new CommProtE2Bus())
+			{
+				Device device = line.ScanOne(prot);
+				Assert.Null(device.SerialNumber);
+				prot.VerifyDeviceAliveAndSameId(device);
+			}
 		}
 
 		[Fact]
@@ -101,6 +112,10 @@ namespace CommProt.Tests
 				s.Prot.SetCustomerSerialNumber(s.Device, "C42");
 				s.Prot.GetCustomerSerialNumber(s.Device, out serial);
 				Assert.Equal("C42", serial);
+
+				// a serial the probe does not take, on every try, is not reported as written
+				s.Probe.DisturbedWrites = 6;
+				Assert.Throws<CommProtException>(() => s.Prot.SetCustomerSerialNumber(s.Device, "C43"));
 			}
 		}
 

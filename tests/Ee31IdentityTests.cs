@@ -109,6 +109,10 @@ namespace CommProt.Tests
 				prot.GetCustomerSerialNumber(device, out customer);
 				Assert.Equal("F-4711", factory);
 				Assert.Equal("C-0815", customer);
+
+				// a serial the device refuses is not reported as written
+				line.StandIn.Transmitters[0].Commands[0x60] = p => Reply.Nak(Reply.InvalidParams);
+				Assert.Throws<CommProtException>(() => prot.SetFactorySerialNumber(device, "F-0001"));
 			}
 		}
 

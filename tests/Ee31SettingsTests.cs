@@ -24,7 +24,8 @@ namespace CommProt.Tests
 		[Fact]
 		public void DisplaySettings_ChangedOnWhatWasReadAreReadBack()
 		{
-			using (var line = new StandInLine(new[] { new Ee31Transmitter(1, "S0001", "First", 21.5f, 45), new Ee31Transmitter(2, "S0002", "Second", 22, 50) }))
+			var first = new Ee31Transmitter(1, "S0001", "First", 21.5f, 45);
+			using (var line = new StandInLine(new[] { first, new Ee31Transmitter(2, "S0002", "Second", 22, 50) }))
 			using (var prot = new CommProtEE31())
 			{
 				prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
@@ -55,6 +56,19 @@ namespace CommProt.Tests
 				Assert.Equal(other.Contrast, otherAfter.Contrast);
 				Assert.Equal(other.DisplayOrientation, otherAfter.DisplayOrientation);
 				Assert.NotEqual(71, otherAfter.Contrast);
+
+				// a display command left unanswered is not taken for the ACK of the one before it
+				prot.CmdTimeoutMSec = 200;
+				var handlers = new Dictionary<byte, Func<byte[], Reply>>(first.Commands);
+				first.Commands[0xDF] = p => null;
+				Assert.Null(prot.GetDisplaySettings(devices[0]).Contrast);
+				first.Commands[0xDF] = handlers[0xDF];
+				foreach (byte cmd in new byte[] { 0xBA, 0xB9 })
+				{
+					first.Commands[cmd] = p => null;
+					Assert.Throws<CommProtException>(() => prot.SetDisplaySettings(devices[0], settings));
+					first.Commands[cmd] = handlers[cmd];
+				}
 			}
 		}
 
@@ -149,6 +163,16 @@ namespace CommProt.Tests
 				Assert.True(prot.GetAutoRecoveryDuration(device, DurationType.AutoRecovery_Max, out span, out enabled));
 				Assert.Equal(TimeSpan.FromHours(2), span.Value);
 				Assert.True(enabled);
+
+				// a write left unanswered reaches the caller
+				prot.CmdTimeoutMSec = 200;
+				var commands = line.StandIn.Transmitters[0].Commands;
+				var handlers = new Dictionary<byte, Func<byte[], Reply>>(commands);
+				commands[0xD6] = commands[0xD3] = p => null;
+				Assert.Throws<TimeoutException>(() => prot.SetAutoRecoveryDuration(device, DurationType.AutoRecovery_Initial, new TimeSpanObj(0, 5, 0), false));
+				Assert.Throws<TimeoutException>(() => prot.SetAutoRecoveryHumidityTriggerValue(device, new MeasValue(MVCode.RH__PCT, MVOrigin.Nominal, 80), true));
+				commands[0xD6] = handlers[0xD6];
+				commands[0xD3] = handlers[0xD3];
 
 				prot.SetAutoRecoveryHumidityTriggerValue(device, new MeasValue(MVCode.RH__PCT, MVOrigin.Nominal, 85), true);
 				Assert.True(prot.GetAutoRecoveryHumidityTriggerValue(device, out value, out enabled));

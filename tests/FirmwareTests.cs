@@ -57,6 +57,8 @@ namespace CommProt.Tests
 				Assert.Equal(new[] { FirmwareUpdateDefinition.BlockType.BootloaderCommand, FirmwareUpdateDefinition.BlockType.MemoryContent }, fw.DataBlocks.Select(b => b.BlockType));
 				Assert.Equal(bootloaderCommand, fw.DataBlocks[0].Data);
 				Assert.Equal(image, fw.DataBlocks[1].Data);
+				// the same definition read twice is one key
+				Assert.Single(new HashSet<FirmwareUpdateDefinition> { fw, FirmwareUpdateDefinition.CreateFromFile(efw, String.Empty) });
 
 				prot.ClearAvailableFirmwares();
 				Assert.Null(prot.AvailableFirmwares);
@@ -124,6 +126,35 @@ namespace CommProt.Tests
 				var device = Assert.Single(prot.Scan(line.HostPort));
 				Assert.Equal(Device.BuildFirmwareVersionCoded(2, 5, 1), device.FirmwareVersionCoded);
 			}
+		}
+
+		[Fact]
+		public void Scan_KeepsTheFirmwareNeedOfABootloaderWhenALaterDeviceIsIdentified()
+		{
+			var bootloader = new Ee31Transmitter(1, "S0001", "First", 21.5f, 45) { InBootloader = true };
+			// the second transmitter answers only after the bootloader was identified
+			var later = new Ee31Transmitter(2, "S0002", "Second", 18, 60) { AcknowledgedDiscoveryId = discoveryId() };
+			using (var line = new StandInLine(new[] { bootloader, later }))
+			using (var prot = new CommProtEE31())
+			{
+				prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
+				prot.LoadAvailableFirmwares(write("v2.efw", firmwareFile(2, 5, 1)));
+				prot.RequestOnlineFirmwareFilesCheck += (p, hwCode, productId, version) =>
+				{
+					bootloader.AcknowledgedDiscoveryId = discoveryId();
+					later.AcknowledgedDiscoveryId = null;
+				};
+				FirmwareUpdateProcessInfo fwNeeded;
+
+				Assert.Equal("S0002", Assert.Single(prot.Scan(line.HostPort, out fwNeeded)).SerialNumber);
+				Assert.Equal("31", fwNeeded.HWCode);
+			}
+		}
+
+		/// <summary>The discovery id of the next scan, as the stand-in reads it.</summary>
+		private static int discoveryId()
+		{
+			return (int)(ACommProtBase.CurrentDiscoveryId & 0xFFFF);
 		}
 
 		private static void assertProgrammed(Ee31Transmitter transmitter)

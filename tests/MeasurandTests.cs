@@ -24,6 +24,7 @@ namespace CommProt.Tests
 			MVCodeHelper.Remove(codes, "Td");
 			Assert.Equal(new[] { MVCode.TEMP__DEG_C, MVCode.RH__PCT }, codes);
 			Assert.Equal(MVClass.Humidity, MVClassHelper.ParseSafe("humidity [%]"));
+			Assert.Equal("b", StringHelper.GetSubstringInsideOf("\"", "\"", "a \"b\" c"));
 
 			var value = new MeasValue(MVCode.TEMP__DEG_C, MVOrigin.Measured, 20);
 			value.EnsureUnitSystemUS();

@@ -77,11 +77,12 @@ namespace com.torvivan.core
 		{
 			if (_isDisposed) throw new ObjectDisposedException("TorvivanBindingList");
 			// our AssignmentKeeper breaks this otherwise
-			if (index > Count) return;
+			if (index >= Count) return;
 			// Copied to a local so a concurrent unsubscribe cannot null it between the check and
-			// the call. Raised before removal, while the item is still at index.
+			// the call. Raised on the dispatcher's thread only (a worker's call comes back there),
+			// before removal, while the item is still at index.
 			var temp = ItemRemoving;
-			if (temp != null)
+			if (temp != null && _dispatcher.CheckAccess())
 				temp(this, new ItemRemovingEventArgs(index, Items[index]));
 			if (_dispatcher.CheckAccess())
 				base.RemoveItem(index);
@@ -119,7 +120,7 @@ namespace com.torvivan.core
 			if (_dispatcher.CheckAccess())
 				base.ClearItems();
 			else
-                _dispatcher.Invoke(DispatcherPriority.DataBind, new SendOrPostCallback(e => ClearItems()));
+                _dispatcher.Invoke(DispatcherPriority.DataBind, new Action(ClearItems));
 		}
 
 		protected override object AddNewCore()

@@ -421,14 +421,15 @@ namespace CommProt
                         // hmmmm, can happen if another process alread connected there (or the device was unplugged since)...
                     }
                 }
-                // After the reset, a second Dispose, explicit or from the finalizer, skips the
-                // loop and only disconnects.
+                // After the reset, a second Dispose skips the loop and only disconnects.
                 ComPortSettingsTried = new List<ComPortSettingsWithPort>();
             }
 
             // Disconnect keeps _lastUsedPort, so RegisteredPort still reports the last port after
             // disposal.
             Disconnect();
+            // Disposed once: the finalizer does not run it again.
+            GC.SuppressFinalize(this);
 
             if (DiagnosticOutputsLevel > 3)
                 DiagnosticMsg("ACommProtBase::Dispose", "Finished");
@@ -491,7 +492,8 @@ namespace CommProt
                 else if (Directory.Exists(pathOrFilename))
                 {
                     // Searches the whole tree for extensions of "ef" plus one wildcard character.
-                    String[] filenames = Directory.GetFiles(pathOrFilename, "*.ef?", SearchOption.AllDirectories);
+                    // Subfolders that cannot be read are skipped, so the others still count.
+                    String[] filenames = Directory.GetFiles(pathOrFilename, "*.ef?", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, MatchType = MatchType.Win32, AttributesToSkip = 0 });
                     if (filenames == null)
                         return;
                     foreach (String filename in filenames)
@@ -1019,13 +1021,14 @@ namespace CommProt
                                 {
                                     if (mlh != null)
                                     {
-                                        // Low and High are the MeasValue objects stored in the
-                                        // partner class's MVLowHigh, not copies. Setting Code here
-                                        // changes that entry for the rest of this loop too.
-                                        if (mlh.Low != null)
-                                            mlh.Low.Code = mvCodeRange.Key;
-                                        if (mlh.High != null)
-                                            mlh.High.Code = mvCodeRange.Key;
+                                        // Copies of the partner class's pair under this code; the
+                                        // partner's own pair keeps its code for the later codes.
+                                        MVLowHigh partner = mlh;
+                                        mlh = new MVLowHigh();
+                                        if (partner.Low != null)
+                                            mlh.Low = new MeasValue(mvCodeRange.Key, partner.Low.Origin, partner.Low.Value);
+                                        if (partner.High != null)
+                                            mlh.High = new MeasValue(mvCodeRange.Key, partner.High.Origin, partner.High.Value);
                                         // and continue at the default case...
                                     }
                                 }

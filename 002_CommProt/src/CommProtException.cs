@@ -86,13 +86,13 @@ namespace CommProt
                         {
                         }
                     }
-                    // Fallback appends each parameter as " [value]"; a null parameter throws here.
+                    // Fallback appends each parameter as " [value]"; a null parameter gives " []".
                     if (flag)
                     {
                         object[] stringFormatParams = StringFormatParams;
                         foreach (object obj in stringFormatParams)
                         {
-                            text = text + " [" + obj.ToString() + "]";
+                            text = text + " [" + obj + "]";
                         }
                     }
                 }

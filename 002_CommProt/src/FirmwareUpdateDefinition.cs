@@ -112,7 +112,8 @@ namespace CommProt
         public override int GetHashCode()
         {
             int hash = 13;
-            hash = (hash * 7) + SuitableForHWCodes.GetHashCode();
+            // Equals compares the codes as a set, so the hash is taken over the distinct codes.
+            hash = (hash * 7) + SuitableForHWCodes.Distinct().Aggregate(0, (h, c) => h ^ c.GetHashCode());
             hash = (hash * 7) + FirmwareVersionCoded.GetHashCode();
 
             return hash;

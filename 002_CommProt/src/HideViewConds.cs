@@ -63,7 +63,8 @@ namespace CommProt {
                     // Open intervalls or bounds
                     if (inRangeFrom && inRangeTo ||
                         inRangeFrom && to == null ||
-                        inRangeTo && from == null
+                        inRangeTo && from == null ||
+                        from == null && to == null
                         ) {
                         return true;
                     }

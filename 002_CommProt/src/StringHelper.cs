@@ -13,7 +13,8 @@ namespace CommProt
             string closeBracket, string source)
         {
             int first = source.IndexOf(openBracket);
-            int second = source.IndexOf(closeBracket);
+            // The closing marker is looked for after the opening one.
+            int second = (-1 == first) ? -1 : source.IndexOf(closeBracket, first + openBracket.Length);
             
             if (-1 == first || -1 == second)
             {

@@ -314,7 +314,7 @@ namespace CommProt
                 cpe.Device = devE2;
                 throw cpe;
             }
-            if (!serNrBefore.Equals(serNrNow))
+            if (!string.Equals(serNrBefore, serNrNow))
             {
                 var cpe = new CommProtExceptionDeviceReplaced(this, "exception.device.replaced");
                 cpe.Device = devE2;
@@ -387,10 +387,13 @@ namespace CommProt
                 }
                 catch (IOException)
                 {
-                    break;
+                    throw;
                 }
                 catch (Exception)
                 {
+                    // the last try's failure goes to the caller
+                    if (tries == 1)
+                        throw;
                 }
                 finally
                 {
@@ -1539,6 +1542,8 @@ namespace CommProt
                 }
                 newOutputArea[blockIdx + 3] = (byte)ablock.OutputTypeCode;
             }
+            else
+                rawTypeIdx = (PhysOutputType.I == ablock.PhysType) ? 172 : ((PhysOutputType.U == ablock.PhysType) ? 153 : -1);
 
             double e2_mv_index_base_factor;
             int mviBase10 = MVCodeToE2MVIndex(devE2, aout.Code, out e2_mv_index_base_factor);
@@ -2662,7 +2667,7 @@ namespace CommProt
                 gain = Round(gain);
                 // The range check works on the rounded, scaled copies. cd itself is written
                 // unscaled, because writeCustomerCalData scales it again.
-                if (gainOffset < -32767.0 || gainOffset > 32768.0 || gain < 0 || gain > 65535)
+                if (gainOffset < -32767.0 || gainOffset > 32767.0 || gain < 0 || gain > 65535)
                 {
                     throw new CommProtException(this, "exception.customer.adjustment.values.out.of.range");
                 }
@@ -2971,8 +2976,11 @@ namespace CommProt
             {
                 // nop
             }
-            CmdTimeoutMSec = old;
-            CmdTimeoutAutoRetries = oldAuto;
+            finally
+            {
+                CmdTimeoutMSec = old;
+                CmdTimeoutAutoRetries = oldAuto;
+            }
 
             // A valid reply is exactly three bytes: status 0, major, minor.
             if (EE31Result.ACK == result &&

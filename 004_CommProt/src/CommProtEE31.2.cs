@@ -114,7 +114,7 @@ namespace CommProt
 				if (1 != (bootByte & 1))
 				{
                     string s = "";
-                    foreach (byte b in data)
+                    foreach (byte b in data ?? new byte[0])
                     {
                         s += String.Format("{0:X2} ",b);
                     }
@@ -147,8 +147,8 @@ namespace CommProt
                 //	4096							2048
                 //	65536							32768							-> magic number 65536 ignores devicereply, and is intended for 64k buffersizes!
                 UInt32 receivebufferSize = 0x10000;
-                // A 16-bit reply cannot express 65536, so a missing, short or zero reply means
-                // chunks of up to 64 KiB.
+                // A 16-bit reply cannot express 65536, so a missing, short or zero reply means a
+                // 64 KiB buffer (data segments of up to 32 KiB).
                 if (data != null && data.Count() >= 2)
                     receivebufferSize = ByteConverter.ToUInt16(data, 0, false);
 
@@ -223,13 +223,13 @@ namespace CommProt
 						uint count = (uint)block.Data.Length;
 						int copied = 0;
 
-						// Splits the block into chunks of at most receivebufferSize bytes, and
-						// address and offset advance by each chunk. For example, 300 bytes with a
-						// 256-byte buffer at address A go out as 256 bytes at A, then 44 bytes at
-						// A+256.
+						// Splits the block into data segments of at most half the receive buffer
+						// (see the table above), and address and offset advance by each chunk. For
+						// example, 300 bytes with a 256-byte buffer at address A go out as 128
+						// bytes at A, 128 at A+128, then 44 bytes at A+256.
 						while (0 < count)
 						{
-							byte[] src = new byte[Math.Min(count, receivebufferSize)];
+							byte[] src = new byte[Math.Min(count, receivebufferSize / 2)];
 							Array.Copy(block.Data, copied, src, 0, src.Length);
 
 							data = new byte[10];

@@ -998,7 +998,7 @@ namespace CommProt
                     txData.Add((byte)octetLength);
                     byte[] tmpData = null;
                     // value and value.Value are dereferenced here without a null check. A null
-                    // throws, and the outer catch only logs it.
+                    // throws, and the outer catch logs it and hands it on.
                     if (!CodedDataType2ByteArray((byte)octetLength, value.Value.Value.TotalSeconds, out tmpData))
                     {
                         throw new CommProtException(this, "Unsupported EE31 data type!");
@@ -1057,6 +1057,7 @@ namespace CommProt
                     {
                         DiagnosticMsg("setAutoRecoveryDuration", "Exception: " + e.Message);
                     }
+                    throw;
                 }
             }
         }

@@ -55,8 +55,7 @@ namespace CommProt
                     {
                         if (DiagnosticOutputsLevel > 0)
                             DiagnosticMsg(MethodBase.GetCurrentMethod().Name, "Exception: " + e1.Message);
-                        // This is rethrown to the outer catch, which only logs it, so callers
-                        // never see an exception from this method.
+                        // This is rethrown to the outer catch, which logs it and hands it on.
                         throw;
                     }
 
@@ -102,6 +101,7 @@ namespace CommProt
                 {
                     if (DiagnosticOutputsLevel > 0)
                         DiagnosticMsg(MethodBase.GetCurrentMethod().Name, "Exception: " + e.Message);
+                    throw;
                 }
             }
         }

@@ -113,7 +113,7 @@ namespace CommProt
             IList<MeasurementIntervalData> availMeasIntvs;
             GetMeasurementIntervalsData(device, out availMeasIntvs);
 
-            var intvData = availMeasIntvs.FirstOrDefault(e => e.MVClass.Equals(mvClass));
+            var intvData = availMeasIntvs?.FirstOrDefault(e => e.MVClass.Equals(mvClass));
             if (null != intvData)
             {
                 if ((0.0 == intvData.MinValue) && (0.0 == intvData.MaxValue))
@@ -847,6 +847,7 @@ namespace CommProt
                 byte displayValue = 0x00;
 
                 // get assigned MV list than is assigned to the display (to get a valid/ enough data buffer)
+                resultFlag = EE31Result.Invalid;
                 try
                 {
                     resultFlag = this.SendCmd( (byte)0xBA, null, device.BusAddr, out response );
@@ -945,6 +946,7 @@ namespace CommProt
                     }
                 }
 
+                resultFlag = EE31Result.Invalid;
                 try
                 {
                     resultFlag = this.SendCmd(cmd, request, device.BusAddr, out response);

@@ -125,6 +125,8 @@ namespace CommProt
                     0x00,                           // Selection
                 };
 
+                // a failed panel read must not pass as the measurand read's ACK
+                result = EE31Result.Invalid;
                 try
                 {
                     result = SendCmd(curCmd, param, device.BusAddr, out response);
@@ -219,6 +221,9 @@ namespace CommProt
                 case 4: // signed short         16bit
                 case 5: // unsigned short       16bit  
                     return 2;
+                case 6: // Status: BitMask      8bit  OrderList
+                case 7: // enum                 8bit  OrderList
+                    return 1;
                 default:
                     return 0;
             }
@@ -268,8 +273,8 @@ namespace CommProt
             {
                 return false;
             }
-            // Codes 6 and 7 have size 0 here, so only startIdx is checked against the buffer
-            // length. An unknown code gets past this check and returns false in the switch.
+            // An unknown code has size 0 here, gets past this check and returns false in the
+            // switch.
             if (buffer.Length < startIdx + CodedDataTypeSize(dataType))
             {
                 return false;

@@ -227,12 +227,12 @@ namespace CommProt
           break;
         ensureNeededComPortSettings(cps);
 
-        IList<EE31CmdResponseData> fwVersionList = null;
-
         // The loop ends after three rounds in a row add no device. Any round that adds one resets
         // the count, so a long run of late responders is still collected.
         for (int retry = 0; retry < 3; )
         {
+          // each round handles only the replies it received itself
+          IList<EE31CmdResponseData> fwVersionList = null;
           uint cmdTimeoutMSec = this.CmdTimeoutMSec;
           uint cmdTimeoutAutoRetries = this.CmdTimeoutAutoRetries;
 
@@ -266,7 +266,11 @@ namespace CommProt
               if (EE31Result.ACK == fwVersion.Result)
               {
                 Thread.Sleep(50);
-                Device device = this.IdentifyDevice(this.RegisteredPort, fwVersion, devices, out fwNeeded);
+                // A firmware need found earlier in the scan is kept when later devices identify.
+                FirmwareUpdateProcessInfo deviceFwNeeded;
+                Device device = this.IdentifyDevice(this.RegisteredPort, fwVersion, devices, out deviceFwNeeded);
+                if (deviceFwNeeded != null)
+                  fwNeeded = deviceFwNeeded;
                 if (device != null)
                 {
                   devices.Add(device);
@@ -624,7 +628,7 @@ namespace CommProt
         }
         catch (System.IO.IOException)
         {
-          break;
+          throw;
         }
         catch (Exception ex)
         {
@@ -632,6 +636,9 @@ namespace CommProt
           {
             this.DiagnosticMsg("setFactoryOrCustomerSerialNumber", "WriteSerialNumber Exception: " + ex.Message);
           }
+          // the last try's failure goes to the caller
+          if (cnt == 1)
+            throw;
         }
       }
     }

@@ -23,7 +23,7 @@ namespace DeviceStandIn
 
 		/// <summary>True while the bootloader runs (set it to start a device in its bootloader).</summary>
 		public bool InBootloader { get; set; }
-		/// <summary>Largest chunk the bootloader takes (answer to 0xF1 30).</summary>
+		/// <summary>Receive buffer of the bootloader (answer to 0xF1 30); a chunk takes half of it.</summary>
 		public ushort BootloaderBufferSize { get; set; }
 		/// <summary>Wait the bootloader asks for after 0xF1 10 and 0xF1 90.</summary>
 		public ushort BootloaderWaitMSec { get; set; }
@@ -38,7 +38,7 @@ namespace DeviceStandIn
 
 		partial void addFirmwareCommands()
 		{
-			this.BootloaderBufferSize = 128;
+			this.BootloaderBufferSize = 256;
 			this.BootloaderWaitMSec = 100;
 			this.BootloaderCommands = new List<byte[]>();
 			this.Memories = new Dictionary<byte, IDictionary<uint, byte>>();
@@ -131,7 +131,7 @@ namespace DeviceStandIn
 			int length = param[6] | (param[7] << 8);
 			ushort crc = (ushort)(param[8] | (param[9] << 8));
 			byte[] chunk = param.Skip(10).ToArray();
-			if ((chunk.Length != length) || (length > this.BootloaderBufferSize) || (Crc16(chunk) != crc))
+			if ((chunk.Length != length) || (length > this.BootloaderBufferSize / 2) || (Crc16(chunk) != crc))
 				return Reply.Nak(Reply.InvalidParams);
 
 			IDictionary<uint, byte> memory;

@@ -37,7 +37,8 @@ namespace DeviceStandIn
 		/// broadcast discoveries with that id.</summary>
 		public int? AcknowledgedDiscoveryId { get; set; }
 
-		/// <summary>Handlers by command byte; each gets the request parameters.</summary>
+		/// <summary>Handlers by command byte; each gets the request parameters (a null reply is
+		/// not answered).</summary>
 		public IDictionary<byte, Func<byte[], Reply>> Commands { get; private set; }
 
 		public Ee31Transmitter(int address, string serial, string name, float temperature, float humidity)

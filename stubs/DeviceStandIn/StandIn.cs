@@ -279,6 +279,8 @@ namespace DeviceStandIn
 		/// </summary>
 		private void send(int addr, byte cmd, Reply reply)
 		{
+			if (reply == null)
+				return;
 			List<byte> frame = new List<byte>();
 			if (!this.isE2)
 			{
