@@ -129,32 +129,29 @@ namespace CommProt.Tests
 		}
 
 		[Fact]
-		public void Scan_KeepsTheFirmwareNeedOfABootloaderWhenALaterDeviceIsIdentified()
+		public void ScanAndBusScan_KeepTheFirmwareNeedOfABootloaderWhenALaterDeviceIsIdentified()
 		{
 			var bootloader = new Ee31Transmitter(1, "S0001", "First", 21.5f, 45) { InBootloader = true };
-			// the second transmitter answers only after the bootloader was identified
-			var later = new Ee31Transmitter(2, "S0002", "Second", 18, 60) { AcknowledgedDiscoveryId = discoveryId() };
-			using (var line = new StandInLine(new[] { bootloader, later }))
+			var later = new Ee31Transmitter(2, "S0002", "Second", 18, 60);
+			using (var line = new StandInLine(new[] { bootloader }))
 			using (var prot = new CommProtEE31())
 			{
 				prot.RequestAttachConfig += StandInLine.AttachShippedConfig;
 				prot.LoadAvailableFirmwares(write("v2.efw", firmwareFile(2, 5, 1)));
+				// the second transmitter answers only after the bootloader was identified
 				prot.RequestOnlineFirmwareFilesCheck += (p, hwCode, productId, version) =>
 				{
-					bootloader.AcknowledgedDiscoveryId = discoveryId();
-					later.AcknowledgedDiscoveryId = null;
+					bootloader.AcknowledgedDiscoveryId = (int)(ACommProtBase.CurrentDiscoveryId & 0xFFFF);
+					line.StandIn.Transmitters.Add(later);
 				};
 				FirmwareUpdateProcessInfo fwNeeded;
 
 				Assert.Equal("S0002", Assert.Single(prot.Scan(line.HostPort, out fwNeeded)).SerialNumber);
 				Assert.Equal("31", fwNeeded.HWCode);
+				// the same over the addresses: the bootloader at 1, the transmitter at 2
+				Assert.Equal("S0002", Assert.Single(prot.BusScan(line.HostPort, 1, 2, out fwNeeded)).SerialNumber);
+				Assert.Equal("31", fwNeeded.HWCode);
 			}
-		}
-
-		/// <summary>The discovery id of the next scan, as the stand-in reads it.</summary>
-		private static int discoveryId()
-		{
-			return (int)(ACommProtBase.CurrentDiscoveryId & 0xFFFF);
 		}
 
 		private static void assertProgrammed(Ee31Transmitter transmitter)

@@ -375,7 +375,11 @@ namespace CommProt
           if (fwVersion != null)
           {
             Thread.Sleep(50);
-            Device device = this.IdentifyDevice(this.RegisteredPort, fwVersion, devices, out fwNeeded);
+            // A firmware need found at an earlier address is kept.
+            FirmwareUpdateProcessInfo deviceFwNeeded;
+            Device device = this.IdentifyDevice(this.RegisteredPort, fwVersion, devices, out deviceFwNeeded);
+            if (deviceFwNeeded != null)
+              fwNeeded = deviceFwNeeded;
             if (device != null)
             {
               devices.Add(device);
