@@ -18,7 +18,7 @@ namespace CommProt
             return parse(s, CultureInfo.InvariantCulture);
         }
 
-        private static Int32 parse(String s, IFormatProvider provider)
+        internal static Int32 parse(String s, IFormatProvider provider)
         {
             String t = s.Trim();
             if (t.StartsWith("0x", StringComparison.OrdinalIgnoreCase))

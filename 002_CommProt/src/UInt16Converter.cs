@@ -20,11 +20,8 @@ namespace CommProt
 
         private static UInt16 parse(String s, IFormatProvider provider)
         {
-            String t = s.Trim();
-            if (t.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-                return UInt16.Parse(t.Substring(2), NumberStyles.AllowHexSpecifier, provider);
-
-            return UInt16.Parse(t, NumberStyles.Integer, provider);
+            // out of the UInt16 range: OverflowException, as UInt16.Parse throws
+            return checked((UInt16)IntConverter.parse(s, provider));
         }
     }
 }
