@@ -45,11 +45,11 @@ namespace com.torvivan.core
 
 		#region IDisposable Members
 
-		private readonly object __disposingLockObject = new object();
+		private readonly object _disposingLockObject = new object();
 
 		public void Dispose()
 		{
-			lock (__disposingLockObject)
+			lock (_disposingLockObject)
 			{
 				// Cleared before the removals below, so listeners are not told about items removed
 				// by disposal.
