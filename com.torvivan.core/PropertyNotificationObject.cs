@@ -80,28 +80,28 @@ namespace com.torvivan.core
 			{
 				// Lock-free add: if another thread changed the field between the read and the
 				// swap, CompareExchange returns the newer delegate and the loop retries with it.
-				PropertyChangedEventHandler _tmp = _propertyChanged;
-				PropertyChangedEventHandler _tmp2;
+				PropertyChangedEventHandler current = _propertyChanged;
+				PropertyChangedEventHandler expected;
 				do
 				{
-					_tmp2 = _tmp;
-					PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)Delegate.Combine(_tmp2, value);
-					_tmp = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref _propertyChanged, value2, _tmp2);
+					expected = current;
+					PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Combine(expected, value);
+					current = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref _propertyChanged, updated, expected);
 				}
-				while (_tmp != _tmp2);
+				while (current != expected);
 			}
 			remove
 			{
 				// Same retry loop as add, so concurrent removes cannot lose each other's updates.
-				PropertyChangedEventHandler _tmp = _propertyChanged;
-				PropertyChangedEventHandler _tmp2;
+				PropertyChangedEventHandler current = _propertyChanged;
+				PropertyChangedEventHandler expected;
 				do
 				{
-					_tmp2 = _tmp;
-					PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)Delegate.Remove(_tmp2, value);
-					_tmp = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref _propertyChanged, value2, _tmp2);
+					expected = current;
+					PropertyChangedEventHandler updated = (PropertyChangedEventHandler)Delegate.Remove(expected, value);
+					current = System.Threading.Interlocked.CompareExchange<PropertyChangedEventHandler>(ref _propertyChanged, updated, expected);
 				}
-				while (_tmp != _tmp2);
+				while (current != expected);
 			}
 		}
 
@@ -112,27 +112,27 @@ namespace com.torvivan.core
 		{
 			add
 			{
-				PropertyChangingEventHandler _tmp = _propertyChanging;
-				PropertyChangingEventHandler _tmp2;
+				PropertyChangingEventHandler current = _propertyChanging;
+				PropertyChangingEventHandler expected;
 				do
 				{
-					_tmp2 = _tmp;
-					PropertyChangingEventHandler value2 = (PropertyChangingEventHandler)Delegate.Combine(_tmp2, value);
-					_tmp = System.Threading.Interlocked.CompareExchange<PropertyChangingEventHandler>(ref _propertyChanging, value2, _tmp2);
+					expected = current;
+					PropertyChangingEventHandler updated = (PropertyChangingEventHandler)Delegate.Combine(expected, value);
+					current = System.Threading.Interlocked.CompareExchange<PropertyChangingEventHandler>(ref _propertyChanging, updated, expected);
 				}
-				while (_tmp != _tmp2);
+				while (current != expected);
 			}
 			remove
 			{
-				PropertyChangingEventHandler _tmp = _propertyChanging;
-				PropertyChangingEventHandler _tmp2;
+				PropertyChangingEventHandler current = _propertyChanging;
+				PropertyChangingEventHandler expected;
 				do
 				{
-					_tmp2 = _tmp;
-					PropertyChangingEventHandler value2 = (PropertyChangingEventHandler)Delegate.Remove(_tmp2, value);
-					_tmp = System.Threading.Interlocked.CompareExchange<PropertyChangingEventHandler>(ref _propertyChanging, value2, _tmp2);
+					expected = current;
+					PropertyChangingEventHandler updated = (PropertyChangingEventHandler)Delegate.Remove(expected, value);
+					current = System.Threading.Interlocked.CompareExchange<PropertyChangingEventHandler>(ref _propertyChanging, updated, expected);
 				}
-				while (_tmp != _tmp2);
+				while (current != expected);
 			}
 		}
 
