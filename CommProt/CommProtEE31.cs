@@ -666,7 +666,7 @@ namespace CommProt
         int i = indexOfFirmwareTag[0];
         int protocolTypeIndex = i + 6;
         int crcIndex = protocolTypeIndex + 1;
-        int responseLength = (int)response.Count();
+        int responseLength = response.Count();
         // Only a response that ends exactly two bytes after the protocol-type byte is checked
         // further; any other length skips straight to serial-number extraction and treats the
         // sender as an EE31 device.
@@ -674,7 +674,7 @@ namespace CommProt
         { //CRC16 test
           // The CRC covers the found frame minus its last three bytes. It is compared with the
           // little-endian 16-bit value that follows the protocol-type byte.
-          UInt16 crcCalc = CalcCRC16.GetCRC16(responseData.FoundFrame, (int)responseData.FoundFrame.Count() - 3);
+          UInt16 crcCalc = CalcCRC16.GetCRC16(responseData.FoundFrame, responseData.FoundFrame.Count() - 3);
           UInt16 crcResponse = ByteConverter.ToUInt16(responseData.Response, crcIndex, bigEndian: false);
           if ((237 == responseData.Response[protocolTypeIndex]) &&
             (crcResponse == crcCalc))
