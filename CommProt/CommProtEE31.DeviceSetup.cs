@@ -562,7 +562,7 @@ namespace CommProt
 				return null;
 			base.EnsureConnection(device.Port);
 
-			byte commandId = (byte)50;
+			byte commandId = 50;
 			byte[] dataIn = null, dataOut = null;
 
 			// Temporarily one attempt with a 1000 ms timeout; finally restores both values even if
@@ -576,7 +576,7 @@ namespace CommProt
 
 			try
 			{
-				result = SendCmd((byte)commandId, dataIn, device.BusAddr, out dataOut);
+				result = SendCmd(commandId, dataIn, device.BusAddr, out dataOut);
 			}
 			catch (Exception ex)
 			{
@@ -627,7 +627,7 @@ namespace CommProt
 				Array.Copy(StringHelper.StringToByteArray(name), payload, name.Length);
 				payload[name.Length] = 0;
 
-				result = SendCmd((byte)59, payload, device.BusAddr, out response);
+				result = SendCmd(59, payload, device.BusAddr, out response);
 			}
 			catch (Exception ex)
 			{
@@ -684,7 +684,7 @@ namespace CommProt
 			{
 				try
 				{
-					result = SendCmd(getCmd, (byte[])null, device.BusAddr, out dataOut);
+					result = SendCmd(getCmd, null, device.BusAddr, out dataOut);
 				}
 				catch (Exception ex)
 				{
@@ -740,7 +740,7 @@ namespace CommProt
 
 				IDictionary<byte, IList<MVCodeTranslationData>> mvTranslationData;
 				GetMVCodeTranslationData(device, out mvTranslationData);
-				byte getCmd2 = (byte)0x67;
+				byte getCmd2 = 0x67;
 				// Without a 0x33 list, support is taken from the translation data for 0x67; with
 				// none, there is no source left, so this throws.
 				if (null == mvTranslationData || !mvTranslationData.ContainsKey(getCmd2) || 0 == mvTranslationData[getCmd2].Count())
@@ -810,7 +810,7 @@ namespace CommProt
 
 			//	first disable all
 			{
-				byte commandId = (byte)0xE4;
+				byte commandId = 0xE4;
 				byte[] reply;
 				try
 				{
@@ -828,7 +828,7 @@ namespace CommProt
 
 			//	then transmit the enabling bytes
 			{
-				byte commandId = (byte)0xE4;
+				byte commandId = 0xE4;
 				byte[] reply;
 				try
 				{
