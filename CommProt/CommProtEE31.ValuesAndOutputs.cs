@@ -800,7 +800,7 @@ namespace CommProt
                     Float2ByteArray((float)ao.PhysRange.Min, cmdParams1, i); i += 4;
                     Float2ByteArray((float)ao.PhysRange.Max, cmdParams1, i); i += 4;
 
-                    if (EE31Result.ACK != SendCmd((byte)160, cmdParams1, device.BusAddr, out data))
+                    if (EE31Result.ACK != SendCmd(160, cmdParams1, device.BusAddr, out data))
                     {
                         // Rejection of per-port command 160 switches to the two-port commands 84
                         // and 86. Command 162 is then skipped as well.
@@ -822,7 +822,7 @@ namespace CommProt
                     Float2ByteArray((float)ao.MVRange.Min, cmdParams2, i); i += 4;
                     Float2ByteArray((float)ao.MVRange.Max, cmdParams2, i); i += 4;
 
-                    if (EE31Result.ACK != SendCmd((byte)162, cmdParams2, device.BusAddr, out data))
+                    if (EE31Result.ACK != SendCmd(162, cmdParams2, device.BusAddr, out data))
                     {
                         executeMeasSIUS = false;
                     }
@@ -885,9 +885,9 @@ namespace CommProt
                         Float2ByteArray((float)ao2.PhysRange.Min, cmdParams1, i); i += 4;
                         Float2ByteArray((float)ao2.PhysRange.Max, cmdParams1, i); i += 4;
 
-                        if (EE31Result.ACK != SendCmd((byte)84, cmdParams1, device.BusAddr, out data))
+                        if (EE31Result.ACK != SendCmd(84, cmdParams1, device.BusAddr, out data))
                         {
-                            throw new CommProtException(this, "exception.NAK.received", (byte)84, data);
+                            throw new CommProtException(this, "exception.NAK.received", 84, data);
                         }
                     }
 
@@ -902,9 +902,9 @@ namespace CommProt
                         Float2ByteArray((float)ao2.MVRange.Min, cmdParams2, i); i += 4;
                         Float2ByteArray((float)ao2.MVRange.Max, cmdParams2, i); i += 4;
 
-                        if (EE31Result.ACK != SendCmd((byte)86, cmdParams2, device.BusAddr, out data))
+                        if (EE31Result.ACK != SendCmd(86, cmdParams2, device.BusAddr, out data))
                         {
-                            throw new CommProtException(this, "exception.NAK.received", (byte)86, data);
+                            throw new CommProtException(this, "exception.NAK.received", 86, data);
                         }
                     }
                 }
