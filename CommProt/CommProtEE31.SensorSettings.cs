@@ -26,8 +26,8 @@ namespace CommProt
                 byte[] ackResponse;
 
                 byte[] txData = new byte[3];
-                txData[0] = (byte)1;
-                txData[1] = (byte)0;
+                txData[0] = 1;
+                txData[1] = 0;
                 // Only txData[0] changes per probe. The other two bytes stay the same for every
                 // request.
                 txData[2] = (byte)'a';
@@ -57,7 +57,7 @@ namespace CommProt
                         // scan.
                         if (EE31Result.ACK == SendCmd(cmd, txData, device.BusAddr, out ackResponse))
                         {
-                            Probe p = new Probe(n, (IList<MVCode>)null);
+                            Probe p = new Probe(n, null);
                             p.SerialNumber = StringHelper.ExtractStringContent(ackResponse);
                             if (string.IsNullOrEmpty(p.SerialNumber))
                             {
@@ -162,10 +162,10 @@ namespace CommProt
                 try
                 {
                     byte[] txData = new byte[2];
-                    txData[0] = (byte)0;
+                    txData[0] = 0;
                     // The two bytes are sent as given. Their meaning is set by the device
                     // protocol.
-                    txData[1] = (byte)0xFF;
+                    txData[1] = 0xFF;
                     byte[] ackResponse;
                     EE31Result result = SendCmd(cmd, txData, device.BusAddr, out ackResponse);
                     if (EE31Result.ACK == result)
@@ -596,7 +596,7 @@ namespace CommProt
                 ByteConverter.AppendToList((float)gain, txData);
                 // This trailing byte must come after the two floats. The payload is 9 bytes in
                 // all.
-                txData.Add((byte)1); // trigger internal calibration check
+                txData.Add(1); // trigger internal calibration check
                 EE31Result result = EE31Result.Invalid;
                 try
                 {
@@ -839,7 +839,7 @@ namespace CommProt
                     IList<byte> txData = new List<byte>();
                     // A leading 0 selects a read. The set path sends 1 in the same position,
                     // followed by a length byte and the data.
-                    txData.Add((byte)0);
+                    txData.Add(0);
                     txData.Add(quantity);
                     byte[] rxData;
                     EE31Result result = EE31Result.Invalid;
@@ -1122,7 +1122,7 @@ namespace CommProt
                         if (devEE31.IsCmdSupported(cmd))
                         {
                             IList<byte> txData = new List<byte>();
-                            txData.Add((byte)0);
+                            txData.Add(0);
                             txData.Add(enableQuantity);
                             result = EE31Result.Invalid;
                             try
