@@ -653,11 +653,11 @@ namespace CommProt
                     throw new CommProtException(this, "exception.invalid.data.received", cmdNo, data);
                 }
 
-                int mvType = data[0];
+                int mvIndex = data[0];
                 float mvTemporaryMin = ByteConverter.ToFloat(data, 1, devEE31.IsReverseByteOrder(cmdNo));
                 float mvTemporaryMax = ByteConverter.ToFloat(data, 5, devEE31.IsReverseByteOrder(cmdNo));
 
-                AnalogOutput ao = new AnalogOutput(device, pot, portId, EE31MVIndexToMVCode(device, mvType), 1, new MinMax<double>(pMin, pMax), new MinMax<double>(mvTemporaryMin, mvTemporaryMax));
+                AnalogOutput ao = new AnalogOutput(device, pot, portId, EE31MVIndexToMVCode(device, mvIndex), 1, new MinMax<double>(pMin, pMax), new MinMax<double>(mvTemporaryMin, mvTemporaryMax));
                 if (null != ao && MVCode.None != ao.Code)
                 {
                     if (devEE31.UseMVCodeInsteadOfEE31Index)
@@ -700,11 +700,11 @@ namespace CommProt
 
             // Byte 0 of the reply is the port. The index is at byte 1, and the two switching
             // points follow at offsets 2 and 6.
-            int mvType = data[1];
+            int mvIndex = data[1];
             float mvTemporaryMin = ByteConverter.ToFloat(data, 2, devEE31.IsReverseByteOrder(cmdNo));
             float mvTemporaryMax = ByteConverter.ToFloat(data, 6, devEE31.IsReverseByteOrder(cmdNo));
 
-            RelaisOutput ro = new RelaisOutput(device, PhysOutputType.Relais, portId, EE31MVIndexToMVCode(device, mvType), 1, null, null, mvTemporaryMin, mvTemporaryMax);
+            RelaisOutput ro = new RelaisOutput(device, PhysOutputType.Relais, portId, EE31MVIndexToMVCode(device, mvIndex), 1, null, null, mvTemporaryMin, mvTemporaryMax);
             outputs.Add(ro);
         }
 
