@@ -568,7 +568,7 @@ namespace CommProt
 			// Temporarily one attempt with a 1000 ms timeout; finally restores both values even if
 			// SendCmd throws.
 			uint orgTOMSec = base.CmdTimeoutMSec;
-			uint orgMaxTRans = base.CmdTimeoutAutoRetries;
+			uint orgAutoRetries = base.CmdTimeoutAutoRetries;
 
 			base.CmdTimeoutMSec = 1000;
 			base.CmdTimeoutAutoRetries = 1;
@@ -586,7 +586,7 @@ namespace CommProt
 			finally
 			{
 				base.CmdTimeoutMSec = orgTOMSec;
-				base.CmdTimeoutAutoRetries = orgMaxTRans;
+				base.CmdTimeoutAutoRetries = orgAutoRetries;
 			}
 
 
