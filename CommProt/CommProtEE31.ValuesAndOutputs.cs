@@ -653,11 +653,11 @@ namespace CommProt
                     throw new CommProtException(this, "exception.invalid.data.received", cmdNo, data);
                 }
 
-                int mvType = data[0];
+                int mvIndex = data[0];
                 float mvTemporaryMin = ByteConverter.ToFloat(data, 1, devEE31.IsReverseByteOrder(cmdNo));
                 float mvTemporaryMax = ByteConverter.ToFloat(data, 5, devEE31.IsReverseByteOrder(cmdNo));
 
-                AnalogOutput ao = new AnalogOutput(device, pot, portId, EE31MVIndexToMVCode(device, mvType), 1, new MinMax<double>(pMin, pMax), new MinMax<double>(mvTemporaryMin, mvTemporaryMax));
+                AnalogOutput ao = new AnalogOutput(device, pot, portId, EE31MVIndexToMVCode(device, mvIndex), 1, new MinMax<double>(pMin, pMax), new MinMax<double>(mvTemporaryMin, mvTemporaryMax));
                 if (null != ao && MVCode.None != ao.Code)
                 {
                     if (devEE31.UseMVCodeInsteadOfEE31Index)
@@ -700,11 +700,11 @@ namespace CommProt
 
             // Byte 0 of the reply is the port. The index is at byte 1, and the two switching
             // points follow at offsets 2 and 6.
-            int mvType = data[1];
+            int mvIndex = data[1];
             float mvTemporaryMin = ByteConverter.ToFloat(data, 2, devEE31.IsReverseByteOrder(cmdNo));
             float mvTemporaryMax = ByteConverter.ToFloat(data, 6, devEE31.IsReverseByteOrder(cmdNo));
 
-            RelaisOutput ro = new RelaisOutput(device, PhysOutputType.Relais, portId, EE31MVIndexToMVCode(device, mvType), 1, null, null, mvTemporaryMin, mvTemporaryMax);
+            RelaisOutput ro = new RelaisOutput(device, PhysOutputType.Relais, portId, EE31MVIndexToMVCode(device, mvIndex), 1, null, null, mvTemporaryMin, mvTemporaryMax);
             outputs.Add(ro);
         }
 
@@ -800,7 +800,7 @@ namespace CommProt
                     Float2ByteArray((float)ao.PhysRange.Min, cmdParams1, i); i += 4;
                     Float2ByteArray((float)ao.PhysRange.Max, cmdParams1, i); i += 4;
 
-                    if (EE31Result.ACK != SendCmd((byte)160, cmdParams1, device.BusAddr, out data))
+                    if (EE31Result.ACK != SendCmd(160, cmdParams1, device.BusAddr, out data))
                     {
                         // Rejection of per-port command 160 switches to the two-port commands 84
                         // and 86. Command 162 is then skipped as well.
@@ -822,7 +822,7 @@ namespace CommProt
                     Float2ByteArray((float)ao.MVRange.Min, cmdParams2, i); i += 4;
                     Float2ByteArray((float)ao.MVRange.Max, cmdParams2, i); i += 4;
 
-                    if (EE31Result.ACK != SendCmd((byte)162, cmdParams2, device.BusAddr, out data))
+                    if (EE31Result.ACK != SendCmd(162, cmdParams2, device.BusAddr, out data))
                     {
                         executeMeasSIUS = false;
                     }
@@ -885,9 +885,9 @@ namespace CommProt
                         Float2ByteArray((float)ao2.PhysRange.Min, cmdParams1, i); i += 4;
                         Float2ByteArray((float)ao2.PhysRange.Max, cmdParams1, i); i += 4;
 
-                        if (EE31Result.ACK != SendCmd((byte)84, cmdParams1, device.BusAddr, out data))
+                        if (EE31Result.ACK != SendCmd(84, cmdParams1, device.BusAddr, out data))
                         {
-                            throw new CommProtException(this, "exception.NAK.received", (byte)84, data);
+                            throw new CommProtException(this, "exception.NAK.received", 84, data);
                         }
                     }
 
@@ -902,9 +902,9 @@ namespace CommProt
                         Float2ByteArray((float)ao2.MVRange.Min, cmdParams2, i); i += 4;
                         Float2ByteArray((float)ao2.MVRange.Max, cmdParams2, i); i += 4;
 
-                        if (EE31Result.ACK != SendCmd((byte)86, cmdParams2, device.BusAddr, out data))
+                        if (EE31Result.ACK != SendCmd(86, cmdParams2, device.BusAddr, out data))
                         {
-                            throw new CommProtException(this, "exception.NAK.received", (byte)86, data);
+                            throw new CommProtException(this, "exception.NAK.received", 86, data);
                         }
                     }
                 }
