@@ -49,8 +49,7 @@ namespace CommProt
             {
                 System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
                 stringBuilder.Append(string.Format("{0:x2}: ", cmd));
-                byte[] array = response;
-                foreach (byte b in array)
+                foreach (byte b in response)
                 {
                     stringBuilder.Append(string.Format("{0:x2} ", b));
                 }
@@ -72,25 +71,24 @@ namespace CommProt
                 }
                 if (StringFormatParams != null)
                 {
-                    bool flag = true;
+                    bool appendParams = true;
                     // Formatting runs only if a placeholder brace is present; a FormatException is
                     // swallowed and falls back to appending.
-                    if (System.Linq.Enumerable.Contains<char>(text, '{'))
+                    if (text.Contains('{'))
                     {
                         try
                         {
                             text = string.Format(text, StringFormatParams);
-                            flag = false;
+                            appendParams = false;
                         }
                         catch
                         {
                         }
                     }
                     // Fallback appends each parameter as " [value]"; a null parameter gives " []".
-                    if (flag)
+                    if (appendParams)
                     {
-                        object[] stringFormatParams = StringFormatParams;
-                        foreach (object obj in stringFormatParams)
+                        foreach (object obj in StringFormatParams)
                         {
                             text = text + " [" + obj + "]";
                         }
