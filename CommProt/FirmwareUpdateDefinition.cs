@@ -366,7 +366,7 @@ namespace CommProt
                         def.ReleaseNotes = StringHelper.ExtractStringContent(
                                                             content,
                                                             (int)counter,
-                                                            (int)releaseNoteLength);
+                                                            releaseNoteLength);
                         counter += releaseNoteLength;
                         remainingPadding -= releaseNoteLength;
                     }
