@@ -517,9 +517,9 @@ namespace CommProt {
                 HideViewConditions = new Dictionary<string, HideViewConds>();
             }
             if(!HideViewConditions.ContainsKey(viewId)) {
-                var mvc = new HideViewConds();
-                HideViewConditions.Add(viewId, mvc);
-                return mvc;
+                var conds = new HideViewConds();
+                HideViewConditions.Add(viewId, conds);
+                return conds;
             }
             return HideViewConditions[viewId];
         }
