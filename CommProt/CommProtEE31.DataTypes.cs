@@ -51,9 +51,9 @@ public partial class DeviceEE31 : Device
 
 	public bool IsCmdUnsupported (Byte cmd, out SettingSource settingSource)
 	{
-		// Reports (SettingSource)0 whenever the command is not flagged, so the out value is only
+		// Reports Unknown whenever the command is not flagged, so the out value is only
 		// meaningful when true is returned.
-		settingSource = (SettingSource) 0;
+		settingSource = SettingSource.Unknown;
 
 		// Querying a command adds an entry to CmdSpecialTreatments as a side effect, so the
 		// dictionary grows with every command ever queried, not only flagged ones.
@@ -69,10 +69,10 @@ public partial class DeviceEE31 : Device
 	internal void SetCmdUnsupported (Byte cmd, SettingSource settingSource) {
 		CmdSpecialTreatment cmdSpecialTreatment = LookupOrCreateCmdSpecialTreatment (cmd);
 
-		// A flag is only overwritten while its source is still (SettingSource)0 or
-		// (SettingSource)3; any other source holds it, so a later call with a different source is
+		// A flag is only overwritten while its source is still Unknown or
+		// AppDecision; any other source holds it, so a later call with a different source is
 		// ignored rather than taking over.
-		if (cmdSpecialTreatment.Unsupported.Source == (SettingSource) 0 || (SettingSource) 3 == cmdSpecialTreatment.Unsupported.Source)
+		if (cmdSpecialTreatment.Unsupported.Source == SettingSource.Unknown || SettingSource.AppDecision == cmdSpecialTreatment.Unsupported.Source)
 		{
 			cmdSpecialTreatment.Unsupported.Value = true;
 			cmdSpecialTreatment.Unsupported.Source = settingSource;
@@ -105,7 +105,7 @@ public partial class DeviceEE31 : Device
 
 	public bool IsReverseByteOrder (Byte cmd, out SettingSource settingSource)
 	{
-		settingSource = (SettingSource) 0;
+		settingSource = SettingSource.Unknown;
 		
 		CmdSpecialTreatment cmdSpecialTreatment = LookupOrCreateCmdSpecialTreatment (cmd);
 		
@@ -120,9 +120,9 @@ public partial class DeviceEE31 : Device
 	{
 		CmdSpecialTreatment cmdSpecialTreatment = LookupOrCreateCmdSpecialTreatment (cmd);
 		
-		// Same ownership rule as for Unsupported: only an unset source or (SettingSource)3 may be
+		// Same ownership rule as for Unsupported: only an unset source or AppDecision may be
 		// replaced.
-		if (cmdSpecialTreatment.ReverseByteOrder.Source == (SettingSource) 0 || (SettingSource) 3 == cmdSpecialTreatment.ReverseByteOrder.Source) {
+		if (cmdSpecialTreatment.ReverseByteOrder.Source == SettingSource.Unknown || SettingSource.AppDecision == cmdSpecialTreatment.ReverseByteOrder.Source) {
 			cmdSpecialTreatment.ReverseByteOrder.Value = true;
 			cmdSpecialTreatment.ReverseByteOrder.Source = settingSource;
 		}
@@ -143,7 +143,7 @@ public partial class DeviceEE31 : Device
 	
 	/// <summary>
 	/// Never returns null; an unknown command gets a fresh entry with both flags false, source
-	/// (SettingSource)0 and MaxParams 3.
+	/// Unknown and MaxParams 3.
 	/// </summary>
 	internal CmdSpecialTreatment LookupOrCreateCmdSpecialTreatment (Byte cmd)
 	{
@@ -199,8 +199,8 @@ public class CmdSpecialTreatment
 
 	public CmdSpecialTreatment (
 		) {
-		Unsupported = new SettingWithSource<Boolean> (false, (SettingSource)0);
-		ReverseByteOrder = new SettingWithSource<Boolean> (false, (SettingSource)0);
+		Unsupported = new SettingWithSource<Boolean> (false, SettingSource.Unknown);
+		ReverseByteOrder = new SettingWithSource<Boolean> (false, SettingSource.Unknown);
 		// Each command starts with a limit of 3 parameters.
 		MaxParams = 3;
 	} 
