@@ -229,7 +229,7 @@ public class CustomerAdjustmentAccessData
 	
 	public CustomerAdjustmentAccessData (
 		) {
-		this.MVClass = 0;
+		this.MVClass = MVClass.INVALID;
 		this.CmdOffsetGain = 0x00;
 		this.CmdDate = 0x00;
 	}
@@ -248,7 +248,7 @@ public class CustomerAdjustmentAccessData0x6b
 	
 	public CustomerAdjustmentAccessData0x6b (
 		) {
-		this.MVClass = 0;
+		this.MVClass = MVClass.INVALID;
 		this.AddrOffset = 0x0000;
 		this.AddrGain = 0x0000;
 		this.AddrDate = 0x0000;
@@ -267,10 +267,10 @@ public class CustomerAdjustmentSetData
 	public MVCode MVCodeUS { get; internal set; }
 	
 	public CustomerAdjustmentSetData () {
-		this.MVClass = 0;
+		this.MVClass = MVClass.INVALID;
 		this.Cmd = 0x00;
-		this.MVCode = 0;
-		this.MVCodeUS = 0;
+		this.MVCode = MVCode.INVALID;
+		this.MVCodeUS = MVCode.INVALID;
 	}
 	
 }
@@ -284,8 +284,8 @@ public class MVCodeTranslationData
 	public MVCodeTranslationData () {
 		// -1 marks an entry with no EE31 index assigned yet.
 		EE31Index = -1;
-		this.MVCode = (MVCode) 0;
-		MVCodeUS = (MVCode) 0;
+		this.MVCode = MVCode.INVALID;
+		MVCodeUS = MVCode.INVALID;
 	}
 	
 }
@@ -313,7 +313,7 @@ public class AutoAdjustmentData
 	public MVClass MVClass {get; set;}
 	
 	public AutoAdjustmentData () {
-		this.MVClass = 0;
+		this.MVClass = MVClass.INVALID;
 	}
 }
 
