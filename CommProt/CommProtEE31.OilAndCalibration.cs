@@ -42,9 +42,9 @@ namespace CommProt
                     // from the tool; the three zeros fill the remaining limits the multi-dimension
                     // command expects.
                     ByteConverter.AppendToList((float)value.Value, txBuff);
-                    ByteConverter.AppendToList((float)0F, txBuff);
-                    ByteConverter.AppendToList((float)0F, txBuff);
-                    ByteConverter.AppendToList((float)0F, txBuff);
+                    ByteConverter.AppendToList(0F, txBuff);
+                    ByteConverter.AppendToList(0F, txBuff);
+                    ByteConverter.AppendToList(0F, txBuff);
 
                     EE31Result cmdResult = EE31Result.Invalid;
                     try
