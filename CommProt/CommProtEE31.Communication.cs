@@ -1152,8 +1152,8 @@ namespace CommProt
                 typeOfResponse = buffer[remainingNumOfBytes];
                 // Only 0x06 (ACK) and 0x15 (NAK) are accepted as response types; any other value
                 // means this position is not the start of a frame.
-                if ((byte)0x06 != typeOfResponse &&
-                    (byte)0x15 != typeOfResponse)
+                if ((byte)EE31Result.ACK != typeOfResponse &&
+                    (byte)EE31Result.NAK != typeOfResponse)
                 {
                     decodeIdx++;
                     continue;
@@ -1185,7 +1185,7 @@ namespace CommProt
 
 
             // Different responses need to be returned differently ...
-            if ((byte)0x06 == typeOfResponse)
+            if ((byte)EE31Result.ACK == typeOfResponse)
             {
                 // For an ACK the payload is everything between the type byte and the checksum.
                 // Example: length 4 gives a 3-byte response.
