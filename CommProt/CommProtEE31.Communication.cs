@@ -1089,7 +1089,7 @@ namespace CommProt
 
             int decodeIdx = 0;
 
-            int remainingNumOfBytes;
+            int readIdx;
             byte responseLength;
             byte typeOfResponse;
             // The loop only ends by returning Invalid when too few bytes remain, or by break on a
@@ -1106,29 +1106,29 @@ namespace CommProt
                 }
 
                 // Start decoding at the current index
-                remainingNumOfBytes = decodeIdx;
+                readIdx = decodeIdx;
 
                 if (IncludeNetworkAddress)
                 {
                     // The reply address is read with the same ByteConverter flag used elsewhere
                     // for 16-bit values; it is taken from the candidate start before the command
                     // byte is checked.
-                    rxBusAddr = ByteConverter.ToUInt16(buffer, remainingNumOfBytes, false);
-                    remainingNumOfBytes += 2;
+                    rxBusAddr = ByteConverter.ToUInt16(buffer, readIdx, false);
+                    readIdx += 2;
                 }
 
 
                 // Command found?
-                if (cmd != buffer[remainingNumOfBytes])
+                if (cmd != buffer[readIdx])
                 {
                     decodeIdx++;
                     continue;
                 }
-                remainingNumOfBytes++;
+                readIdx++;
 
 
                 // Data length valid? (1..128)
-                responseLength = buffer[remainingNumOfBytes];
+                responseLength = buffer[readIdx];
                 // The length must be 1..128. It counts the type byte and the payload but not the
                 // checksum, so an ACK with 3 payload bytes has length 4.
                 if ((0 == responseLength) || (responseLength > 128))
@@ -1136,12 +1136,12 @@ namespace CommProt
                     decodeIdx++;
                     continue;
                 }
-                remainingNumOfBytes++;
+                readIdx++;
 
                 // The frame must fit completely in the buffer, including the checksum at the end;
                 // until it does, this start is skipped and the next received byte triggers a new
                 // attempt.
-                if (remainingNumOfBytes + responseLength + 1 > buffer.Length)
+                if (readIdx + responseLength + 1 > buffer.Length)
                 {
                     decodeIdx++;
                     continue;
@@ -1149,7 +1149,7 @@ namespace CommProt
 
 
                 // Type response valid?
-                typeOfResponse = buffer[remainingNumOfBytes];
+                typeOfResponse = buffer[readIdx];
                 // Only 0x06 (ACK) and 0x15 (NAK) are accepted as response types; any other value
                 // means this position is not the start of a frame.
                 if ((byte)EE31Result.ACK != typeOfResponse &&
@@ -1158,20 +1158,20 @@ namespace CommProt
                     decodeIdx++;
                     continue;
                 }
-                remainingNumOfBytes++;
+                readIdx++;
 
 
                 // Check sum correct?
                 byte checksum = (byte)0x00;
-                // After the type byte, remainingNumOfBytes + responseLength - 1 is the checksum
+                // After the type byte, readIdx + responseLength - 1 is the checksum
                 // position. The sum runs from the frame start, including any address, up to the
                 // byte just before it.
-                for (int i = decodeIdx; i < (remainingNumOfBytes + responseLength - 1); i++)
+                for (int i = decodeIdx; i < (readIdx + responseLength - 1); i++)
                 {
                     checksum += buffer[i];
                 }
 
-                if (buffer[remainingNumOfBytes + responseLength - 1] != checksum)
+                if (buffer[readIdx + responseLength - 1] != checksum)
                 {
                     decodeIdx++;
                     continue;
@@ -1190,11 +1190,11 @@ namespace CommProt
                 // For an ACK the payload is everything between the type byte and the checksum.
                 // Example: length 4 gives a 3-byte response.
                 response = new byte[responseLength - 1];
-                Array.Copy(buffer, remainingNumOfBytes, response, 0, response.Count());
+                Array.Copy(buffer, readIdx, response, 0, response.Count());
 
                 // foundFrame runs from the frame start up to the checksum position, so the
                 // checksum byte itself is not included.
-                foundFrame = new byte[remainingNumOfBytes + responseLength - decodeIdx];
+                foundFrame = new byte[readIdx + responseLength - decodeIdx];
                 Array.Copy(buffer, decodeIdx, foundFrame, 0, foundFrame.Count());
 
                 return EE31Result.ACK;
@@ -1203,7 +1203,7 @@ namespace CommProt
             {
                 // For a NAK only the first byte after the type is returned. Its value is the
                 // reject code, and CheckForUnsupportedCmdResponse reads 0xFE and 0xFC from it.
-                response = new byte[] { buffer[remainingNumOfBytes] };
+                response = new byte[] { buffer[readIdx] };
                 return EE31Result.NAK;
             }
         }
