@@ -732,10 +732,10 @@ namespace CommProt
         }
 
         /// <summary>
-        /// Gets settings of customer adjustment data for use in SetMVCustomerAdjustment32422.
+        /// Gets settings of customer adjustment data for use in multiPointCalibrationSetPoint.
         /// </summary>
         /// <param name="device">The device for which to get customer adjustment settings.</param>
-        /// <param name="adjustmentSetData">The customer adjustment access data for use in SetMVCustomerAdjustment32422.</param>
+        /// <param name="adjustmentSetData">The customer adjustment access data for use in multiPointCalibrationSetPoint.</param>
         protected void GetCustomerAdjustmentSetData(Device device,
             out IList<CustomerAdjustmentSetData> adjustmentSetData)
         {
