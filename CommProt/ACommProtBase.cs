@@ -602,7 +602,7 @@ namespace CommProt
         public IList<Device> BusScan(String port, Int32 minBusAddr, Int32 maxBusAddr, out FirmwareUpdateProcessInfo fwNeeded, UInt32 scanTimeoutMSec = 0)
         {
             this.ensureConnection(port);
-            return this.busScan(minBusAddr, maxBusAddr, out fwNeeded, (UInt32)scanTimeoutMSec);
+            return this.busScan(minBusAddr, maxBusAddr, out fwNeeded, scanTimeoutMSec);
         }
 
         // Scan the bus range and check for devices
