@@ -1083,9 +1083,9 @@ namespace CommProt
 
             #region number formats
 
-            XPathNavigator naviNFNF = XmlHelper.AdjustNaviIfNeeded(device.XmlDataDeviceCfg, "//NumberFormats");
+            XPathNavigator naviNumberFormats = XmlHelper.AdjustNaviIfNeeded(device.XmlDataDeviceCfg, "//NumberFormats");
 
-            this.LoadNumberFormats(device, naviNFNF);
+            this.LoadNumberFormats(device, naviNumberFormats);
 
             // Override sections run after the base section and write to the same MVCodeProps, so
             // an override wins for the attributes it gives.
@@ -1095,10 +1095,10 @@ namespace CommProt
             #endregion
 
             // Hidden menu entries come from the base section only. No override pass follows.
-            XPathNavigator naviC = XmlHelper.AdjustNaviIfNeeded(device.XmlDataDeviceCfg, "//HideViewMenuEntries");
+            XPathNavigator naviHideViewMenuEntries = XmlHelper.AdjustNaviIfNeeded(device.XmlDataDeviceCfg, "//HideViewMenuEntries");
 
             // store defaults for all uses
-            LoadHideViewMenuEntries(device, naviC);
+            LoadHideViewMenuEntries(device, naviHideViewMenuEntries);
 
             // fine-tune configuration including any overrides (the protocol subclasses do not have to provide this method)
             if (!this.SkipDetailedAttachConfig)
