@@ -1499,8 +1499,7 @@ namespace CommProt
         public IList<PhysOutput> GetPhysicalOutputs(Device device)
         {
             this.ensureConnection(device);
-            IList<PhysOutput> physOutputs = this.getPhysicalOutputs(device);
-            return physOutputs;
+            return this.getPhysicalOutputs(device);
         }
 
         // Set the physical output parameters for the given device
@@ -1508,9 +1507,7 @@ namespace CommProt
         {
             this.ensureConnection(device);
 
-            Boolean success = this.setPhysicalOutput(device, output);
-
-            return success;
+            return this.setPhysicalOutput(device, output);
         }
 
         // Set the physical output parameters for the given device
@@ -2250,8 +2247,7 @@ namespace CommProt
         /// </summary>
         protected virtual IList<ExternalTransmitter> getExternalTransmitterList(Device device)
         {
-            List<ExternalTransmitter> transmitter = new List<ExternalTransmitter>();
-            return transmitter;
+            return new List<ExternalTransmitter>();
         }
 
         public void SetExternalTransmitter(Device device, ExternalTransmitter transmitter)
@@ -2302,9 +2298,7 @@ namespace CommProt
         {
             this.ensureConnection(device);
 
-            MultiPtCalData mpcd = multiPointCalibrationInit(device, mvClass, calibrationType, numberOfPoints);
-
-            return(mpcd);
+            return multiPointCalibrationInit(device, mvClass, calibrationType, numberOfPoints);
         }
 
         public void MultiPointCalibrationSetPoint(MultiPtCalData mpcd, Int32 pointNumber, MeasValue reference, MeasValue measured)
