@@ -602,7 +602,7 @@ namespace CommProt
         public IList<Device> BusScan(String port, Int32 minBusAddr, Int32 maxBusAddr, out FirmwareUpdateProcessInfo fwNeeded, UInt32 scanTimeoutMSec = 0)
         {
             this.ensureConnection(port);
-            return this.busScan(minBusAddr, maxBusAddr, out fwNeeded, (UInt32)scanTimeoutMSec);
+            return this.busScan(minBusAddr, maxBusAddr, out fwNeeded, scanTimeoutMSec);
         }
 
         // Scan the bus range and check for devices
@@ -1083,9 +1083,9 @@ namespace CommProt
 
             #region number formats
 
-            XPathNavigator naviNFNF = XmlHelper.AdjustNaviIfNeeded(device.XmlDataDeviceCfg, "//NumberFormats");
+            XPathNavigator naviNumberFormats = XmlHelper.AdjustNaviIfNeeded(device.XmlDataDeviceCfg, "//NumberFormats");
 
-            this.LoadNumberFormats(device, naviNFNF);
+            this.LoadNumberFormats(device, naviNumberFormats);
 
             // Override sections run after the base section and write to the same MVCodeProps, so
             // an override wins for the attributes it gives.
@@ -1095,10 +1095,10 @@ namespace CommProt
             #endregion
 
             // Hidden menu entries come from the base section only. No override pass follows.
-            XPathNavigator naviC = XmlHelper.AdjustNaviIfNeeded(device.XmlDataDeviceCfg, "//HideViewMenuEntries");
+            XPathNavigator naviHideViewMenuEntries = XmlHelper.AdjustNaviIfNeeded(device.XmlDataDeviceCfg, "//HideViewMenuEntries");
 
             // store defaults for all uses
-            LoadHideViewMenuEntries(device, naviC);
+            LoadHideViewMenuEntries(device, naviHideViewMenuEntries);
 
             // fine-tune configuration including any overrides (the protocol subclasses do not have to provide this method)
             if (!this.SkipDetailedAttachConfig)
@@ -1499,8 +1499,7 @@ namespace CommProt
         public IList<PhysOutput> GetPhysicalOutputs(Device device)
         {
             this.ensureConnection(device);
-            IList<PhysOutput> physOutputs = this.getPhysicalOutputs(device);
-            return physOutputs;
+            return this.getPhysicalOutputs(device);
         }
 
         // Set the physical output parameters for the given device
@@ -1508,9 +1507,7 @@ namespace CommProt
         {
             this.ensureConnection(device);
 
-            Boolean success = this.setPhysicalOutput(device, output);
-
-            return success;
+            return this.setPhysicalOutput(device, output);
         }
 
         // Set the physical output parameters for the given device
@@ -2250,8 +2247,7 @@ namespace CommProt
         /// </summary>
         protected virtual IList<ExternalTransmitter> getExternalTransmitterList(Device device)
         {
-            List<ExternalTransmitter> transmitter = new List<ExternalTransmitter>();
-            return transmitter;
+            return new List<ExternalTransmitter>();
         }
 
         public void SetExternalTransmitter(Device device, ExternalTransmitter transmitter)
@@ -2302,9 +2298,7 @@ namespace CommProt
         {
             this.ensureConnection(device);
 
-            MultiPtCalData mpcd = multiPointCalibrationInit(device, mvClass, calibrationType, numberOfPoints);
-
-            return(mpcd);
+            return multiPointCalibrationInit(device, mvClass, calibrationType, numberOfPoints);
         }
 
         public void MultiPointCalibrationSetPoint(MultiPtCalData mpcd, Int32 pointNumber, MeasValue reference, MeasValue measured)
