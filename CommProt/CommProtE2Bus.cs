@@ -2954,7 +2954,7 @@ namespace CommProt
         {
             this.EnsureConnection(port);
             byte[] data = null;
-            EE31Result result = 0;
+            EE31Result result = EE31Result.Invalid;
 
             // The adapter is given a short pause and a 300 ms timeout without retries, so that a
             // port without an adapter is rejected quickly.
@@ -3007,7 +3007,7 @@ namespace CommProt
             // 12750 keeps the byte between 7 and 255.
             data.Add((byte)(frequency / 50));
             byte[] ack = null;
-            EE31Result result = 0;
+            EE31Result result = EE31Result.Invalid;
             try
             {
                 result = SendCmd(0x54, data.ToArray(), out ack);
@@ -3047,7 +3047,7 @@ namespace CommProt
                 data.Add((byte)(voltage / 0.0234));
             }
             byte[] ack = null;
-            EE31Result result = 0;
+            EE31Result result = EE31Result.Invalid;
             try
             {
                 result = SendCmd(0x52, data.ToArray(), out ack);
@@ -3083,7 +3083,7 @@ namespace CommProt
             }
 
             byte[] buffer = null;
-            EE31Result result = 0;
+            EE31Result result = EE31Result.Invalid;
             byte maskReq = 0;
 
             IDictionary<int, E2MeasValDefinition> mvs = new Dictionary<int, E2MeasValDefinition>();
@@ -3182,7 +3182,7 @@ namespace CommProt
         public bool E2ReadMeasValues(Device device, byte bitsReqMeasVals, out ushort[] measVals, out byte status)
         {
             byte[] buffer = null;
-            EE31Result result = 0;
+            EE31Result result = EE31Result.Invalid;
             measVals = null;
             status = 0xff;
 
