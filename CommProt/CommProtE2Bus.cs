@@ -2232,7 +2232,7 @@ namespace CommProt
                         addrGainOffset = 0x40;
                         factor = 100.0;
                     }
-                    if (isCustomerCalibrationSupported((Device)devE2, mvClass, true))
+                    if (isCustomerCalibrationSupported(devE2, mvClass, true))
                     {
                         addrTimestamp = 0x83;
                     }
@@ -2243,7 +2243,7 @@ namespace CommProt
                         addrGainOffset = 0x48;
                         factor = 100.0;
                     }
-                    if (isCustomerCalibrationSupported((Device)devE2, mvClass, true))
+                    if (isCustomerCalibrationSupported(devE2, mvClass, true))
                     {
                         addrTimestamp = 0x86;
                     }
@@ -2254,7 +2254,7 @@ namespace CommProt
                         addrGainOffset = 0x50;
                         factor = 100.0;
                     }
-                    if (isCustomerCalibrationSupported((Device)devE2, mvClass, true))
+                    if (isCustomerCalibrationSupported(devE2, mvClass, true))
                     {
                         addrTimestamp = 0x89;
                     }
@@ -2265,7 +2265,7 @@ namespace CommProt
                         addrGainOffset = 0x58;
                         factor = 1.0;
                     }
-                    if (isCustomerCalibrationSupported((Device)devE2, mvClass, true))
+                    if (isCustomerCalibrationSupported(devE2, mvClass, true))
                     {
                         addrTimestamp = 0x8c;
                     }
@@ -2314,7 +2314,7 @@ namespace CommProt
             {
                 cd.timestamp = new DateTime(buffer[0] + 2000, buffer[1], buffer[2]);
             }
-            if (null != cd && null == cd.timestamp && isCustomerCalibrationSupported((Device)devE2, MVClass.Global, false))
+            if (null != cd && null == cd.timestamp && isCustomerCalibrationSupported(devE2, MVClass.Global, false))
             {
                 if (E2ReadBytesCustomer(device, 0x80, 3, out buffer) &&
                     0xff != buffer[0] && 0x55 != buffer[0] &&
@@ -2441,7 +2441,7 @@ namespace CommProt
                     if (E2ReadBytesCustomer(devE2, 0xc6, 0x02, out buffer))
                     {
                         // The interval is stored in units of 0.1 s. Example: 25 reads as 2.5 s.
-                        measurementInterval = (double)BitConverter.ToUInt16(buffer, 0);
+                        measurementInterval = BitConverter.ToUInt16(buffer, 0);
                         measurementInterval = measurementInterval == null ? null : (double?)(measurementInterval.Value / 10.0);
                     }
                 }
@@ -2901,7 +2901,7 @@ namespace CommProt
             if (E2ReadByteMainCmd(lsbCmd, out lsb) &&
                 E2ReadByteMainCmd(msbCmd, out msb))
             {
-                coded = (ushort)msb[0];
+                coded = msb[0];
                 coded *= 256;
                 coded += lsb[0];
             }
@@ -3233,7 +3233,7 @@ namespace CommProt
             try
             {
                 // A valid main-command reply is exactly two bytes: status 0 and one data byte.
-                if ((int)EE31Result.ACK != (int)SendCmd(0x51, new byte[] { ctrl }, out buffer) || 2 != buffer.Length || 0 != buffer[0])
+                if (EE31Result.ACK != SendCmd(0x51, new byte[] { ctrl }, out buffer) || 2 != buffer.Length || 0 != buffer[0])
                 {
                     return false;
                 }
@@ -3274,7 +3274,7 @@ namespace CommProt
                 uint oldCmdTimeout = this.CmdTimeoutMSec;
                 uint oldCmdTimeoutAutoRetries = this.CmdTimeoutAutoRetries;
 
-                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + ((double)cnt2b / 16.0)));
+                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)));
                 this.CmdTimeoutAutoRetries = 0;
 
                 bool commSuccess = false;
@@ -3283,7 +3283,7 @@ namespace CommProt
                 {
                     try
                     {
-                        if ((int)EE31Result.ACK == (int)SendCmd(0x55, new byte[] { 0x51, (byte)a, cnt2b }, out buffer) && cnt2b == (buffer.Length - 1))
+                        if (EE31Result.ACK == SendCmd(0x55, new byte[] { 0x51, (byte)a, cnt2b }, out buffer) && cnt2b == (buffer.Length - 1))
                         {
                             commSuccess = true;
                         }
@@ -3354,7 +3354,7 @@ namespace CommProt
                 {
                     command = 0x57; // Write with verify
                     data2.Add(0x02);
-                    data2.Add(((DeviceE2Bus)device).WmsaPwd);
+                    data2.Add(devE2.WmsaPwd);
                 }
                 for (int i = 0; i < cnt2b; i++)
                 {
@@ -3363,21 +3363,21 @@ namespace CommProt
 
                 var oldCmdTimeout = this.CmdTimeoutMSec;
                 var oldCmdTimeoutAutoRetries = this.CmdTimeoutAutoRetries;
-                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + ((double)cnt2b / 16.0)) * 3.0 * (Math.Max(diy_delay, (byte)80) / 80.0));
+                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)) * 3.0 * (Math.Max(diy_delay, (byte)80) / 80.0));
                 this.CmdTimeoutAutoRetries = 0;
 
                 bool commSuccess = true;
                 try
                 {
                     byte[] ack;
-                    if ((int)EE31Result.ACK != (int)SendCmd(command, data2.ToArray(), out ack))
+                    if (EE31Result.ACK != SendCmd(command, data2.ToArray(), out ack))
                     {
                         // A negative reply whose first byte is 0xFF is resent exactly once. Any
                         // other failure ends the chunk as failed.
                         if (null != ack && ack.Length > 0 && 0xff == ack[0])
                         {
                             // ACK with deviation, retry once.
-                            if ((int)EE31Result.ACK != (int)SendCmd(command, data2.ToArray(), out ack))
+                            if (EE31Result.ACK != SendCmd(command, data2.ToArray(), out ack))
                             {
                                 commSuccess = false;
                             }
@@ -3440,7 +3440,7 @@ namespace CommProt
                 uint oldCmdTimeout = this.CmdTimeoutMSec;
                 uint oldCmdTimeoutAutoRetries = this.CmdTimeoutAutoRetries;
 
-                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + ((double)cnt2b / 16.0)));
+                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)));
                 this.CmdTimeoutAutoRetries = 0;
 
                 bool commSuccess = false;
@@ -3449,7 +3449,7 @@ namespace CommProt
                 {
                     try
                     {
-                        if ((int)EE31Result.ACK == (int)SendCmd(0x55, new byte[] { 0x61, (byte)a, cnt2b }, out buffer) && cnt2b == (buffer.Length - 1))
+                        if (EE31Result.ACK == SendCmd(0x55, new byte[] { 0x61, (byte)a, cnt2b }, out buffer) && cnt2b == (buffer.Length - 1))
                         {
                             commSuccess = true;
                         }
@@ -3512,7 +3512,7 @@ namespace CommProt
                 {
                     command = 0x57; // Write with verify
                     data2.Add(0x02);
-                    data2.Add(((DeviceE2Bus)device).WmsaPwd);
+                    data2.Add(devE2.WmsaPwd);
                 }
                 for (int i = 0; i < cnt2b; i++)
                 {
@@ -3521,19 +3521,19 @@ namespace CommProt
 
                 var oldCmdTimeout = this.CmdTimeoutMSec;
                 var oldCmdTimeoutAutoRetries = this.CmdTimeoutAutoRetries;
-                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + ((double)cnt2b / 16.0)) * 3.0 * (Math.Max(diy_delay, (byte)80) / 80.0));
+                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)) * 3.0 * (Math.Max(diy_delay, (byte)80) / 80.0));
                 this.CmdTimeoutAutoRetries = 0;
 
                 bool commSuccess = true;
                 try
                 {
                     byte[] ack;
-                    if ((int)EE31Result.ACK != (int)SendCmd(command, data2.ToArray(), out ack))
+                    if (EE31Result.ACK != SendCmd(command, data2.ToArray(), out ack))
                     {
                         if (null != ack && ack.Length > 0 && 0xff == ack[0])
                         {
                             // ACK with deviation, retry once.
-                            if ((int)EE31Result.ACK != (int)SendCmd(command, data2.ToArray(), out ack))
+                            if (EE31Result.ACK != SendCmd(command, data2.ToArray(), out ack))
                             {
                                 commSuccess = false;
                             }
@@ -3596,7 +3596,7 @@ namespace CommProt
             {
                 // Every EE memory read first sends the password through command 0x50. A rejected
                 // or timed-out password fails the read before any data is requested.
-                if ((int)EE31Result.ACK != (int)SendCmd(0x50, new byte[] { 0x80, 0x00, pwd }))
+                if (EE31Result.ACK != SendCmd(0x50, new byte[] { 0x80, 0x00, pwd }))
                 {
                     if (0 < DiagnosticOutputsLevel)
                     {
@@ -3635,7 +3635,7 @@ namespace CommProt
                 uint oldCmdTimeout = this.CmdTimeoutMSec;
                 uint oldCmdTimeoutAutoRetries = this.CmdTimeoutAutoRetries;
 
-                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + ((double)cnt2b / 16.0)));
+                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)));
                 this.CmdTimeoutAutoRetries = 0;
 
                 bool commSuccess = false;
@@ -3650,7 +3650,7 @@ namespace CommProt
 
                     try
                     {
-                        if ((int)EE31Result.ACK == (int)SendCmd(0x55, new byte[] { 0x01, (byte)a, cnt2b }, out buffer) && cnt2b == (buffer.Length - 1))
+                        if (EE31Result.ACK == SendCmd(0x55, new byte[] { 0x01, (byte)a, cnt2b }, out buffer) && cnt2b == (buffer.Length - 1))
                         {
                             commSuccess = true;
                         }
@@ -3704,7 +3704,7 @@ namespace CommProt
             #region Security Handling
             try
             {
-                if ((int)EE31Result.ACK != (int)SendCmd(0x50, new byte[] { 0x80, 0x00, getWMSAPwd(device) }))
+                if (EE31Result.ACK != SendCmd(0x50, new byte[] { 0x80, 0x00, getWMSAPwd(device) }))
                 {
                     throw new CommProtException(this, "E2WriteBytesEuE: Send WMSA failed!");
                 }
@@ -3717,7 +3717,7 @@ namespace CommProt
             byte diy_delay = (byte)XmlHelper.GetAttributeAsInt(device.XmlDataDeviceCfg, "WaitTimePreWriteMSec", "//CommProt/E2Bus", 80);
             // The configured pre-write delay is also waited out here, once, before the first
             // chunk.
-            Thread.Sleep((int)diy_delay);
+            Thread.Sleep(diy_delay);
             DeviceE2Bus devE2 = device as DeviceE2Bus;
             if (null == devE2)
             {
@@ -3737,7 +3737,7 @@ namespace CommProt
                 {
                     command = 0x57; // Write with verify
                     data2.Add(0x02);
-                    data2.Add(((DeviceE2Bus)device).WmsaPwd);
+                    data2.Add(devE2.WmsaPwd);
                 }
                 for (int i = 0; i < cnt2b; i++)
                 {
@@ -3746,19 +3746,19 @@ namespace CommProt
 
                 var oldCmdTimeout = this.CmdTimeoutMSec;
                 var oldCmdTimeoutAutoRetries = this.CmdTimeoutAutoRetries;
-                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + ((double)cnt2b / 16.0)) * 3.0 * (Math.Max(diy_delay, (byte)80) / 80.0));
+                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)) * 3.0 * (Math.Max(diy_delay, (byte)80) / 80.0));
                 this.CmdTimeoutAutoRetries = 0;
 
                 bool commSuccess = true;
                 try
                 {
                     byte[] ack;
-                    if ((int)EE31Result.ACK != (int)SendCmd(command, data2.ToArray(), out ack))
+                    if (EE31Result.ACK != SendCmd(command, data2.ToArray(), out ack))
                     {
                         if (null != ack && ack.Length > 0 && 0xff == ack[0])
                         {
                             // ACK with deviation, retry once.
-                            if ((int)EE31Result.ACK != (int)SendCmd(command, data2.ToArray(), out ack))
+                            if (EE31Result.ACK != SendCmd(command, data2.ToArray(), out ack))
                             {
                                 commSuccess = false;
                             }
@@ -4072,7 +4072,7 @@ namespace CommProt
                     switch (devE2.ProbeType)
                     {
                         case 0x03:
-                            commSuccess = E2ReadBytesEuE(devE2, serNrAddress, (int)serNrLength, out buffer);
+                            commSuccess = E2ReadBytesEuE(devE2, serNrAddress, serNrLength, out buffer);
                             // If the type 3 serial area is unset, the serial is built from the
                             // numeric word at 0x40, e.g. "EE03-12345".
                             if (!commSuccess || 0xff == buffer[0])
@@ -4090,7 +4090,7 @@ namespace CommProt
                             }
                             break;
                         default:
-                            commSuccess = E2ReadBytesEuE(devE2, serNrAddress, (int)serNrLength, out buffer);
+                            commSuccess = E2ReadBytesEuE(devE2, serNrAddress, serNrLength, out buffer);
                             break;
                     }
                 }
