@@ -3334,7 +3334,7 @@ namespace CommProt
             {
                 throw new CommProtException(this, "E2WriteBytesCustomer: data.Length < cnt!");
             }
-            byte diy_delay = (byte)XmlHelper.GetAttributeAsInt(device.XmlDataDeviceCfg, "WaitTimePreWriteMSec", "//CommProt/E2Bus", 80);
+            byte preWriteDelay = (byte)XmlHelper.GetAttributeAsInt(device.XmlDataDeviceCfg, "WaitTimePreWriteMSec", "//CommProt/E2Bus", 80);
             DeviceE2Bus devE2 = device as DeviceE2Bus;
             if (null == devE2)
             {
@@ -3349,7 +3349,7 @@ namespace CommProt
                 var data2 = new List<byte>();
                 data2.Add(0x10);
                 data2.Add((byte)a); // addr
-                data2.Add(diy_delay); // Delay
+                data2.Add(preWriteDelay); // Delay
                 if (devE2.E2UseBlockWriteWithAdapterCompare)
                 {
                     command = 0x57; // Write with verify
@@ -3363,7 +3363,7 @@ namespace CommProt
 
                 var oldCmdTimeout = this.CmdTimeoutMSec;
                 var oldCmdTimeoutAutoRetries = this.CmdTimeoutAutoRetries;
-                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)) * 3.0 * (Math.Max(diy_delay, (byte)80) / 80.0));
+                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)) * 3.0 * (Math.Max(preWriteDelay, (byte)80) / 80.0));
                 this.CmdTimeoutAutoRetries = 0;
 
                 bool commSuccess = true;
@@ -3492,7 +3492,7 @@ namespace CommProt
             {
                 throw new CommProtException(this, "E2WriteBytesOutputArea: data.Length < cnt!");
             }
-            byte diy_delay = (byte)XmlHelper.GetAttributeAsInt(device.XmlDataDeviceCfg, "WaitTimePreWriteMSec", "//CommProt/E2Bus", 80);
+            byte preWriteDelay = (byte)XmlHelper.GetAttributeAsInt(device.XmlDataDeviceCfg, "WaitTimePreWriteMSec", "//CommProt/E2Bus", 80);
             DeviceE2Bus devE2 = device as DeviceE2Bus;
             if (null == devE2)
             {
@@ -3507,7 +3507,7 @@ namespace CommProt
                 var data2 = new List<byte>();
                 data2.Add(0x20);
                 data2.Add((byte)a); // addr
-                data2.Add(diy_delay); // Delay
+                data2.Add(preWriteDelay); // Delay
                 if (devE2.E2UseBlockWriteWithAdapterCompare)
                 {
                     command = 0x57; // Write with verify
@@ -3521,7 +3521,7 @@ namespace CommProt
 
                 var oldCmdTimeout = this.CmdTimeoutMSec;
                 var oldCmdTimeoutAutoRetries = this.CmdTimeoutAutoRetries;
-                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)) * 3.0 * (Math.Max(diy_delay, (byte)80) / 80.0));
+                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)) * 3.0 * (Math.Max(preWriteDelay, (byte)80) / 80.0));
                 this.CmdTimeoutAutoRetries = 0;
 
                 bool commSuccess = true;
@@ -3714,10 +3714,10 @@ namespace CommProt
                 throw new CommProtException(this, "E2WriteBytesEuE: Send WMSA failed!");
             }
             #endregion
-            byte diy_delay = (byte)XmlHelper.GetAttributeAsInt(device.XmlDataDeviceCfg, "WaitTimePreWriteMSec", "//CommProt/E2Bus", 80);
+            byte preWriteDelay = (byte)XmlHelper.GetAttributeAsInt(device.XmlDataDeviceCfg, "WaitTimePreWriteMSec", "//CommProt/E2Bus", 80);
             // The configured pre-write delay is also waited out here, once, before the first
             // chunk.
-            Thread.Sleep(diy_delay);
+            Thread.Sleep(preWriteDelay);
             DeviceE2Bus devE2 = device as DeviceE2Bus;
             if (null == devE2)
             {
@@ -3732,7 +3732,7 @@ namespace CommProt
                 var data2 = new List<byte>();
                 data2.Add(0x00);
                 data2.Add((byte)a); // addr
-                data2.Add(diy_delay); // Delay
+                data2.Add(preWriteDelay); // Delay
                 if (devE2.E2UseBlockWriteWithAdapterCompare)
                 {
                     command = 0x57; // Write with verify
@@ -3746,7 +3746,7 @@ namespace CommProt
 
                 var oldCmdTimeout = this.CmdTimeoutMSec;
                 var oldCmdTimeoutAutoRetries = this.CmdTimeoutAutoRetries;
-                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)) * 3.0 * (Math.Max(diy_delay, (byte)80) / 80.0));
+                this.CmdTimeoutMSec = (uint)(this.CmdTimeoutMSec * (1.0 + (cnt2b / 16.0)) * 3.0 * (Math.Max(preWriteDelay, (byte)80) / 80.0));
                 this.CmdTimeoutAutoRetries = 0;
 
                 bool commSuccess = true;
