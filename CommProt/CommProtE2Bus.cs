@@ -1001,10 +1001,10 @@ namespace CommProt
             }
 
             // SourceMVCode / SourceMVIndex / SourceMVFactor - Preps
-            string sourceCode = physOutMemSettingsNavi.GetAttribute("SourceMVIndex", string.Empty);
-            if (!string.IsNullOrEmpty(sourceCode))
+            string sourceIndex = physOutMemSettingsNavi.GetAttribute("SourceMVIndex", string.Empty);
+            if (!string.IsNullOrEmpty(sourceIndex))
             {
-                sourceMVIndex = IntConverter.Parse(sourceCode);
+                sourceMVIndex = IntConverter.Parse(sourceIndex);
             }
 
             double sourceFactor;
@@ -1570,8 +1570,8 @@ namespace CommProt
             if (output is AnalogOutput)
             {
                 AnalogOutput aout = (AnalogOutput)output;
-                bool physOutWasStruct = oldPhysOutput is AnalogOutput;
-                AnalogOutput aoutOld = physOutWasStruct ? (AnalogOutput)oldPhysOutput : null;
+                bool oldWasAnalog = oldPhysOutput is AnalogOutput;
+                AnalogOutput aoutOld = oldWasAnalog ? (AnalogOutput)oldPhysOutput : null;
 
                 if (E2IsOutputAreaMemorySupported(device))
                 {
@@ -4771,12 +4771,12 @@ namespace CommProt
 
             var xpath = "//CommProt/E2BusProtocol/MeasurementIntervals";
             XPathNavigator navi = XmlHelper.AdjustNaviIfNeeded(device.XmlDataDeviceCfg, xpath);
-            XPathNodeIterator mvMappings = navi.SelectChildren("MeasurementInterval", string.Empty);
-            foreach (XPathNavigator mvMapNavi in mvMappings)
+            XPathNodeIterator intervalNavis = navi.SelectChildren("MeasurementInterval", string.Empty);
+            foreach (XPathNavigator intervalNavi in intervalNavis)
             {
-                var mvClass = mvMapNavi.GetAttribute("MVClass", string.Empty);
-                var min = mvMapNavi.GetAttribute("MinValue", string.Empty);
-                var max = mvMapNavi.GetAttribute("MaxValue", string.Empty);
+                var mvClass = intervalNavi.GetAttribute("MVClass", string.Empty);
+                var min = intervalNavi.GetAttribute("MinValue", string.Empty);
+                var max = intervalNavi.GetAttribute("MaxValue", string.Empty);
                 if (string.IsNullOrEmpty(mvClass))
                 {
                     continue;
