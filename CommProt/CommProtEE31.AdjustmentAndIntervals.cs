@@ -850,7 +850,7 @@ namespace CommProt
                 resultFlag = EE31Result.Invalid;
                 try
                 {
-                    resultFlag = this.SendCmd( (byte)0xBA, null, device.BusAddr, out response );
+                    resultFlag = this.SendCmd( 0xBA, null, device.BusAddr, out response );
                 }
                 catch( Exception ex )
                 {
@@ -862,11 +862,11 @@ namespace CommProt
 
                 if ( ( EE31Result.ACK != resultFlag ) )
                 {
-                    throw new CommProtException( this, ( "exception.NAK.received" ), (byte)0xBA, response );
+                    throw new CommProtException( this, ( "exception.NAK.received" ), 0xBA, response );
                 }
                 else if ( ( 2 > response.Length ) )
                 {
-                    throw new CommProtException( this, ( "exception.invalid.data.received" ), (byte)0xBA, response );
+                    throw new CommProtException( this, ( "exception.invalid.data.received" ), 0xBA, response );
                 }
                 // Bit 7 marks raw measurand codes, bit 5 backlight, bits 0 to 2 the number of
                 // values shown; all other bits keep the device's value.

@@ -39,7 +39,7 @@ namespace CommProt
 
             #region Read AssignedMeasurands
 
-            curCmd = (byte)0xBA;
+            curCmd = 0xBA;
             if (eedevice.IsCmdSupported(curCmd))
             {
                 try
@@ -118,7 +118,7 @@ namespace CommProt
 
             #region Read Main Panel
 
-            curCmd = (byte)0xDF;
+            curCmd = 0xDF;
             if (eedevice.IsCmdSupported(curCmd))
             {
                 param = new byte[1] {
@@ -673,7 +673,7 @@ namespace CommProt
 
             // Create EE31 packet: <0 0 82 0B> + EE31 Frame + <20>
             SendCmdMultiResponse(
-                (byte)0x52,
+                0x52,
                 param,
                 txBusAddr, // response will be an IDENT packet: <DeviceBusAddr 0 C2 0B IdentifiedDataBlock 20>
                 true, // IMPORTANT!! Must be use the old EE31 CRC16 mechanism!
@@ -718,7 +718,7 @@ namespace CommProt
             try
             {
                 SendCmdMultiResponse(
-                    (byte)0x3F,
+                    0x3F,
                     param,
                     device.BusAddr,
                     true, // IMPORTANT!! Must be use the old EE31 CRC16 mechanism!
@@ -1162,7 +1162,7 @@ namespace CommProt
 
 
                 // Check sum correct?
-                byte checksum = (byte)0x00;
+                byte checksum = 0x00;
                 // After the type byte, readIdx + responseLength - 1 is the checksum
                 // position. The sum runs from the frame start, including any address, up to the
                 // byte just before it.

@@ -25,7 +25,7 @@ namespace CommProt
             // Index 2 is the gauge sensor. Only its low trigger is set from value; the other three
             // float slots of the command are sent as 0.
             byte mvIdxEE31 = 2;   // sensor index in EE31
-            byte cmd = (byte)211; // Set humidity fault trigger limits
+            byte cmd = 211; // Set humidity fault trigger limits
 
             DeviceEE31 devDMX = device as DeviceEE31;
             if (devDMX == null)
@@ -69,16 +69,16 @@ namespace CommProt
                     // resular global setting for sensor 2 only
                     if (byte.MaxValue != mvIdxEE31)
                     {
-                        cmd = (byte)213; // Enable fault trigger
+                        cmd = 213; // Enable fault trigger
 
                         if (devDMX.IsCmdSupported(cmd))
                         {
                             txBuff.Clear();
                             // Enable-fault-trigger payload is 0x01, the sensor index, 0x07 and
                             // then the flag byte 1 or 0.
-                            txBuff.Add((byte)0x01);
+                            txBuff.Add(0x01);
                             txBuff.Add(mvIdxEE31);
-                            txBuff.Add((byte)0x07);
+                            txBuff.Add(0x07);
                             txBuff.Add(enabled ? (byte)0x01 : (byte)0x00);
 
                             cmdResult = EE31Result.Invalid;
@@ -110,7 +110,7 @@ namespace CommProt
         {
             paramA = 0.0;
             paramB = 0.0;
-            byte cmd = (byte)172; // Get A[float], B[float]
+            byte cmd = 172; // Get A[float], B[float]
 
             DeviceEE31 devDMX = device as DeviceEE31;
             if (devDMX == null)
@@ -146,7 +146,7 @@ namespace CommProt
 
         protected override void setWaterContentParametersAB(Device device, double paramA, double paramB)
         {
-            byte cmd = (byte)171; // Set A, B
+            byte cmd = 171; // Set A, B
 
             DeviceEE31 devDMX = device as DeviceEE31;
             if (devDMX == null)
@@ -185,7 +185,7 @@ namespace CommProt
             paramC2 = 0.0;
             paramC3 = 0.0;
             paramC4 = 0.0;
-            byte cmd = (byte)178; // Get C1..C4
+            byte cmd = 178; // Get C1..C4
 
             DeviceEE31 devDMX = device as DeviceEE31;
             if (devDMX == null)
@@ -225,7 +225,7 @@ namespace CommProt
         protected override void setWaterContentParametersC1ToC4(
             Device device, double paramC1, double paramC2, double paramC3, double paramC4)
         {
-            byte cmd = (byte)177; // Set C1..C4
+            byte cmd = 177; // Set C1..C4
 
             DeviceEE31 devDMX = device as DeviceEE31;
             if (devDMX == null)
@@ -259,7 +259,7 @@ namespace CommProt
 
         protected override string getOilName(Device device)
         {
-            byte cmd = (byte)176; // Get name
+            byte cmd = 176; // Get name
 
             DeviceEE31 devDMX = device as DeviceEE31;
             if (devDMX == null)
@@ -284,7 +284,7 @@ namespace CommProt
 
         protected override void setOilName(Device device, string name)
         {
-            byte cmd = (byte)175; // Set name
+            byte cmd = 175; // Set name
 
             DeviceEE31 devDMX = device as DeviceEE31;
             if (devDMX == null)
@@ -331,7 +331,7 @@ namespace CommProt
             a3 = 0.0;
             a4 = 0.0;
             temp = null;
-            byte cmd = (byte)174; // Get sorption isotherm
+            byte cmd = 174; // Get sorption isotherm
 
             DeviceEE31 devDMX = device as DeviceEE31;
             if (devDMX == null)
@@ -380,7 +380,7 @@ namespace CommProt
             // This is checked before any device access so a wrongly coded temperature never
             // reaches the device.
             temp.EnsureMVCode(MVCode.TEMP__DEG_C);
-            byte cmd = (byte)173; // Set sorption isotherm
+            byte cmd = 173; // Set sorption isotherm
 
             DeviceEE31 devDMX = device as DeviceEE31;
             if (devDMX == null)
@@ -481,7 +481,7 @@ namespace CommProt
             // This one command is used per measurand to read the calibration date. An ACK alone
             // marks customer adjustment as supported for this measurand, even when the date is not
             // set.
-            cmd = (byte)0xE1; // "Get customer adjustmens active bit" / "Get calibration date for sensor" / "Get calibration information_2" / ...
+            cmd = 0xE1; // "Get customer adjustmens active bit" / "Get calibration date for sensor" / "Get calibration information_2" / ...
 
             // 0xFF in txBuff[0] means no measurand index was chosen (Generic, or a class outside
             // the switch), so this path is skipped and the optional access-data tables below are
