@@ -1149,8 +1149,8 @@ namespace CommProt
                 bool blockFactory = (0x00 == (blockAttributes & 0x40)); 
 
                 // 0x01 - Analog output statement
-                int whatAmI = blockAttributes & 0x3f;
-                switch (whatAmI)
+                int blockKind = blockAttributes & 0x3f;
+                switch (blockKind)
                 {
                     case 0x01:
                         decodeOutputAreaBlock_Analog(devE2, outputArea, oaIdx, maxSize, blockWriteable, blockFactory, blockLength);

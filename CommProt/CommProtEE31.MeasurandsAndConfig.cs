@@ -647,7 +647,7 @@ namespace CommProt
             adjustmentAccessData = new List<CustomerAdjustmentAccessData>();
             // The data set for the multi-command access is selected by the literal Cmd="Multiple",
             // not by a command byte.
-            string cmdStr = string.Format("Multiple");
+            string cmdStr = "Multiple";
             string cfgPath = string.Format(@"//CommProt/EE31Protocol/CustomerAdjustmentDatas[@Cmd='{0}']", cmdStr);
             XPathNavigator node = XmlHelper.AdjustNaviIfNeeded(device.XmlDataDeviceCfg, cfgPath);
             XPathNodeIterator subList = node.SelectChildren("CustomerAdjustmentData", string.Empty);

@@ -353,14 +353,14 @@ namespace CommProt
                             float p2 = ByteConverter.ToFloat(rxBuff, 0 + 8, devDMX.IsReverseByteOrder(cmd));
                             float p3 = ByteConverter.ToFloat(rxBuff, 0 + 12, devDMX.IsReverseByteOrder(cmd));
                             float p4 = ByteConverter.ToFloat(rxBuff, 0 + 16, devDMX.IsReverseByteOrder(cmd));
-                            float pEnabledTemp = ByteConverter.ToFloat(rxBuff, 0 + 20, devDMX.IsReverseByteOrder(cmd));
+                            float pTemp = ByteConverter.ToFloat(rxBuff, 0 + 20, devDMX.IsReverseByteOrder(cmd));
                             a0 = p0;
                             a1 = p1;
                             a2 = p2;
                             a3 = p3;
                             a4 = p4;
                             temp = new MeasValue(
-                                MVCode.TEMP__DEG_C, MVOrigin.AbsoluteValue, pEnabledTemp);
+                                MVCode.TEMP__DEG_C, MVOrigin.AbsoluteValue, pTemp);
                             return true;
                         }
                     }

@@ -38,13 +38,13 @@ namespace CommProt
                     byte cmdNo = 0;
                     byte[] data = null;
                     byte[] dataParams = null;
-                    bool retrievedWithCMDxx34 = false;
+                    bool measValsRetrieved = false;
 
                     // Command 52 is tried first. It queries several values per request, in batches
                     // of at most MaxParams indices. On any non-ACK reply it falls through to
                     // command 103.
                     cmdNo = 52; //Command 52: Request measurement
-                    if (!retrievedWithCMDxx34 && devEE31.IsCmdSupported(cmdNo))
+                    if (!measValsRetrieved && devEE31.IsCmdSupported(cmdNo))
                     {
                         // get value from first response for params only
                         List<byte> mvIndices = new List<byte>();
@@ -139,7 +139,7 @@ namespace CommProt
                                     // been answered. A partial set from an interrupted batch is
                                     // never stored.
                                     device.LastMeasVals = measures;
-                                    retrievedWithCMDxx34 = true;
+                                    measValsRetrieved = true;
                                     break;
                                 }
                             }
@@ -155,7 +155,7 @@ namespace CommProt
                     // Command 103 is used only when command 52 did not deliver a complete set. Its
                     // indices and codes come from the translation data instead of MVCodesMeasured.
                     cmdNo = 103; //Command 103: Measuring order
-                    if (!retrievedWithCMDxx34 && devEE31.IsCmdSupported(cmdNo))
+                    if (!measValsRetrieved && devEE31.IsCmdSupported(cmdNo))
                     {
                         // get values sequentially; use additional MV index translation data!
                         IDictionary<byte, IList<MVCodeTranslationData>> mvTranslation;
@@ -250,7 +250,7 @@ namespace CommProt
                                     if (0 == mvIndices.Count)
                                     {
                                         device.LastMeasVals = measures;
-                                        retrievedWithCMDxx34 = true;
+                                        measValsRetrieved = true;
                                         break;
                                     }
                                 }
@@ -264,7 +264,7 @@ namespace CommProt
                         }
                     }
 
-                    if (retrievedWithCMDxx34)
+                    if (measValsRetrieved)
                     {
                         break; // we already exit the do...while loop here
                     }
