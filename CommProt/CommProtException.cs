@@ -54,7 +54,7 @@ namespace CommProt
                 }
                 // An empty char array trims whitespace, dropping the trailing space after the last
                 // byte.
-                this.AdditionalInfo = stringBuilder.ToString().TrimEnd(new char[0]);
+                this.AdditionalInfo = stringBuilder.ToString().TrimEnd();
             }
         }
 
